@@ -1,0 +1,58 @@
+using System;
+using UnityEngine;
+using Entanglement;
+using Entanglement.Extensions;
+using Entanglement.Representation;
+using StressLevelZero;
+
+namespace Entanglement.Network
+{
+	[Net.SkipHandleOnLoading]
+	public class GripRadiusMessageHandler : NetworkMessageHandler<GripRadiusMessageData>
+	{
+		public override byte? MessageIndex => BuiltInMessageType.GripRadius;
+
+		public override NetworkMessage CreateMessage(GripRadiusMessageData data)
+		{
+			NetworkMessage networkMessage = new NetworkMessage
+			{
+				messageData = new byte[3]
+			};
+			int num = 0;
+			networkMessage.messageData[num++] = SteamIntegration.GetByteId(data.userId);
+			networkMessage.messageData[num++] = (byte)data.hand;
+			networkMessage.messageData[num++] = (byte)(data.radius * 255f);
+			return networkMessage;
+		}
+
+		public override void HandleMessage(NetworkMessage message, long sender)
+		{
+			if (message.messageData.Length == 0)
+			{
+				throw new IndexOutOfRangeException();
+			}
+			int num = 0;
+			long longId = SteamIntegration.GetLongId(message.messageData[num++]);
+			if (longId != sender && sender != SteamIntegration.lobbyOwnerId)
+			{
+				return;
+			}
+			if (PlayerRepresentation.representations.ContainsKey(longId))
+			{
+				PlayerRepresentation representation = PlayerRepresentation.representations[longId];
+				if (representation.repFord)
+				{
+					Handedness handedness = (Handedness)message.messageData[num];
+					num++;
+					float num2 = message.messageData[num] / 255f;
+					representation.UpdatePoseRadius(handedness, num2);
+				}
+			}
+			if (Server.instance != null)
+			{
+				byte[] bytes = message.GetBytes();
+				Server.instance.BroadcastMessageExcept(NetworkChannel.Reliable, bytes, longId);
+			}
+		}
+	}
+}

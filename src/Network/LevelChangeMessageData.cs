@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Entanglement.Network
+{
+    public class LevelChangeMessageData : NetworkMessageData
+    {
+        public byte sceneIndex;
+        public bool sceneReload;
+    }
+}

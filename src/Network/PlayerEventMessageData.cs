@@ -1,0 +1,10 @@
+using UnityEngine;
+using Entanglement.Data;
+
+namespace Entanglement.Network
+{
+    public class PlayerEventMessageData : NetworkMessageData
+    {
+        public PlayerEventType type;
+    }
+}

@@ -1,0 +1,60 @@
+using Entanglement.Data;
+using Entanglement.Exceptions;
+using Entanglement.Extensions;
+using Entanglement.Objects;
+using UnityEngine;
+
+namespace Entanglement.Network
+{
+    [Net.HandleOnLoaded]
+    public class SpawnTransferMessageHandler : NetworkMessageHandler<SpawnTransferMessageData>
+    {
+        public override byte? MessageIndex => BuiltInMessageType.SpawnTransfer;
+
+        public override NetworkMessage CreateMessage(SpawnTransferMessageData data)
+        {
+            var message = new NetworkMessage();
+
+            message.messageData = new byte[2 + 19];
+
+            var index = 0;
+
+            // spawn id
+            message.messageData = message.messageData.AddBytes(System.BitConverter.GetBytes(data.spawnId), ref index);
+
+            var transform_bytes = data.transform.GetBytes();
+            for (int i = 0; i < 19; i++)
+                message.messageData[index++] = transform_bytes[i];
+
+            return message;
+        }
+
+        public override void HandleMessage(NetworkMessage message, long sender)
+        {
+            if (message.messageData.Length == 0)
+                throw new System.IndexOutOfRangeException();
+
+            if (!Node.isServer)
+            {
+                int index = 0;
+
+                var spawnId = System.BitConverter.ToUInt16(message.messageData, index);
+                index += 2;
+
+                byte[] playerTransformBytes = new byte[19];
+                for (int i = 0; i < playerTransformBytes.Length; i++)
+                    playerTransformBytes[i] = message.messageData[index++];
+
+                var transform = SimplifiedTransform.FromBytes(playerTransformBytes);
+
+                if (PooleeSyncable._PooleeLookup.TryGetValue(spawnId, out var syncable))
+                {
+                    syncable.OnSpawn(SteamIntegration.lobbyOwnerId, transform, 0);
+                    return;
+                }
+            }
+            else
+                throw new ExpectedClientException();
+        }
+    }
+}
