@@ -1,0 +1,91 @@
+// Stand-in for the game (global-namespace game types, StressLevelZero.*) and the helper mod
+// ModThatIsNotMod: the members the mod calls. A level load clears the old scene and builds only the
+// player rig; level contents are made by whoever needs them (tests, tries).
+using System;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// The game's audio and subtitle helpers.
+/// </summary>
+public class AudioSync : MonoBehaviour
+{
+    public enum SubtitlePlacement { BOTTOM_LEFT, BOTTOM_CENTER, BOTTOM_RIGHT }
+}
+
+/// <summary>
+/// The player's subtitle panel; subtitles print to standard output.
+/// </summary>
+public class UI_Subtitle_Control : MonoBehaviour
+{
+    public UI_Subtitle_Control() { }
+    public UI_Subtitle_Control(IntPtr pointer) : base(pointer) { }
+
+    public void AddSubtitles(string text, float duration, AudioSync.SubtitlePlacement placement)
+    {
+        Console.WriteLine("[Subtitle] " + text);
+    }
+}
+
+namespace StressLevelZero.Rig
+{
+    public class RigManager : MonoBehaviour
+    {
+        public RigManager() { }
+        public RigManager(IntPtr pointer) : base(pointer) { }
+    }
+}
+
+namespace StressLevelZero.Utilities
+{
+    public static class BoneworksSceneManager
+    {
+        /// <summary>
+        /// The levels by build index.
+        /// </summary>
+        public static readonly string[] sceneNames =
+        {
+            "scene_introStart", "scene_mainMenu", "scene_sandbox", "scene_arena", "scene_museum"
+        };
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void LoadScene(int sceneIndex)
+        {
+            Console.WriteLine("[Game] Loading level " + sceneIndex + ": " + sceneNames[sceneIndex]);
+            SceneManager.Replace(sceneNames[sceneIndex], sceneIndex, BuildRig);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void LoadScene(string sceneName)
+        {
+            int index = Array.IndexOf(sceneNames, sceneName);
+            if (index < 0) throw new ArgumentException("No level named " + sceneName);
+            LoadScene(index);
+        }
+
+        /// <summary>
+        /// The local player's rig: the rig manager with its UI.
+        /// </summary>
+        private static void BuildRig()
+        {
+            var rig = new GameObject("[RigManager]").AddComponent<Rig.RigManager>();
+            var ui = new GameObject("[UIRig]");
+            ui.transform.SetParent(rig.transform, false);
+            var playerUi = new GameObject("PLAYERUI");
+            playerUi.transform.SetParent(ui.transform, false);
+            playerUi.AddComponent<UI_Subtitle_Control>();
+        }
+    }
+}
+
+namespace ModThatIsNotMod
+{
+    public static class Notifications
+    {
+        public static void SendNotification(string text, float duration)
+        {
+            Console.WriteLine("[Notification] " + text);
+        }
+    }
+}

@@ -1,0 +1,61 @@
+// Stand-in for the IL2CPP interop base (UnhollowerBaseLib): managed objects with a native-looking
+// pointer, and the casts the mod makes between wrapper types.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace UnhollowerBaseLib
+{
+    /// <summary>
+    /// Every game and engine object. Pointer is unique per object and maps back to it.
+    /// </summary>
+    public class Il2CppObjectBase
+    {
+        private static long nextPointer = 0x10000;
+        private static readonly Dictionary<IntPtr, WeakReference<Il2CppObjectBase>> live = new Dictionary<IntPtr, WeakReference<Il2CppObjectBase>>();
+
+        public IntPtr Pointer { get; private set; }
+
+        public Il2CppObjectBase()
+        {
+            Pointer = new IntPtr(Interlocked.Add(ref nextPointer, 0x10));
+            lock (live) live[Pointer] = new WeakReference<Il2CppObjectBase>(this);
+        }
+
+        /// <summary>
+        /// A wrapper made for a pointer; the stand-in hands out a fresh object of its own.
+        /// </summary>
+        public Il2CppObjectBase(IntPtr pointer) : this() { }
+
+        /// <summary>
+        /// The live object behind a pointer, or null.
+        /// </summary>
+        public static Il2CppObjectBase FromPointer(IntPtr pointer)
+        {
+            lock (live)
+                return live.TryGetValue(pointer, out var weak) && weak.TryGetTarget(out var obj) ? obj : null;
+        }
+
+        public T Cast<T>() where T : Il2CppObjectBase
+        {
+            return this as T ?? throw new InvalidCastException("Can't cast " + GetType().Name + " to " + typeof(T).Name);
+        }
+
+        public T TryCast<T>() where T : Il2CppObjectBase
+        {
+            return this as T;
+        }
+    }
+}
+
+namespace Il2CppSystem
+{
+    /// <summary>
+    /// The root of the game's object wrappers.
+    /// </summary>
+    public class Object : UnhollowerBaseLib.Il2CppObjectBase
+    {
+        public Object() { }
+        public Object(IntPtr pointer) : base(pointer) { }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using Entanglement;
+using Entanglement.Data;
+using Host;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Entanglement.Tests
+{
+    public class HostTests
+    {
+        [Fact]
+        public void HostStartsTheModAndRunsALevel()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "entanglement-test-" + Guid.NewGuid().ToString("N"));
+            var host = new GameHost();
+            host.Start(dir);
+            for (int i = 0; i < 10; i++) host.Frame();
+
+            Assert.Same(host.Mod, EntanglementMod.Instance);
+            byte[] md5 = MD5.HashData(File.ReadAllBytes(Path.Combine(dir, "Mods", "Entanglement.dll")));
+            Assert.Equal(Convert.ToBase64String(md5), ChecksumTool.current.base64);
+            Assert.True(File.Exists(Path.Combine(dir, "MelonLoader", "Managed", "Steamworks.NET.dll")));
+            Assert.Equal(0, SceneManager.GetActiveScene().buildIndex);
+            host.Quit();
+        }
+    }
+}
