@@ -1,7 +1,11 @@
 using System;
+using System.Runtime.CompilerServices;
 using MelonLoader;
 using Entanglement.Data;
+using Entanglement.Network;
 using Entanglement.UI;
+
+[assembly: MelonInfo(typeof(Entanglement.EntanglementMod), "Entanglement", "2.1.0", "talrolix")]
 
 namespace Entanglement
 {
@@ -20,18 +24,40 @@ namespace Entanglement
             Instance = this;
             // Steamworks.NET must be resolvable before any method that names a Steam type is compiled.
             SteamworksEmbed.HookResolve();
+            Start();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Start()
+        {
             EntangleLogger.Log("Entanglement " + VersionString + " (" + EntanglementVersion.BuildTag + ")", ConsoleColor.Cyan);
             ChecksumTool.CalculateMod();
+            NetworkMessageRegistry.RegisterHandlers(typeof(EntanglementMod).Assembly);
+            SteamIntegration.Init();
+            Client.StartClient();
         }
 
         public override void OnSceneWasInitialized(int buildIndex, string sceneName)
         {
+            SceneLoader.OnSceneWasInitialized();
             GameNotify.OnSceneWasInitialized();
         }
 
         public override void OnUpdate()
         {
+            SteamIntegration.Tick();
+            Node.activeNode?.Tick();
+            PhysicsCatchUp.Tick();
             GameNotify.Tick();
+        }
+
+        public override void OnApplicationQuit()
+        {
+            if (Server.instance != null)
+                Server.instance.Shutdown();
+            else
+                Client.instance?.DisconnectFromServer(false);
+            SteamIntegration.Shutdown();
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using MelonLoader;
 using StressLevelZero.Utilities;
@@ -34,8 +33,7 @@ namespace Host
             MelonUtils.GameDirectory = gameDir;
 
             Assembly assembly = Assembly.LoadFrom(modPath);
-            Type modType = assembly.GetTypes().First(t => t.IsSubclassOf(typeof(MelonMod)) && !t.IsAbstract);
-            Mod = (MelonMod)Activator.CreateInstance(modType);
+            Mod = (MelonMod)Activator.CreateInstance(assembly.GetCustomAttribute<MelonInfoAttribute>().SystemType);
             MelonHandler.Mods.Add(Mod);
             Mod.HarmonyInstance.PatchAll(assembly);
 

@@ -10,8 +10,29 @@ using System.Linq;
 
 namespace MelonLoader
 {
+    /// <summary>
+    /// Names the mod class of an assembly; the loader reads it to find the class.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public class MelonInfoAttribute : Attribute
+    {
+        public Type SystemType { get; }
+        public string Name { get; }
+        public string Version { get; }
+        public string Author { get; }
+
+        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        {
+            SystemType = type;
+            Name = name;
+            Version = version;
+            Author = author;
+        }
+    }
+
     public abstract class MelonMod
     {
+        public MelonInfoAttribute Info => (MelonInfoAttribute)Attribute.GetCustomAttribute(GetType().Assembly, typeof(MelonInfoAttribute));
         public MelonLogger.Instance LoggerInstance { get; }
         public HarmonyLib.Harmony HarmonyInstance { get; }
 

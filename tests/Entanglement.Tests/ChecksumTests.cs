@@ -20,6 +20,7 @@ namespace Entanglement.Tests
         public void CalculateModReadsModsFolderOfTheWorkingDirectoryAndKeepsTheOldSumWhenAbsent()
         {
             string before = Directory.GetCurrentDirectory();
+            Checksum kept = ChecksumTool.current;
             string dir = Path.Combine(Path.GetTempPath(), "entanglement-sum-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "Mods"));
             File.WriteAllBytes(Path.Combine(dir, "Mods", "Entanglement.dll"), System.Text.Encoding.ASCII.GetBytes("abc"));
@@ -36,6 +37,7 @@ namespace Entanglement.Tests
             finally
             {
                 Directory.SetCurrentDirectory(before);
+                ChecksumTool.current = kept;
             }
         }
     }

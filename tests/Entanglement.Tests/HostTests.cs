@@ -16,9 +16,8 @@ namespace Entanglement.Tests
         [Fact]
         public void HostStartsTheModAndRunsALevel()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "entanglement-test-" + Guid.NewGuid().ToString("N"));
-            var host = new GameHost();
-            host.Start(dir);
+            var host = TestGame.Host;
+            string dir = MelonLoader.MelonUtils.GameDirectory;
             for (int i = 0; i < 10; i++) host.Frame();
 
             Assert.Same(host.Mod, EntanglementMod.Instance);
@@ -26,7 +25,6 @@ namespace Entanglement.Tests
             Assert.Equal(Convert.ToBase64String(md5), ChecksumTool.current.base64);
             Assert.True(File.Exists(Path.Combine(dir, "MelonLoader", "Managed", "Steamworks.NET.dll")));
             Assert.Equal(0, SceneManager.GetActiveScene().buildIndex);
-            host.Quit();
         }
     }
 }
