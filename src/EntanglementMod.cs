@@ -2,7 +2,9 @@ using System;
 using System.Runtime.CompilerServices;
 using MelonLoader;
 using Entanglement.Data;
+using Entanglement.Managers;
 using Entanglement.Network;
+using Entanglement.Representation;
 using Entanglement.UI;
 
 [assembly: MelonInfo(typeof(Entanglement.EntanglementMod), "Entanglement", "2.1.0", "talrolix")]
@@ -41,6 +43,15 @@ namespace Entanglement
         {
             SceneLoader.OnSceneWasInitialized();
             GameNotify.OnSceneWasInitialized();
+            PlayerScripts.GetPlayerScripts();
+        }
+
+        /// <summary>
+        /// The old level goes as a new one starts loading.
+        /// </summary>
+        public override void OnSceneWasUnloaded(int buildIndex, string sceneName)
+        {
+            PlayerDeathManager.OnLevelLoadStarting();
         }
 
         public override void OnUpdate()
@@ -49,6 +60,8 @@ namespace Entanglement
             Node.activeNode?.Tick();
             PhysicsCatchUp.Tick();
             GameNotify.Tick();
+            PlayerDeathManager.Tick();
+            PlayerRepresentation.Tick();
         }
 
         public override void OnApplicationQuit()

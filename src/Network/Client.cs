@@ -1,5 +1,6 @@
 using System;
 using Steamworks;
+using Entanglement.Representation;
 using Entanglement.UI;
 using UnityEngine;
 
@@ -59,6 +60,7 @@ namespace Entanglement.Network
                 build = EntanglementVersion.BuildId
             };
             SendMessage(host, NetworkChannel.Reliable, NetworkMessage.CreateMessage(BuiltInMessageType.Connection, version).GetBytes());
+            PlayerRepresentation.CreateLobbyRepresentations();
             string name = SteamIntegration.GetUserName(host);
             EntangleLogger.Log("[Client] Joined " + name + "'s server", ConsoleColor.Cyan);
             GameNotify.Show("Joined " + name + "'s server.", 3f);
@@ -74,6 +76,7 @@ namespace Entanglement.Network
             SteamIntegration.OnLeftLobby();
             connectedUsers.Clear();
             hostId = 0;
+            PlayerRepresentation.RemoveAllRepresentations();
             EntangleLogger.Log("[Client] Left the server", ConsoleColor.Cyan);
             if (notify)
                 GameNotify.Show("Disconnected.", 3f);

@@ -143,5 +143,6 @@ namespace Entanglement.Network
         public static byte MapSyncRequest = 50;
         public static byte PlayermodelSyncRequest = 51;
         public static byte ThunderstoreOffer = 52;
+        public static byte PlayerPose = 53;
     }
 }

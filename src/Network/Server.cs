@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Steamworks;
+using Entanglement.Data;
+using Entanglement.Representation;
 using Entanglement.UI;
 using UnityEngine;
 
@@ -81,6 +83,7 @@ namespace Entanglement.Network
             connectedUsers.Clear();
             userBeats.Clear();
             replayedUsers.Clear();
+            PlayerRepresentation.RemoveAllRepresentations();
             SteamIntegration.OnLeftLobby();
             instance = null;
             isServer = false;
@@ -160,6 +163,7 @@ namespace Entanglement.Network
                 connectedUsers.Add(userId);
             userBeats[userId] = 0f;
             SteamIntegration.AssignByteId(userId);
+            PlayerRepresentation.CreateRepresentation(userId);
             EntangleLogger.Log("[Server] " + name + " joined", ConsoleColor.Green);
             GameNotify.Show(name + " joined.", 3f);
         }
@@ -174,6 +178,7 @@ namespace Entanglement.Network
             userBeats.Remove(userId);
             replayedUsers.Remove(userId);
             SteamIntegration.RemoveByteId(userId);
+            PlayerRepresentation.RemoveRepresentation(userId);
             string name = SteamIntegration.GetUserName(userId);
             EntangleLogger.Log("[Server] " + name + " left", ConsoleColor.Green);
             GameNotify.Show(name + " left.", 3f);
@@ -191,6 +196,24 @@ namespace Entanglement.Network
             var message = NetworkMessage.CreateMessage(BuiltInMessageType.Disconnect,
                 new DisconnectMessageData { disconnectReason = (byte)reason, additionalReason = text });
             SendMessage(userId, NetworkChannel.Reliable, message.GetBytes());
+        }
+
+        /// <summary>
+        /// Moves the local player to another player's rep: null when done, else the reason not.
+        /// </summary>
+        public static string TeleportTo(long userId)
+        {
+            if (!SteamIntegration.hasLobby)
+                return "You need to be in a server to do that.";
+            if (instance == null && !ClientTeleportAllowed)
+                return "The host doesn't allow teleporting.";
+            if (!PlayerRepresentation.representations.TryGetValue(userId, out PlayerRepresentation rep) || rep == null || rep.Parked)
+                return "That player can't be reached right now.";
+            if (!PlayerScripts.playerRig || !PlayerRepresentation.syncedRoot)
+                return "You have no body to move.";
+            Transform rig = PlayerScripts.playerRig.transform;
+            rig.position += rep.repRoot.position - PlayerRepresentation.syncedRoot.position;
+            return null;
         }
 
         public void BroadcastMessageExcept(NetworkChannel channel, byte[] data, long exceptUserId)

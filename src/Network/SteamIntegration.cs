@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Steamworks;
+using Entanglement.Representation;
 using Entanglement.UI;
 
 namespace Entanglement.Network
@@ -231,7 +232,12 @@ namespace Entanglement.Network
                     GameNotify.Show("The host left the server.", 4f);
                     Client.instance.DisconnectFromServer(false);
                 }
+                else
+                    PlayerRepresentation.RemoveRepresentation(user);
             }
+            // The host makes its reps as it admits each client.
+            else if (Server.instance == null)
+                PlayerRepresentation.CreateRepresentation(user);
             UpdateActivity();
         }
 

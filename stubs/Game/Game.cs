@@ -15,6 +15,20 @@ public class AudioSync : MonoBehaviour
 }
 
 /// <summary>
+/// The local player's health.
+/// </summary>
+public class Player_Health : MonoBehaviour
+{
+    public bool alive = true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Death()
+    {
+        alive = false;
+    }
+}
+
+/// <summary>
 /// The player's subtitle panel; subtitles print to standard output.
 /// </summary>
 public class UI_Subtitle_Control : MonoBehaviour
@@ -32,8 +46,19 @@ namespace StressLevelZero.Rig
 {
     public class RigManager : MonoBehaviour
     {
+        public PhysicsRig physicsRig;
+
         public RigManager() { }
         public RigManager(IntPtr pointer) : base(pointer) { }
+    }
+
+    /// <summary>
+    /// The player's body: head and hands.
+    /// </summary>
+    public class PhysicsRig : MonoBehaviour
+    {
+        public Interaction.Hand leftHand;
+        public Interaction.Hand rightHand;
     }
 }
 
@@ -65,16 +90,31 @@ namespace StressLevelZero.Utilities
         }
 
         /// <summary>
-        /// The local player's rig: the rig manager with its UI.
+        /// The local player's rig: the rig manager with its health and UI, and the physics rig
+        /// with the proxy NPCs target and the head and hands standing at rest.
         /// </summary>
         private static void BuildRig()
         {
             var rig = new GameObject("[RigManager]").AddComponent<Rig.RigManager>();
+            rig.gameObject.AddComponent<Player_Health>();
+            rig.physicsRig = Part("[PhysicsRig]", rig.transform, Vector3.zero).AddComponent<Rig.PhysicsRig>();
+            rig.physicsRig.gameObject.AddComponent<AI.TriggerRefProxy>().triggerType = AI.TriggerRefProxy.TriggerType.PlayerTypeTrigger;
+            Part("Head", rig.physicsRig.transform, new Vector3(0f, 1.7f, 0f));
+            rig.physicsRig.leftHand = Part("Hand (left)", rig.physicsRig.transform, new Vector3(-0.25f, 1.1f, 0.3f)).AddComponent<Interaction.Hand>();
+            rig.physicsRig.rightHand = Part("Hand (right)", rig.physicsRig.transform, new Vector3(0.25f, 1.1f, 0.3f)).AddComponent<Interaction.Hand>();
             var ui = new GameObject("[UIRig]");
             ui.transform.SetParent(rig.transform, false);
             var playerUi = new GameObject("PLAYERUI");
             playerUi.transform.SetParent(ui.transform, false);
             playerUi.AddComponent<UI_Subtitle_Control>();
+        }
+
+        private static GameObject Part(string name, Transform parent, Vector3 localPosition)
+        {
+            var part = new GameObject(name);
+            part.transform.SetParent(parent, false);
+            part.transform.localPosition = localPosition;
+            return part;
         }
     }
 }

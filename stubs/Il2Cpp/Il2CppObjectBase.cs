@@ -1,5 +1,5 @@
 // Stand-in for the IL2CPP interop base (UnhollowerBaseLib): managed objects with a native-looking
-// pointer, and the casts the mod makes between wrapper types.
+// pointer, the casts the mod makes between wrapper types, and the arrays it hands to the game.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -45,6 +45,18 @@ namespace UnhollowerBaseLib
         {
             return this as T;
         }
+    }
+
+    /// <summary>
+    /// An array handed to the game; it reads back as the managed array it was made from.
+    /// </summary>
+    public class Il2CppReferenceArray<T>
+    {
+        private readonly T[] items;
+
+        public Il2CppReferenceArray(T[] items) { this.items = items; }
+
+        public static implicit operator T[](Il2CppReferenceArray<T> array) { return array?.items; }
     }
 }
 

@@ -26,6 +26,13 @@ namespace UnityEngine
         public static int RoundToInt(float f) { return (int)Math.Round(f, MidpointRounding.ToEven); }
     }
 
+    public struct Vector2
+    {
+        public float x, y;
+
+        public Vector2(float x, float y) { this.x = x; this.y = y; }
+    }
+
     public struct Vector3
     {
         public float x, y, z;

@@ -1,0 +1,4 @@
+// The namespace that Network/PlayerEventMessageHandler.cs imports; nothing in the mod defines it.
+namespace Entanglement.Presets
+{
+}

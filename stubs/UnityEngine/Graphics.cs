@@ -1,0 +1,92 @@
+// Stand-in for the engine's rendering types (UnityEngine): renderers, materials with the properties
+// set on them, textures that keep their pixels, and the animator the mod keeps as a field. Nothing
+// is drawn, and the stand-in has no shaders to find.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public struct Color
+    {
+        public float r, g, b, a;
+
+        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+
+        public static Color white => new Color(1f, 1f, 1f, 1f);
+    }
+
+    public class Shader : Object
+    {
+        /// <summary>
+        /// The game's shader of that name; the stand-in has none.
+        /// </summary>
+        public static Shader Find(string name) { return null; }
+    }
+
+    public class Material : Object
+    {
+        private readonly Dictionary<string, object> properties;
+
+        public Material(Shader shader)
+        {
+            this.shader = shader;
+            properties = new Dictionary<string, object>();
+        }
+
+        public Material(Material source)
+        {
+            shader = source.shader;
+            renderQueue = source.renderQueue;
+            properties = new Dictionary<string, object>(source.properties);
+        }
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; }
+
+        /// <summary>
+        /// The engine answers from the shader's properties; here, from those set on the material.
+        /// </summary>
+        public bool HasProperty(string name) { return properties.ContainsKey(name); }
+        public Color GetColor(string name) { return properties.TryGetValue(name, out object value) && value is Color c ? c : default; }
+        public void SetColor(string name, Color value) { properties[name] = value; }
+        public void SetInt(string name, int value) { properties[name] = value; }
+        public void SetFloat(string name, float value) { properties[name] = value; }
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
+        public void SetOverrideTag(string tag, string value) { }
+    }
+
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+        public Material[] sharedMaterials { get; set; } = new Material[0];
+    }
+
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+
+    public class Texture : Object
+    {
+        public FilterMode filterMode { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        private readonly int width;
+        private readonly Color[] pixels;
+
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            this.width = width;
+            pixels = new Color[width * height];
+        }
+
+        public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+    }
+
+    public class Animator : Behaviour
+    {
+    }
+}

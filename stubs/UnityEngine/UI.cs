@@ -1,0 +1,45 @@
+// Stand-in for the engine's UI (UnityEngine, UnityEngine.UI, TMPro): canvases, images and text as
+// plain components holding what is set on them. Nothing is drawn.
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+    }
+
+    /// <summary>
+    /// In the engine it takes the place of the Transform; here it sits beside it.
+    /// </summary>
+    public class RectTransform : Component
+    {
+        public Vector2 anchorMin { get; set; }
+        public Vector2 anchorMax { get; set; }
+        public Vector2 pivot { get; set; }
+        public Vector2 sizeDelta { get; set; }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Graphic : MonoBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform => GetComponent<RectTransform>() ?? gameObject.AddComponent<RectTransform>();
+    }
+
+    public class RawImage : Graphic
+    {
+        public Texture texture { get; set; }
+    }
+}
+
+namespace TMPro
+{
+    public class TextMeshProUGUI : UnityEngine.UI.Graphic
+    {
+        public string text { get; set; } = "";
+    }
+}
