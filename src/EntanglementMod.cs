@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using MelonLoader;
 using Entanglement.Data;
 using Entanglement.Network;
+using Entanglement.Objects;
 using Entanglement.UI;
 
 [assembly: MelonInfo(typeof(Entanglement.EntanglementMod), "Entanglement", "2.1.0", "talrolix")]
@@ -39,6 +40,13 @@ namespace Entanglement
 
         public override void OnSceneWasInitialized(int buildIndex, string sceneName)
         {
+            // The old level's objects are gone: what was kept by their ids goes before any message
+            // held during the load is handled.
+            ObjectSync.OnSceneCleanup();
+            NpcOwnership.Clear();
+            NpcTrace.OnSceneCleanup();
+            BreakPieces.OnSceneCleanup();
+            BreakPieces.CaptureHomes();
             SceneLoader.OnSceneWasInitialized();
             GameNotify.OnSceneWasInitialized();
         }

@@ -1,5 +1,5 @@
-// Stand-in for the IL2CPP interop base (UnhollowerBaseLib): managed objects with a native-looking
-// pointer, and the casts the mod makes between wrapper types.
+// Stand-in for the IL2CPP interop (UnhollowerBaseLib, UnhollowerRuntimeLib, Il2CppSystem): managed objects with a native-looking
+// pointer, the casts the mod makes between wrapper types, game arrays and game types.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -46,6 +46,27 @@ namespace UnhollowerBaseLib
             return this as T;
         }
     }
+
+    /// <summary>
+    /// A game array of objects.
+    /// </summary>
+    public class Il2CppReferenceArray<T> : Il2CppObjectBase where T : Il2CppObjectBase
+    {
+        private readonly T[] items;
+
+        public Il2CppReferenceArray(T[] items) { this.items = items; }
+
+        public int Length => items.Length;
+        public T this[int index] { get => items[index]; set => items[index] = value; }
+    }
+}
+
+namespace UnhollowerRuntimeLib
+{
+    public static class Il2CppType
+    {
+        public static Il2CppSystem.Type Of<T>() { return new Il2CppSystem.Type(typeof(T)); }
+    }
 }
 
 namespace Il2CppSystem
@@ -57,5 +78,15 @@ namespace Il2CppSystem
     {
         public Object() { }
         public Object(IntPtr pointer) : base(pointer) { }
+    }
+
+    /// <summary>
+    /// The game's view of a type.
+    /// </summary>
+    public class Type : Object
+    {
+        internal readonly System.Type type;
+
+        public Type(System.Type type) { this.type = type; }
     }
 }

@@ -133,6 +133,7 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
+        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string t) { return tag == t; }
 
@@ -246,6 +247,23 @@ namespace UnityEngine
         }
     }
 
+    public static class Resources
+    {
+        /// <summary>
+        /// Every object of the type, inactive ones too.
+        /// </summary>
+        public static UnhollowerBaseLib.Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type type)
+        {
+            var found = new List<Object>();
+            foreach (var go in GameObject.all.ToArray())
+            {
+                if (type.type.IsInstanceOfType(go)) found.Add(go);
+                found.AddRange(go.components.Where(type.type.IsInstanceOfType));
+            }
+            return new UnhollowerBaseLib.Il2CppReferenceArray<Object>(found.ToArray());
+        }
+    }
+
     public class Component : Object
     {
         public Component() { }
@@ -302,6 +320,16 @@ namespace UnityEngine
         public Transform root { get { var t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) { return children[index]; }
+
+        /// <summary>
+        /// True for the parent itself too, as in the engine.
+        /// </summary>
+        public bool IsChildOf(Transform parent)
+        {
+            for (var t = this; t != null; t = t.parentTransform)
+                if (t == parent) return true;
+            return false;
+        }
 
         public Vector3 position
         {

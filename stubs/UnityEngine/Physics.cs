@@ -1,0 +1,49 @@
+// Stand-in for the engine's physics (UnityEngine): rigidbodies as plain state. Nothing is simulated:
+// a force changes the velocity by what it asks for in one fixed step, and only the setters move a body.
+using System;
+
+namespace UnityEngine
+{
+    public enum ForceMode
+    {
+        Acceleration = 5
+    }
+
+    [Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0,
+        FreezeRotation = 112
+    }
+
+    public static class Physics
+    {
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+    }
+
+    public class Rigidbody : Component
+    {
+        public Rigidbody() { }
+        public Rigidbody(IntPtr pointer) : base(pointer) { }
+
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public RigidbodyConstraints constraints { get; set; }
+        public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+
+        /// <summary>
+        /// The body's pose is its transform's.
+        /// </summary>
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+
+        public void AddForce(Vector3 force, ForceMode mode) { velocity += force * Time.fixedDeltaTime; }
+        public void AddTorque(Vector3 torque, ForceMode mode) { angularVelocity += torque * Time.fixedDeltaTime; }
+
+        /// <summary>
+        /// With no simulation there is nothing to pause.
+        /// </summary>
+        public void Sleep() { }
+    }
+}
