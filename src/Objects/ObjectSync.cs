@@ -127,6 +127,9 @@ namespace Entanglement.Objects
             Claim(LocalSync(punched));
         }
 
+        /// <summary>
+        /// The local rig ran into a loose body.
+        /// </summary>
         public static void OnBodyContact(Rigidbody body)
         {
             Claim(body ? LocalSync(body.gameObject) : null);
