@@ -1,5 +1,5 @@
-// Stand-in for the IL2CPP interop base (UnhollowerBaseLib): managed objects with a native-looking
-// pointer, the casts the mod makes between wrapper types, and the arrays it hands to the game.
+// Stand-in for the IL2CPP interop (UnhollowerBaseLib, UnhollowerRuntimeLib, Il2CppSystem): managed objects
+// with a native-looking pointer, the casts the mod makes between wrapper types, game arrays and game types.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -48,15 +48,25 @@ namespace UnhollowerBaseLib
     }
 
     /// <summary>
-    /// An array handed to the game; it reads back as the managed array it was made from.
+    /// A game array of objects; it reads back as the managed array it was made from.
     /// </summary>
-    public class Il2CppReferenceArray<T>
+    public class Il2CppReferenceArray<T> : Il2CppObjectBase where T : Il2CppObjectBase
     {
         private readonly T[] items;
 
         public Il2CppReferenceArray(T[] items) { this.items = items; }
 
         public static implicit operator T[](Il2CppReferenceArray<T> array) { return array?.items; }
+        public int Length => items.Length;
+        public T this[int index] { get => items[index]; set => items[index] = value; }
+    }
+}
+
+namespace UnhollowerRuntimeLib
+{
+    public static class Il2CppType
+    {
+        public static Il2CppSystem.Type Of<T>() { return new Il2CppSystem.Type(typeof(T)); }
     }
 }
 
@@ -69,5 +79,15 @@ namespace Il2CppSystem
     {
         public Object() { }
         public Object(IntPtr pointer) : base(pointer) { }
+    }
+
+    /// <summary>
+    /// The game's view of a type.
+    /// </summary>
+    public class Type : Object
+    {
+        internal readonly System.Type type;
+
+        public Type(System.Type type) { this.type = type; }
     }
 }
