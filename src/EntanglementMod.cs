@@ -49,6 +49,9 @@ namespace Entanglement
             NpcTrace.OnSceneCleanup();
             BreakPieces.OnSceneCleanup();
             BreakPieces.CaptureHomes();
+            HolsterSync.Clear();
+            TransformCollisionMessageHandler.Clear();
+            HeldGripGuard.OnSceneCleanup();
             SceneLoader.OnSceneWasInitialized();
             GameNotify.OnSceneWasInitialized();
             PlayerScripts.GetPlayerScripts();
@@ -70,6 +73,9 @@ namespace Entanglement
             GameNotify.Tick();
             PlayerDeathManager.Tick();
             PlayerRepresentation.Tick();
+            // Pins go on the reps where their poses have just put them.
+            HolsterSync.Tick();
+            HeldGripGuard.Tick();
         }
 
         public override void OnApplicationQuit()

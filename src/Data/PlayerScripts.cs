@@ -1,3 +1,4 @@
+using Entanglement.Objects;
 using Entanglement.Representation;
 using StressLevelZero.AI;
 using StressLevelZero.Interaction;
@@ -29,6 +30,9 @@ namespace Entanglement.Data
             playerRightHand = physicsRig ? physicsRig.rightHand : null;
             playerHealth = playerRig ? playerRig.GetComponentInChildren<Player_Health>(true) : null;
             PlayerRepresentation.syncedRoot = physicsRig ? physicsRig.transform : null;
+            // Pushes by our body hand loose objects to us.
+            if (playerRig)
+                LocalBodyContact.AttachTo(playerRig.gameObject);
         }
 
         /// <summary>

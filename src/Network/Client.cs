@@ -75,6 +75,7 @@ namespace Entanglement.Network
                 return;
             SteamIntegration.OnLeftLobby();
             connectedUsers.Clear();
+            TransformCollisionMessageHandler.ReleaseHolder(hostId);
             hostId = 0;
             PlayerRepresentation.RemoveAllRepresentations();
             EntangleLogger.Log("[Client] Left the server", ConsoleColor.Cyan);

@@ -179,6 +179,7 @@ namespace Entanglement.Network
             replayedUsers.Remove(userId);
             SteamIntegration.RemoveByteId(userId);
             PlayerRepresentation.RemoveRepresentation(userId);
+            TransformCollisionMessageHandler.ReleaseHolder(userId);
             string name = SteamIntegration.GetUserName(userId);
             EntangleLogger.Log("[Server] " + name + " left", ConsoleColor.Green);
             GameNotify.Show(name + " left.", 3f);

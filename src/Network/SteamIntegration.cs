@@ -233,7 +233,10 @@ namespace Entanglement.Network
                     Client.instance.DisconnectFromServer(false);
                 }
                 else
+                {
                     PlayerRepresentation.RemoveRepresentation(user);
+                    TransformCollisionMessageHandler.ReleaseHolder(user);
+                }
             }
             // The host makes its reps as it admits each client.
             else if (Server.instance == null)

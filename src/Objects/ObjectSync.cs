@@ -94,6 +94,7 @@ namespace Entanglement.Objects
         /// </summary>
         public static void OnGripAttached(GameObject grabbed)
         {
+            HolsterSync.OnLocalGrab(grabbed);
             TransformSyncable sync = LocalSync(grabbed);
             if (sync)
                 sync.SendEnqueue();

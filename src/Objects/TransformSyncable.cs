@@ -5,6 +5,7 @@ using Entanglement.Network;
 using MelonLoader;
 using StressLevelZero.Interaction;
 using StressLevelZero.Pool;
+using StressLevelZero.Props.Weapons;
 using UnityEngine;
 
 namespace Entanglement.Objects
@@ -40,6 +41,11 @@ namespace Entanglement.Objects
         public static int quietSkips;
 
         public Rigidbody rb;
+
+        /// <summary>
+        /// The gun on the body, or null.
+        /// </summary>
+        public Gun _CachedGun;
 
         /// <summary>
         /// Made by CreateSync and not yet cleaned up.
@@ -107,6 +113,7 @@ namespace Entanglement.Objects
         {
             TransformSyncable sync = rb.gameObject.AddComponent<TransformSyncable>();
             sync.rb = rb;
+            sync._CachedGun = rb.GetComponent<Gun>();
             sync.isValid = true;
             cache.Add(rb.gameObject, sync);
             sync.TrySetStale(ownerId);
@@ -221,6 +228,8 @@ namespace Entanglement.Objects
 
         private void SendPose()
         {
+            if (HolsterSync.HiddenInUi(this))
+                return;
             if (Time.time < nextSend || Node.activeNode == null)
                 return;
             Vector3 position = rb.position;

@@ -102,6 +102,9 @@ namespace StressLevelZero.Utilities
             Part("Head", rig.physicsRig.transform, new Vector3(0f, 1.7f, 0f));
             rig.physicsRig.leftHand = Part("Hand (left)", rig.physicsRig.transform, new Vector3(-0.25f, 1.1f, 0.3f)).AddComponent<Interaction.Hand>();
             rig.physicsRig.rightHand = Part("Hand (right)", rig.physicsRig.transform, new Vector3(0.25f, 1.1f, 0.3f)).AddComponent<Interaction.Hand>();
+            // The head and hands are bodies, as on the game's physics rig.
+            for (int i = 0; i < rig.physicsRig.transform.childCount; i++)
+                rig.physicsRig.transform.GetChild(i).gameObject.AddComponent<Rigidbody>();
             var ui = new GameObject("[UIRig]");
             ui.transform.SetParent(rig.transform, false);
             var playerUi = new GameObject("PLAYERUI");

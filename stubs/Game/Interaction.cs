@@ -1,5 +1,5 @@
-// Stand-in for the game's interaction types (StressLevelZero.Interaction): the hands and the grips
-// they take hold of.
+// Stand-in for the game's interaction types (StressLevelZero.Interaction): the hands, the grips
+// they take hold of and the host body of an interactable object.
 using System;
 using UnityEngine;
 
@@ -21,9 +21,19 @@ namespace StressLevelZero.Interaction
         public Grip() { }
         public Grip(IntPtr pointer) : base(pointer) { }
 
+        public static readonly ComponentCache<Grip> Cache = new ComponentCache<Grip>();
+
         public bool isInteractionDisabled { get; private set; }
 
         public void DisableInteraction() { isInteractionDisabled = true; }
         public void EnableInteraction() { isInteractionDisabled = false; }
+    }
+
+    /// <summary>
+    /// The body an interactable object moves by.
+    /// </summary>
+    public class InteractableHost : MonoBehaviour
+    {
+        public Rigidbody rb;
     }
 }

@@ -8,5 +8,7 @@ namespace StressLevelZero.Pool
     {
         public Poolee() { }
         public Poolee(IntPtr pointer) : base(pointer) { }
+
+        public static readonly ComponentCache<Poolee> Cache = new ComponentCache<Poolee>();
     }
 }

@@ -86,7 +86,21 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
+    public enum HumanBodyBones
+    {
+        Hips = 0,
+        Spine = 7,
+        Chest = 8,
+        UpperChest = 54
+    }
+
+    /// <summary>
+    /// The stand-in has no avatars, so no animator is humanoid and none has bones to give.
+    /// </summary>
     public class Animator : Behaviour
     {
+        public bool isHuman => false;
+
+        public Transform GetBoneTransform(HumanBodyBones bone) { return null; }
     }
 }

@@ -17,6 +17,13 @@ namespace UnityEngine
         FreezeRotation = 112
     }
 
+    public enum RigidbodyInterpolation
+    {
+        None,
+        Interpolate,
+        Extrapolate
+    }
+
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
@@ -31,6 +38,7 @@ namespace UnityEngine
         public bool detectCollisions { get; set; } = true;
         public bool useGravity { get; set; } = true;
         public RigidbodyConstraints constraints { get; set; }
+        public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
 

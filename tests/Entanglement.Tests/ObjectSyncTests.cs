@@ -97,6 +97,22 @@ namespace Entanglement.Tests
         }
 
         [Fact]
+        public void AliceRunningIntoBobsLooseCrateTakesItButNotAKinematicOne()
+        {
+            Host();
+            var body = PlayerScripts.playerLeftHand.GetComponent<LocalBodyContact>();
+            var crate = Prop(1002);
+            var still = Prop(1002);
+            still.rb.isKinematic = true;
+            body.OnCollisionEnter(new Collision { rigidbody = still.rb });
+            body.OnCollisionEnter(new Collision { rigidbody = crate.rb });
+            Assert.Equal(1002, still.staleOwner);
+            Assert.True(crate.IsOwner());
+            // A resting body of ours would count in the other tests' quiet skips.
+            Object.Destroy(crate.gameObject);
+        }
+
+        [Fact]
         public void APoseComesBackFromItsNineteenAndThirteenByteForms()
         {
             var rotation = Quaternion.Euler(30f, -120f, 75f);
