@@ -70,6 +70,7 @@ namespace Entanglement
             GameNotify.Tick();
             PlayerDeathManager.Tick();
             PlayerRepresentation.Tick();
+            Voice.VoiceManager.Tick();
         }
 
         public override void OnApplicationQuit()

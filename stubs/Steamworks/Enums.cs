@@ -83,4 +83,16 @@ namespace Steamworks
         k_EChatRoomEnterResponseBanned = 6,
         k_EChatRoomEnterResponseLimited = 7,
     }
+
+    /// <summary>
+    /// Outcome of the voice calls.
+    /// </summary>
+    public enum EVoiceResult
+    {
+        k_EVoiceResultOK = 0,
+        k_EVoiceResultNotRecording = 2,
+        k_EVoiceResultNoData = 3,
+        k_EVoiceResultBufferTooSmall = 4,
+        k_EVoiceResultDataCorrupted = 5,
+    }
 }

@@ -34,7 +34,7 @@ namespace Steamworks
     /// <summary>
     /// The local user.
     /// </summary>
-    public static class SteamUser
+    public static partial class SteamUser
     {
         public static CSteamID GetSteamID()
         {

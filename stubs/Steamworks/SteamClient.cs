@@ -83,7 +83,7 @@ namespace Steamworks
             }
         }
 
-        private static string ArgAfter(string[] args, string flag)
+        internal static string ArgAfter(string[] args, string flag)
         {
             int i = Array.IndexOf(args, flag);
             return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
