@@ -76,6 +76,7 @@ namespace Entanglement
             // Pins go on the reps where their poses have just put them.
             HolsterSync.Tick();
             HeldGripGuard.Tick();
+            Voice.VoiceManager.Tick();
         }
 
         public override void OnApplicationQuit()
