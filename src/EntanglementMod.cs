@@ -6,6 +6,7 @@ using Entanglement.Managers;
 using Entanglement.Network;
 using Entanglement.Representation;
 using Entanglement.Objects;
+using Entanglement.Patching;
 using Entanglement.UI;
 
 [assembly: MelonInfo(typeof(Entanglement.EntanglementMod), "Entanglement", "2.1.0", "talrolix")]
@@ -49,6 +50,13 @@ namespace Entanglement
             NpcTrace.OnSceneCleanup();
             BreakPieces.OnSceneCleanup();
             BreakPieces.CaptureHomes();
+            SceneEventSync.OnSceneWasInitialized(sceneName);
+            StoryInteractSync.OnSceneCleanup();
+            ButtonTogglePatch.ClearRemoteHolds();
+            ButtonTogglePatch.ClearTurretButtons();
+            TriggerRelay.OnSceneCleanup();
+            ZoneTrackingUtilities.OnSceneCleanup();
+            GunSlideSync.Clear();
             SceneLoader.OnSceneWasInitialized();
             GameNotify.OnSceneWasInitialized();
             PlayerScripts.GetPlayerScripts();
@@ -70,6 +78,8 @@ namespace Entanglement
             GameNotify.Tick();
             PlayerDeathManager.Tick();
             PlayerRepresentation.Tick();
+            SceneEventSync.Tick();
+            GunSlideSync.Tick();
         }
 
         public override void OnApplicationQuit()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Steamworks;
 using Entanglement.Data;
+using Entanglement.Objects;
 using Entanglement.Representation;
 using Entanglement.UI;
 using UnityEngine;
@@ -229,6 +230,7 @@ namespace Entanglement.Network
         public void ReplayWorldStateTo(long userId)
         {
             replayedUsers.Add(userId);
+            SceneEventSync.ReplayTo(userId);
         }
 
         /// <summary>

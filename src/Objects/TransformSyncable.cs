@@ -5,6 +5,7 @@ using Entanglement.Network;
 using MelonLoader;
 using StressLevelZero.Interaction;
 using StressLevelZero.Pool;
+using StressLevelZero.Props.Weapons;
 using UnityEngine;
 
 namespace Entanglement.Objects
@@ -82,6 +83,11 @@ namespace Entanglement.Objects
         public float slotUiUntil = -1f;
         public bool slotUiResend;
 
+        /// <summary>
+        /// The gun the body is, if it is one.
+        /// </summary>
+        public Gun _CachedGun;
+
         private Vector3 netVelocity;
         private Vector3 netAngularVelocity;
         private float nextSend;
@@ -108,6 +114,7 @@ namespace Entanglement.Objects
             TransformSyncable sync = rb.gameObject.AddComponent<TransformSyncable>();
             sync.rb = rb;
             sync.isValid = true;
+            sync._CachedGun = rb.GetComponentInChildren<Gun>(true);
             cache.Add(rb.gameObject, sync);
             sync.TrySetStale(ownerId);
             ObjectSync.MoveSyncable(sync, objectId);

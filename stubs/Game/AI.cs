@@ -1,5 +1,5 @@
-// Stand-in for the game's NPC types (StressLevelZero.AI): an NPC's brain and the proxy that marks a
-// body NPCs may target.
+// Stand-in for the game's NPC types (StressLevelZero.AI): an NPC's brain, the proxy that marks a
+// body NPCs may target, and turrets.
 using PuppetMasta;
 using UnityEngine;
 
@@ -11,6 +11,10 @@ namespace StressLevelZero.AI
 
         public TriggerType triggerType;
         public Transform targetHead;
+    }
+
+    public class EnemyTurret : MonoBehaviour
+    {
     }
 
     public class AIBrain : MonoBehaviour

@@ -91,7 +91,7 @@ namespace StressLevelZero.Utilities
 
         /// <summary>
         /// The local player's rig: the rig manager with its health and UI, and the physics rig
-        /// with the proxy NPCs target and the head and hands standing at rest.
+        /// with the proxy NPCs target, the head, and the hands with the colliders they touch things by.
         /// </summary>
         private static void BuildRig()
         {
@@ -102,6 +102,8 @@ namespace StressLevelZero.Utilities
             Part("Head", rig.physicsRig.transform, new Vector3(0f, 1.7f, 0f));
             rig.physicsRig.leftHand = Part("Hand (left)", rig.physicsRig.transform, new Vector3(-0.25f, 1.1f, 0.3f)).AddComponent<Interaction.Hand>();
             rig.physicsRig.rightHand = Part("Hand (right)", rig.physicsRig.transform, new Vector3(0.25f, 1.1f, 0.3f)).AddComponent<Interaction.Hand>();
+            rig.physicsRig.leftHand.gameObject.AddComponent<SphereCollider>().radius = 0.05f;
+            rig.physicsRig.rightHand.gameObject.AddComponent<SphereCollider>().radius = 0.05f;
             var ui = new GameObject("[UIRig]");
             ui.transform.SetParent(rig.transform, false);
             var playerUi = new GameObject("PLAYERUI");

@@ -1,7 +1,9 @@
 // Stand-in for the game's interaction types (StressLevelZero.Interaction): the hands and the grips
-// they take hold of.
+// they take hold of, the bodies grips belong to, buttons and key receivers.
 using System;
+using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace StressLevelZero.Interaction
 {
@@ -21,9 +23,61 @@ namespace StressLevelZero.Interaction
         public Grip() { }
         public Grip(IntPtr pointer) : base(pointer) { }
 
+        public InteractableHost host;
+
         public bool isInteractionDisabled { get; private set; }
 
         public void DisableInteraction() { isInteractionDisabled = true; }
         public void EnableInteraction() { isInteractionDisabled = false; }
+
+        /// <summary>
+        /// The grips by the object they sit on.
+        /// </summary>
+        public static class Cache
+        {
+            public static Grip Get(GameObject gameObject) { return gameObject ? gameObject.GetComponent<Grip>() : null; }
+        }
+    }
+
+    /// <summary>
+    /// The body a set of grips moves.
+    /// </summary>
+    public class InteractableHost : MonoBehaviour
+    {
+        public Rigidbody rb;
+    }
+
+    /// <summary>
+    /// Pressed while its shaft is pushed in below where it rests.
+    /// </summary>
+    public class ButtonToggle : MonoBehaviour
+    {
+        public Collider buttonShaftCollider;
+        public bool _isPressed;
+        public UnityEvent onPress = new UnityEvent();
+        public UnityEvent onDepress = new UnityEvent();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Update()
+        {
+            bool pressed = buttonShaftCollider && buttonShaftCollider.transform.localPosition.y < 0f;
+            if (pressed == _isPressed) return;
+            _isPressed = pressed;
+            (pressed ? onPress : onDepress).Invoke();
+        }
+    }
+
+    /// <summary>
+    /// A socket that a key locks into.
+    /// </summary>
+    public class KeyReciever : MonoBehaviour
+    {
+        public bool locked;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnMagazineLocked() { locked = true; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnMagazineUnlocked() { locked = false; }
     }
 }

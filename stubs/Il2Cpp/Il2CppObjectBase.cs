@@ -55,6 +55,7 @@ namespace UnhollowerBaseLib
         private readonly T[] items;
 
         public Il2CppReferenceArray(T[] items) { this.items = items; }
+        public Il2CppReferenceArray(long size) { items = new T[size]; }
 
         public static implicit operator T[](Il2CppReferenceArray<T> array) { return array?.items; }
         public int Length => items.Length;

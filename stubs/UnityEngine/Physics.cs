@@ -1,6 +1,7 @@
 // Stand-in for the engine's physics (UnityEngine): bodies and colliders as plain state, and the
 // collision a contact message carries. Nothing is simulated: a force changes the velocity by what it
-// asks for in one fixed step, and only the setters move a body.
+// asks for in one fixed step, and only the setters move a body. Overlap queries test the colliders'
+// bounds.
 using System;
 
 namespace UnityEngine
@@ -20,6 +21,35 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        /// <summary>
+        /// The enabled colliders whose bounds reach into the sphere, as many as results holds.
+        /// </summary>
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, UnhollowerBaseLib.Il2CppReferenceArray<Collider> results)
+        {
+            int count = 0;
+            foreach (var collider in Object.FindObjectsOfType<Collider>())
+            {
+                if (count == results.Length) break;
+                Bounds b = collider.bounds;
+                var min = b.center - b.extents;
+                var max = b.center + b.extents;
+                var closest = new Vector3(Mathf.Clamp(position.x, min.x, max.x), Mathf.Clamp(position.y, min.y, max.y), Mathf.Clamp(position.z, min.z, max.z));
+                if (collider.enabled && (closest - position).sqrMagnitude <= radius * radius) results[count++] = collider;
+            }
+            return count;
+        }
+    }
+
+    public struct Bounds
+    {
+        public Vector3 center;
+        public Vector3 extents;
+    }
+
+    public struct LayerMask
+    {
+        public int value;
     }
 
     public class Rigidbody : Component
@@ -52,11 +82,27 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+
+        /// <summary>
+        /// A collider of no particular shape is taken as a point.
+        /// </summary>
+        public virtual Bounds bounds => new Bounds { center = transform.position };
     }
 
     public class SphereCollider : Collider
     {
         public float radius { get; set; } = 0.5f;
+
+        public override Bounds bounds
+        {
+            get
+            {
+                var s = transform.lossyScale;
+                float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+                return new Bounds { center = transform.position, extents = new Vector3(r, r, r) };
+            }
+        }
     }
 
     public class Collision

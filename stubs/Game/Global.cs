@@ -1,0 +1,185 @@
+// Stand-in for the game's level objects in the global namespace: power, levers, doors, lifts, trains,
+// fuses, sockets, gates, switches and the story levels' controllers. Their methods are the ones the
+// mod patches or calls; where one changes something a level reads back, it keeps it.
+using System.Collections;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ElevatorPowerable : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SwitchPowerOnOff(bool isOn) { }
+}
+
+public class Powerable_Motor : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SwitchPowerOnOff(bool isOn) { }
+}
+
+public class Powerable_Joint : MonoBehaviour
+{
+    public bool isOn;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SwitchPowerOnOff(bool isOn) { this.isOn = isOn; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ToggleVoltage() { isOn = !isOn; }
+}
+
+public class Control_PowerLever : MonoBehaviour
+{
+    public bool isOn;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CIRCUIT() { isOn = true; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void NONCIRCUIT() { isOn = false; }
+}
+
+public class OnOffSwitch : MonoBehaviour
+{
+    public void OnOffEvent(bool isOn) { }
+}
+
+public class DoorControl : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SHATTERDOOR() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BREAKLOCK() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void KEYLOCKUNLOCK(bool isLocking) { }
+}
+
+public class QuarantineDoor : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OpenDoor() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CloseDoor() { }
+}
+
+public class TriggeredHinge : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Open() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Close() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Release() { }
+}
+
+public class NavMesh_Door : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ToggleArea(bool open) { }
+}
+
+public class GrabbyElevator : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ToggleMove() { }
+}
+
+public class Train1 : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TrainDepart() { }
+}
+
+public class TrainDoors : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OpenDoors() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CloseDoors() { }
+}
+
+public class Control_SurgeBox : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PutFuseIn() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RemovedFuse() { }
+}
+
+public class PowerSocket : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void M_Charge() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void M_StopCharge() { }
+}
+
+public class Gate : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnTriggerEnter(Collider other) { }
+
+    public IEnumerator openGate() { yield break; }
+}
+
+public class TriggerSwitch : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CIRCUIT() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void NONCIRCUIT() { }
+}
+
+public class GameControl_Museum : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ARCHIVEDOOR(bool isUnlocked) { }
+}
+
+public class jimmySwallow : MonoBehaviour
+{
+    public IEnumerator goSwallow() { yield break; }
+}
+
+public class GameControl_TowerBoss : MonoBehaviour
+{
+    public int stage;
+
+    public void NextStage() { stage++; }
+    public void ElevatorSteamTurnOff() { }
+    public void teleport() { }
+}
+
+public class GameControl_Tower : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ToggleDance(bool on) { }
+}
+
+/// <summary>
+/// A lift's trigger, which carries what rides in it along with the car.
+/// </summary>
+public class elevator_trigger : MonoBehaviour
+{
+    public Transform newParent;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnTriggerEnter(Collider other) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnTriggerExit(Collider other) { }
+}
+
+public class elevator_controller : MonoBehaviour
+{
+    public bool CarUp;
+}

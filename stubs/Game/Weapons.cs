@@ -1,0 +1,51 @@
+// Stand-in for the game's weapons (StressLevelZero.Props.Weapons): a gun's slide as a hand works it,
+// and the pose its animation shows.
+using System.Runtime.CompilerServices;
+using StressLevelZero.Interaction;
+using UnityEngine;
+
+namespace StressLevelZero.Props.Weapons
+{
+    public class Gun : MonoBehaviour
+    {
+        public enum SlideStates { RETURNED, PULLING, PULLED, RETURNING, LOCKED }
+        public enum AnimationStates { IDLE, Slide }
+
+        public SlideStates slideState;
+        public AnimationStates animationState;
+
+        /// <summary>
+        /// How far the animation shows the slide pulled, 0 to 1.
+        /// </summary>
+        public float animationPercent;
+        public GunSFX gunSFX;
+        public InteractableHost host;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SlideGrabbed() { slideState = SlideStates.PULLING; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateSlidePercentage(float perc) { SetAnimationState(AnimationStates.Slide, perc); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CompleteSlidePull() { slideState = SlideStates.PULLED; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SlideGrabbedReleased() { if (slideState != SlideStates.LOCKED) slideState = SlideStates.RETURNING; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CompleteSlideReturn() { slideState = SlideStates.RETURNED; }
+
+        public void SetAnimationState(AnimationStates state, float perc)
+        {
+            animationState = state;
+            animationPercent = perc;
+        }
+    }
+
+    public class GunSFX : MonoBehaviour
+    {
+        public void SlidePull() { }
+        public void SlideRelease() { }
+    }
+}
