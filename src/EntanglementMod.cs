@@ -6,6 +6,7 @@ using Entanglement.Managers;
 using Entanglement.Network;
 using Entanglement.Representation;
 using Entanglement.Objects;
+using Entanglement.Patching;
 using Entanglement.UI;
 
 [assembly: MelonInfo(typeof(Entanglement.EntanglementMod), "Entanglement", "2.1.0", "talrolix")]
@@ -52,6 +53,13 @@ namespace Entanglement
             HolsterSync.Clear();
             TransformCollisionMessageHandler.Clear();
             HeldGripGuard.OnSceneCleanup();
+            SceneEventSync.OnSceneWasInitialized(sceneName);
+            StoryInteractSync.OnSceneCleanup();
+            ButtonTogglePatch.ClearRemoteHolds();
+            ButtonTogglePatch.ClearTurretButtons();
+            TriggerRelay.OnSceneCleanup();
+            ZoneTrackingUtilities.OnSceneCleanup();
+            GunSlideSync.Clear();
             SceneLoader.OnSceneWasInitialized();
             GameNotify.OnSceneWasInitialized();
             PlayerScripts.GetPlayerScripts();
@@ -77,6 +85,8 @@ namespace Entanglement
             HolsterSync.Tick();
             HeldGripGuard.Tick();
             Voice.VoiceManager.Tick();
+            SceneEventSync.Tick();
+            GunSlideSync.Tick();
         }
 
         public override void OnApplicationQuit()

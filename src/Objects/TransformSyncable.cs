@@ -113,8 +113,8 @@ namespace Entanglement.Objects
         {
             TransformSyncable sync = rb.gameObject.AddComponent<TransformSyncable>();
             sync.rb = rb;
-            sync._CachedGun = rb.GetComponent<Gun>();
             sync.isValid = true;
+            sync._CachedGun = rb.GetComponentInChildren<Gun>(true);
             cache.Add(rb.gameObject, sync);
             sync.TrySetStale(ownerId);
             ObjectSync.MoveSyncable(sync, objectId);

@@ -91,7 +91,7 @@ namespace StressLevelZero.Utilities
 
         /// <summary>
         /// The local player's rig: the rig manager with its health and UI, and the physics rig
-        /// with the proxy NPCs target and the head and hands standing at rest.
+        /// with the proxy NPCs target, the head, and the hands with the colliders they touch things by.
         /// </summary>
         private static void BuildRig()
         {
@@ -105,6 +105,8 @@ namespace StressLevelZero.Utilities
             // The head and hands are bodies, as on the game's physics rig.
             for (int i = 0; i < rig.physicsRig.transform.childCount; i++)
                 rig.physicsRig.transform.GetChild(i).gameObject.AddComponent<Rigidbody>();
+            rig.physicsRig.leftHand.gameObject.AddComponent<SphereCollider>().radius = 0.05f;
+            rig.physicsRig.rightHand.gameObject.AddComponent<SphereCollider>().radius = 0.05f;
             var ui = new GameObject("[UIRig]");
             ui.transform.SetParent(rig.transform, false);
             var playerUi = new GameObject("PLAYERUI");

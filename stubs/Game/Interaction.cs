@@ -1,7 +1,9 @@
-// Stand-in for the game's interaction types (StressLevelZero.Interaction): the hands, the grips
-// they take hold of and the host body of an interactable object.
+// Stand-in for the game's interaction types (StressLevelZero.Interaction): the hands and the grips
+// they take hold of, the bodies grips belong to, buttons and key receivers.
 using System;
+using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace StressLevelZero.Interaction
 {
@@ -23,17 +25,54 @@ namespace StressLevelZero.Interaction
 
         public static readonly ComponentCache<Grip> Cache = new ComponentCache<Grip>();
 
+        public InteractableHost host;
+
         public bool isInteractionDisabled { get; private set; }
 
         public void DisableInteraction() { isInteractionDisabled = true; }
         public void EnableInteraction() { isInteractionDisabled = false; }
+
     }
 
     /// <summary>
-    /// The body an interactable object moves by.
+    /// The body a set of grips moves.
     /// </summary>
     public class InteractableHost : MonoBehaviour
     {
         public Rigidbody rb;
+    }
+
+    /// <summary>
+    /// Pressed while its shaft is pushed in below where it rests.
+    /// </summary>
+    public class ButtonToggle : MonoBehaviour
+    {
+        public Collider buttonShaftCollider;
+        public bool _isPressed;
+        public UnityEvent onPress = new UnityEvent();
+        public UnityEvent onDepress = new UnityEvent();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Update()
+        {
+            bool pressed = buttonShaftCollider && buttonShaftCollider.transform.localPosition.y < 0f;
+            if (pressed == _isPressed) return;
+            _isPressed = pressed;
+            (pressed ? onPress : onDepress).Invoke();
+        }
+    }
+
+    /// <summary>
+    /// A socket that a key locks into.
+    /// </summary>
+    public class KeyReciever : MonoBehaviour
+    {
+        public bool locked;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnMagazineLocked() { locked = true; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnMagazineUnlocked() { locked = false; }
     }
 }

@@ -1,5 +1,6 @@
-// Stand-in for the game's weapons (StressLevelZero.Props.Weapons): guns and magazines, the slots on a
-// body that weapons go into, and the receiver that holds a slotted weapon.
+// Stand-in for the game's weapons (StressLevelZero.Props.Weapons): guns with their slides as a hand works
+// them, magazines, the slots on a body that weapons go into, and the receiver that holds a slotted weapon.
+using System.Runtime.CompilerServices;
 using StressLevelZero.Interaction;
 using UnityEngine;
 
@@ -7,7 +8,46 @@ namespace StressLevelZero.Props.Weapons
 {
     public class Gun : MonoBehaviour
     {
+        public enum SlideStates { RETURNED, PULLING, PULLED, RETURNING, LOCKED }
+        public enum AnimationStates { IDLE, Slide }
+
+        public SlideStates slideState;
+        public AnimationStates animationState;
+
+        /// <summary>
+        /// How far the animation shows the slide pulled, 0 to 1.
+        /// </summary>
+        public float animationPercent;
+        public GunSFX gunSFX;
+        public InteractableHost host;
         public Grip triggerGrip;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SlideGrabbed() { slideState = SlideStates.PULLING; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateSlidePercentage(float perc) { SetAnimationState(AnimationStates.Slide, perc); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CompleteSlidePull() { slideState = SlideStates.PULLED; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SlideGrabbedReleased() { if (slideState != SlideStates.LOCKED) slideState = SlideStates.RETURNING; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CompleteSlideReturn() { slideState = SlideStates.RETURNED; }
+
+        public void SetAnimationState(AnimationStates state, float perc)
+        {
+            animationState = state;
+            animationPercent = perc;
+        }
+    }
+
+    public class GunSFX : MonoBehaviour
+    {
+        public void SlidePull() { }
+        public void SlideRelease() { }
     }
 
     public class Magazine : MonoBehaviour
