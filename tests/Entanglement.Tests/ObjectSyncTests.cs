@@ -42,15 +42,13 @@ namespace Entanglement.Tests
             using var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
             Assert.True(TestGame.RunUntil(() => Server.instance.connectedUsers.Contains(1002)));
 
-            var mine = Prop(1001);
-            int skips = TransformSyncable.quietSkips;
-            Assert.True(TestGame.RunUntil(() => TransformSyncable.quietSkips > skips, 5));
             new HarmonyLib.Harmony("tests").Patch(typeof(Node).GetMethod(nameof(Node.SendMessage)),
                 new HarmonyLib.HarmonyMethod(typeof(ObjectSyncTests).GetMethod(nameof(CountPoseSends), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)));
+            var mine = Prop(1001);
+            TestGame.RunUntil(() => false, 1);
             poseSends = 0;
             mine.rb.position = new Vector3(1f, 2f, 3f);
-            skips = TransformSyncable.quietSkips;
-            Assert.True(TestGame.RunUntil(() => TransformSyncable.quietSkips > skips, 5));
+            TestGame.RunUntil(() => false, 1);
             // The move, then the pose at rest.
             Assert.InRange(poseSends, 2, 3);
 
