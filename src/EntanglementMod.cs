@@ -60,6 +60,7 @@ namespace Entanglement
             TriggerRelay.OnSceneCleanup();
             ZoneTrackingUtilities.OnSceneCleanup();
             GunSlideSync.Clear();
+            SlowMoSync.OnSceneLoaded();
             SceneLoader.OnSceneWasInitialized();
             GameNotify.OnSceneWasInitialized();
             PlayerScripts.GetPlayerScripts();
@@ -87,6 +88,8 @@ namespace Entanglement
             Voice.VoiceManager.Tick();
             SceneEventSync.Tick();
             GunSlideSync.Tick();
+            SlowMoSync.Tick();
+            SlowMoSync.Apply();
         }
 
         public override void OnApplicationQuit()

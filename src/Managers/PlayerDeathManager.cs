@@ -57,6 +57,7 @@ namespace Entanglement.Managers
             {
                 hasDied = false;
                 PlayerEventMessageHandler.Send(PlayerEventType.Respawn);
+                SlowMoSync.AfterDeath();
             }
         }
 

@@ -81,6 +81,22 @@ namespace Entanglement.Network
         }
     }
 
+    // Every step of the clock, the player's or the game's own, is noted as this player's step;
+    // under HostOnly a client's is refused.
+    [HarmonyPatch(typeof(Control_GlobalTime), nameof(Control_GlobalTime.STEP_TIMESCALE))]
+    public static class SlowMoStepPatch
+    {
+        public static bool Prefix()
+        {
+            return SlowMoSync.Applying || !SlowMoSync.BlocksLocalInput();
+        }
+
+        public static void Postfix(Control_GlobalTime __instance)
+        {
+            SlowMoSync.NoteLocalStep(__instance.cur_timeScaleStep);
+        }
+    }
+
     // Time scale is global, but each player picks their own step. The mode is shared through the
     // lobby data, the steps through SlowMo messages.
     public static class SlowMoSync

@@ -20,6 +20,8 @@ public class AudioSync : MonoBehaviour
 public class Player_Health : MonoBehaviour
 {
     public bool alive = true;
+    public bool deathIsImminent;
+    public float curr_Health = 100f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Death()

@@ -1,9 +1,12 @@
 // Stand-in for the game's level objects in the global namespace: power, levers, doors, lifts, trains,
-// fuses, sockets, gates, switches and the story levels' controllers. Their methods are the ones the
-// mod patches or calls; where one changes something a level reads back, it keeps it.
+// fuses, sockets, gates, switches, the story levels' controllers, the zombie mode's menu and the time
+// scale's clock. Their methods are the ones the mod patches or calls; where one changes something a level
+// reads back, it keeps it.
 using System.Collections;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.UI;
 
 public class ElevatorPowerable : MonoBehaviour
 {
@@ -182,4 +185,61 @@ public class elevator_trigger : MonoBehaviour
 public class elevator_controller : MonoBehaviour
 {
     public bool CarUp;
+}
+
+/// <summary>
+/// The zombie mode's menu: the mode, loadout and difficulty picked, and the start of the mode.
+/// </summary>
+public class Zombie_GameControl : MonoBehaviour
+{
+    public enum Difficulty { EASY, MED, HARD, HARDER, HARDEST }
+
+    public static Zombie_GameControl instance;
+
+    public Difficulty difficulty;
+    public Text gamePageDiffText;
+    public Text diffText;
+    public Text diffDescriptionText;
+    public string easyDesc = "";
+    public string medDesc = "";
+    public string hardDesc = "";
+    public string harderDesc = "";
+    public string hardestDesc = "";
+
+    /// <summary>
+    /// The stand-in's own: what was picked, and whether the mode has started.
+    /// </summary>
+    public int gameMode;
+    public int loadout;
+    public bool started;
+
+    private void Awake() { instance = this; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetGameMode(int mode) { gameMode = mode; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ToggleLoadout(int loadIndex) { loadout = loadIndex; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ToggleDifficulty() { difficulty = (Difficulty)(((int)difficulty + 1) % 5); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartSelectedMode() { started = true; }
+}
+
+/// <summary>
+/// The time scale's clock: the slow-motion step the player picks (0 is normal speed) and the sounds of
+/// a change. The engine's time scale is left as it is.
+/// </summary>
+public class Control_GlobalTime : MonoBehaviour
+{
+    public int cur_timeScaleStep;
+    public float def_FixedDeltaTime = Time.fixedDeltaTime;
+    public AudioClip decelTime;
+    public AudioClip accelTime;
+    public AudioMixerGroup mixerGroup;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void STEP_TIMESCALE(int step) { cur_timeScaleStep = step; }
 }

@@ -1,6 +1,6 @@
-// Stand-in for the engine's audio (UnityEngine): clips hold their samples, and a source keeps the samples it
-// is given to play, so a test or try can read what was heard. Nothing is mixed or output, and whether a
-// sound reaches the listener is left to the caller: settings are kept as set.
+// Stand-in for the engine's audio (UnityEngine, UnityEngine.Audio): clips hold their samples, and a
+// source keeps the samples it is given to play, so a test or try can read what was heard. Nothing is mixed
+// or output, and whether a sound reaches the listener is left to the caller: settings are kept as set.
 using System;
 using System.Collections.Generic;
 
@@ -35,6 +35,11 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
+        public bool playOnAwake { get; set; } = true;
+        public bool loop { get; set; }
+        public float dopplerLevel { get; set; } = 1f;
+        public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
+        public AudioClip clip { get; set; }
         public float spatialBlend { get; set; }
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
@@ -52,5 +57,15 @@ namespace UnityEngine
             if (isActiveAndEnabled && clip)
                 played.AddRange(clip.data);
         }
+
+        public void Play() { PlayOneShot(clip); }
+        public void Stop() { }
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object
+    {
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the engine's UI (UnityEngine, UnityEngine.UI, TMPro): canvases, images and text as
-// plain components holding what is set on them. Nothing is drawn.
+// Stand-in for the engine's UI (UnityEngine, UnityEngine.UI, UnityEngine.EventSystems, TMPro): canvases,
+// images and text as plain components holding what is set on them, and pointer events. Nothing is drawn.
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -33,6 +33,18 @@ namespace UnityEngine.UI
     public class RawImage : Graphic
     {
         public Texture texture { get; set; }
+    }
+
+    public class Text : Graphic
+    {
+        public string text { get; set; } = "";
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class PointerEventData
+    {
     }
 }
 
