@@ -82,7 +82,7 @@ namespace Entanglement.Network
     }
 
     // Every step of the clock, the player's or the game's own, is noted as this player's step;
-    // under HostOnly a client's is refused.
+    // under HostOnly a client's own is refused except while dying.
     [HarmonyPatch(typeof(Control_GlobalTime), nameof(Control_GlobalTime.STEP_TIMESCALE))]
     public static class SlowMoStepPatch
     {
