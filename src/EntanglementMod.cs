@@ -37,6 +37,8 @@ namespace Entanglement
             EntangleLogger.Log("Entanglement " + VersionString + " (" + EntanglementVersion.BuildTag + ")", ConsoleColor.Cyan);
             ChecksumTool.CalculateMod();
             NetworkMessageRegistry.RegisterHandlers(typeof(EntanglementMod).Assembly);
+            // Patcher.Initialize's first step, until the native hooks it attaches come in.
+            Compat.OptionalAssemblyPatch.AttemptPatches();
             SteamIntegration.Init();
             Client.StartClient();
         }
@@ -87,6 +89,8 @@ namespace Entanglement
             Voice.VoiceManager.Tick();
             SceneEventSync.Tick();
             GunSlideSync.Tick();
+            Sync.FileTransferManager.Tick();
+            Sync.CustomMapSync.Tick();
         }
 
         public override void OnApplicationQuit()

@@ -60,6 +60,7 @@ namespace Entanglement.Network
                 build = EntanglementVersion.BuildId
             };
             SendMessage(host, NetworkChannel.Reliable, NetworkMessage.CreateMessage(BuiltInMessageType.Connection, version).GetBytes());
+            Compat.Playermodels.PlayermodelsPatch.Announce(true);
             PlayerRepresentation.CreateLobbyRepresentations();
             string name = SteamIntegration.GetUserName(host);
             EntangleLogger.Log("[Client] Joined " + name + "'s server", ConsoleColor.Cyan);

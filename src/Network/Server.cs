@@ -119,6 +119,7 @@ namespace Entanglement.Network
             SteamMatchmaking.SetLobbyData(lobby, "host_name", SteamIntegration.GetUserName(SteamIntegration.currentUserId));
             SteamMatchmaking.SetLobbyData(lobby, "locked", isLocked ? "1" : "0");
             SteamMatchmaking.SetLobbyData(lobby, TeleportKey, clientTeleport ? "1" : "0");
+            SteamMatchmaking.SetLobbyData(lobby, Sync.CustomMapSync.MapKey, Compat.CustomMaps.CustomMapsPatch.currentMap ?? "");
             SteamIntegration.UpdateActivity();
         }
 

@@ -54,8 +54,14 @@ namespace Entanglement.Tests
                 UseShellExecute = false
             };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
-            foreach (string arg in new[] { "--user", user, "--name", name, "--dir", NewDir() })
+            foreach (string arg in new[] { "--user", user, "--name", name })
                 info.ArgumentList.Add(arg);
+            // A game folder of its own unless the test names one.
+            if (Array.IndexOf(extra, "--dir") < 0)
+            {
+                info.ArgumentList.Add("--dir");
+                info.ArgumentList.Add(NewDir());
+            }
             foreach (string arg in extra)
                 info.ArgumentList.Add(arg);
             info.Environment["STEAM_STANDIN_PORT"] = Port;
