@@ -120,6 +120,7 @@ namespace Entanglement.Network
             SteamMatchmaking.SetLobbyData(lobby, "locked", isLocked ? "1" : "0");
             SteamMatchmaking.SetLobbyData(lobby, TeleportKey, clientTeleport ? "1" : "0");
             SteamMatchmaking.SetLobbyData(lobby, SlowMoSync.LobbyKey, SlowMoSync.Mode.ToString());
+            SteamMatchmaking.SetLobbyData(lobby, Sync.CustomMapSync.MapKey, Compat.CustomMaps.CustomMapsPatch.currentMap ?? "");
             SteamIntegration.UpdateActivity();
         }
 
