@@ -41,6 +41,7 @@ namespace Entanglement
             Compat.OptionalAssemblyPatch.AttemptPatches();
             SteamIntegration.Init();
             Client.StartClient();
+            DiscordInvite.Start();
         }
 
         public override void OnSceneWasInitialized(int buildIndex, string sceneName)
@@ -66,6 +67,7 @@ namespace Entanglement
             SceneLoader.OnSceneWasInitialized();
             GameNotify.OnSceneWasInitialized();
             PlayerScripts.GetPlayerScripts();
+            SteamIntegration.UpdateActivity();
         }
 
         /// <summary>
@@ -94,6 +96,7 @@ namespace Entanglement
             SlowMoSync.Apply();
             Sync.FileTransferManager.Tick();
             Sync.CustomMapSync.Tick();
+            DiscordInvite.DrainJoins();
         }
 
         public override void OnApplicationQuit()
@@ -102,6 +105,7 @@ namespace Entanglement
                 Server.instance.Shutdown();
             else
                 Client.instance?.DisconnectFromServer(false);
+            DiscordInvite.Stop();
             SteamIntegration.Shutdown();
         }
     }

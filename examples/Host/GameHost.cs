@@ -29,6 +29,8 @@ namespace Host
             Directory.CreateDirectory(Path.Combine(gameDir, "UserData"));
             string modPath = Path.Combine(gameDir, "Mods", "Entanglement.dll");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "mod", "Entanglement.dll"), modPath, true);
+            string peek = Path.Combine(AppContext.BaseDirectory, "mod", "kernel32.dll.so");
+            if (File.Exists(peek)) File.Copy(peek, Path.Combine(gameDir, "Mods", "kernel32.dll.so"), true);
             Directory.SetCurrentDirectory(gameDir);
             MelonUtils.GameDirectory = gameDir;
 

@@ -135,13 +135,13 @@ namespace Entanglement.Network
             {
                 return;
             }
-            // A missing value counts as empty, and anything shorter than 8 characters, the default
-            // text included, leaves presence off.
+            // A missing value counts as empty; anything shorter than 8 characters, and the default
+            // text, leave presence off.
             clientId = (applicationId.Value ?? "").Trim();
             // Saved before the length check so the entry exists in the config file even when
             // presence stays off.
             MelonPreferences.Save(); // materialise the default on first installs
-            if (clientId.Length < 8)
+            if (clientId.Length < 8 || clientId == applicationId.DefaultValue)
             {
                 Note("Discord presence is off. Set EntanglementDiscord.applicationId in UserData/MelonPreferences.cfg.");
                 return;
@@ -168,6 +168,7 @@ namespace Entanglement.Network
             }
             // Bounded to one second so that shutdown cannot hang on a stuck pipe.
             try { thread?.Join(1000); } catch { }
+            thread = null;
         }
 
         public static void SetSolo(string level)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Steamworks;
+using UnityEngine.SceneManagement;
 using Entanglement.Representation;
 using Entanglement.UI;
 
@@ -156,12 +157,21 @@ namespace Entanglement.Network
         }
 
         /// <summary>
-        /// What Steam shows friends, and the connect string that a Steam invite passes on.
+        /// What Steam and Discord show friends, and the connect string that a Steam invite passes on.
         /// </summary>
         public static void UpdateActivity()
         {
             SteamFriends.SetRichPresence("status", hasLobby ? (isHost ? "Hosting" : "In a server") : "Playing solo");
             SteamFriends.SetRichPresence("connect", hasLobby ? "+connect_lobby " + lobby.m_SteamID : "");
+            string level = SceneManager.GetActiveScene().name;
+            if (!hasLobby)
+            {
+                DiscordInvite.SetSolo(level);
+                return;
+            }
+            LobbyOccupancy(lobby, out int players, out int maxPlayers, out _);
+            // The lobby's visibility is not in its data, so a client shows its own setting.
+            DiscordInvite.SetLobby(lobby.m_SteamID, players, maxPlayers, SteamMatchmaking.GetLobbyData(lobby, "locked") == "1", level, Server.visibility);
         }
 
         /// <summary>

@@ -317,6 +317,7 @@ namespace Entanglement.UI
             // details. The menu is sent home first, since the overlay takes focus.
             SteamIntegration.UpdateActivity();
             DiscordInvite.Refresh();
+            DiscordInvite.RequestInviteDialog();
             ShowHome();
             SteamFriends.ActivateGameOverlayInviteDialog(SteamIntegration.lobby);
         }
