@@ -21,7 +21,7 @@ namespace Entanglement.Tests
             Directory.CreateDirectory(Path.Combine(bobDir, "UserData"));
             File.WriteAllText(Path.Combine(bobDir, "UserData", "MelonPreferences.cfg"), "[EntanglementDiscord]\napplicationId = \"123456789012345678\"\n");
             var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "DiscordClient.dll"), "--join", SteamIntegration.lobby.m_SteamID.ToString() })
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "DiscordClient.dll"), "--join", SteamIntegration.lobby.m_SteamID.ToString(), "--after", "8" })
                 info.ArgumentList.Add(arg);
             info.Environment["TMPDIR"] = temp;
             string oldTemp = Environment.GetEnvironmentVariable("TMPDIR");
@@ -35,8 +35,8 @@ namespace Entanglement.Tests
                 finally { Environment.SetEnvironmentVariable("TMPDIR", oldTemp); }
                 using (bob)
                 {
+                    Assert.True(TestGame.RunUntil(() => discord.Printed("\"details\":\"Playing Entanglement Redux - scene_introStart\"}")));
                     Assert.True(TestGame.RunUntil(() => Server.instance.connectedUsers.Contains(1002) && discord.Printed("\"state\":\"2/8\"")));
-                    Assert.True(discord.Printed("\"details\":\"Playing Entanglement Redux - scene_introStart\"}"));
                 }
                 Assert.True(TestGame.RunUntil(() => discord.Printed("client disconnected")));
                 process.Kill();
