@@ -27,10 +27,27 @@ public static class NpcTrace
     static int lines;
     static bool warnedCap;
 
+    /// <summary>
+    /// How long a frozen NPC's ignored state says nothing more of itself.
+    /// </summary>
+    public const float FrozenSuppress = 5f;
+    static readonly System.Collections.Generic.Dictionary<string, float> lastByKey = new();
+
     public static void OnSceneCleanup()
     {
         lines = 0;
         warnedCap = false;
+        lastByKey.Clear();
+    }
+
+    // A line that repeats while a state lasts is written once per interval.
+    public static void Throttled(string key, float interval, string message)
+    {
+        if (!enabled) return;
+        float now = Time.realtimeSinceStartup;
+        if (lastByKey.TryGetValue(key, out var last) && now - last < interval) return;
+        lastByKey[key] = now;
+        Log(message);
     }
 
     static bool Allowed()

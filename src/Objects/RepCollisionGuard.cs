@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Entanglement.Data;
 using Entanglement.Extensions;
+using Entanglement.Network;
 using Entanglement.Representation;
 using PuppetMasta;
 using StressLevelZero.AI;

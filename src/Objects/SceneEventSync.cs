@@ -4,6 +4,7 @@ using System.Globalization;
 using Entanglement.Extensions;
 using Entanglement.Network;
 using Entanglement.Patching;
+using StressLevelZero.AI;
 using StressLevelZero.Interaction;
 using UnityEngine;
 
@@ -219,6 +220,23 @@ namespace Entanglement.Objects
             applyingRemote = true;
             try
             {
+                // NPCs are named by id, and these paths are not paths: a bind's carries the body count,
+                // a config's is the config itself.
+                switch (data.eventType)
+                {
+                    case SceneEventType.NpcBind:
+                        SceneNpcSync.Apply(data.arg, data.objectPath);
+                        return true;
+                    case SceneEventType.NpcConfig:
+                        NpcConfigSync.Apply(data.arg, data.objectPath);
+                        return true;
+                    case SceneEventType.NpcDeath:
+                        return NpcPending.HoldDeath(data.arg) || ApplyNpcEvent(data.eventType, data.arg, data.objectPath);
+                    case SceneEventType.NpcDespawn:
+                        return NpcPending.HoldDespawn(data.arg) || ApplyNpcEvent(data.eventType, data.arg, data.objectPath);
+                    case SceneEventType.NpcFizzle:
+                        return ApplyNpcEvent(data.eventType, data.arg, data.objectPath);
+                }
                 Transform target = ResolvePath(data.objectPath);
                 if (traceEnabled)
                     EntangleLogger.Debug("[SceneEvent] " + (data.replay ? "Replaying " : "Applying ") + data.eventType + " " + data.arg + " " + data.objectPath + (target ? "" : " (not here)"));
@@ -227,10 +245,14 @@ namespace Entanglement.Objects
                     return true;
                 if (!target)
                     return false;
-                if (GarageDoorSync.Apply(data.eventType, target))
+                if (GarageDoorSync.Apply(data.eventType, target) || BreakSync.Apply(data.eventType, data.arg, target, data.replay))
                     return true;
                 switch (data.eventType)
                 {
+                    case SceneEventType.TurretState:
+                    case SceneEventType.TurretFire:
+                    case SceneEventType.TurretKill:
+                        return TurretEventSync.Apply(data.eventType, data.arg, target);
                     case SceneEventType.ButtonPress:
                     case SceneEventType.ButtonDepress:
                         return ApplyButton(target.GetComponent<ButtonToggle>(), data.eventType == SceneEventType.ButtonPress);
@@ -254,6 +276,76 @@ namespace Entanglement.Objects
             {
                 applyingRemote = false;
             }
+        }
+
+        /// <summary>
+        /// An NPC's death, despawn or fizzle, to the NPC of the id, else of the path; false when it isn't
+        /// here. Held events come here once the NPC is built.
+        /// </summary>
+        public static bool ApplyNpcEvent(SceneEventType type, ushort id, string path)
+        {
+            PooleeSyncable poolee = id != 0 && PooleeSyncable._PooleeLookup.TryGetValue(id, out PooleeSyncable byId) && ObjectSync.Live(byId) ? byId : null;
+            Transform target = poolee ? poolee.transform : !string.IsNullOrEmpty(path) ? ResolvePath(path) : null;
+            if (!target)
+                return false;
+            bool wasApplying = applyingRemote;
+            applyingRemote = true;
+            try
+            {
+                if (!poolee)
+                    poolee = FindPooleeSyncable(target);
+                Transform root = poolee ? poolee.transform : target;
+                switch (type)
+                {
+                    case SceneEventType.NpcDeath:
+                        AIBrain brain = target.GetComponentInChildren<AIBrain>(true);
+                        if (!brain)
+                            return false;
+                        if (poolee)
+                            poolee.BeforeRemoteDeath();
+                        // The sender reported it; it is not reported from here again.
+                        CorpseCleanup.NoteDeathSent(brain);
+                        if (!brain.isDead)
+                            brain.OnDeath();
+                        return true;
+                    case SceneEventType.NpcFizzle:
+                        CorpseCleanup.FizzleNow(root, fromHost: true);
+                        return true;
+                    default:
+                        // A corpse fizzles out, a living body goes back to its pool.
+                        if (CorpseCleanup.IsFizzling(root) || CorpseCleanup.FizzleNow(root))
+                            return true;
+                        if (poolee && poolee.Poolee)
+                            PooleeSyncable.DespawnPoolee(poolee.Poolee);
+                        else
+                            root.gameObject.SetActive(false);
+                        return true;
+                }
+            }
+            finally
+            {
+                applyingRemote = wasApplying;
+            }
+        }
+
+        /// <summary>
+        /// The synced entity the transform is part of, or null; never throws.
+        /// </summary>
+        public static PooleeSyncable FindPooleeSyncable(Transform t)
+        {
+            try
+            {
+                for (Transform walk = t; walk; walk = walk.parent)
+                {
+                    PooleeSyncable found = PooleeSyncable._Cache.Get(walk.gameObject);
+                    if (found)
+                        return found;
+                }
+            }
+            catch
+            {
+            }
+            return null;
         }
 
         /// <summary>

@@ -69,6 +69,18 @@ namespace Entanglement.Objects
         public bool holdPose;
 
         /// <summary>
+        /// A bone of an NPC or turret, and the entity it belongs to.
+        /// </summary>
+        public bool aiPart;
+        public PooleeSyncable npcRoot;
+
+        /// <summary>
+        /// Set by the NPC's sync on its living puppet's bones, and on a dead one's.
+        /// </summary>
+        public bool isPuppetBone;
+        public bool aiDead;
+
+        /// <summary>
         /// The last pose received, while another machine runs it.
         /// </summary>
         public bool hasNetTarget;
@@ -172,6 +184,20 @@ namespace Entanglement.Objects
         }
 
         /// <summary>
+        /// Keeps a followed bone where it is until a pose comes.
+        /// </summary>
+        public void HoldHere()
+        {
+            if (hasNetTarget || IsOwner() || !rb)
+                return;
+            netPosition = rb.position;
+            netRotation = rb.rotation;
+            netVelocity = Vector3.zero;
+            netAngularVelocity = Vector3.zero;
+            hasNetTarget = true;
+        }
+
+        /// <summary>
         /// A grip another player took hold of can't be taken here until they let go.
         /// </summary>
         public void CallEvent(GripEventType type, byte gripIndex)
@@ -206,6 +232,9 @@ namespace Entanglement.Objects
             hasNetTarget = false;
             resting = false;
             nextSend = 0f;
+            // An NPC's new owner starts its tenure, and its puppet is checked at once.
+            if (npcRoot)
+                npcRoot.WakeTick();
         }
 
         protected override void Unregister()

@@ -7,6 +7,7 @@ using PuppetMasta;
 using Steamworks;
 using StressLevelZero;
 using StressLevelZero.AI;
+using StressLevelZero.Props.Weapons;
 using TMPro;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -70,6 +71,10 @@ namespace Entanglement.Representation
         public Animator repAnimator;
         public Animator activeAnimator;
         /// <summary>
+        /// Plays the player's balloon shots where they come out.
+        /// </summary>
+        public GunSFX repBalloonSFX;
+        /// <summary>
         /// Set by the player model loader while the player wears a model of his own.
         /// </summary>
         public bool isCustomSkinned;
@@ -107,6 +112,8 @@ namespace Entanglement.Representation
             EnemyHead = repTransforms[0].GetComponent<Collider>();
             EnemyTorso = torso.GetComponent<Collider>();
             colliders = repFord.GetComponentsInChildren<Collider>(true);
+            repBalloonSFX = new GameObject("BalloonSFX").AddComponent<GunSFX>();
+            repBalloonSFX.transform.SetParent(repRoot, false);
             EnsureEnemyTarget();
 
             nameTag = new GameObject("NameTag");

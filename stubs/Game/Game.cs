@@ -20,6 +20,15 @@ public class AudioSync : MonoBehaviour
 public class Player_Health : MonoBehaviour
 {
     public bool alive = true;
+    public float max_Health = 10f;
+    public float curr_Health = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TAKEDAMAGE(float damage, bool crit)
+    {
+        curr_Health -= damage;
+        if (curr_Health <= 0f && alive) Death();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Death()

@@ -1,5 +1,6 @@
 // Stand-in for the game's interaction types (StressLevelZero.Interaction): the hands and the grips
-// they take hold of, the bodies grips belong to, buttons and key receivers.
+// they take hold of, the bodies grips belong to, buttons and key receivers, grips pulled from afar, and
+// the gravity gun's pull points.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -74,5 +75,28 @@ namespace StressLevelZero.Interaction
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnMagazineUnlocked() { locked = false; }
+    }
+
+    /// <summary>
+    /// A grip a hand pulls to itself from afar; the pull runs while pullCoroutine is set.
+    /// </summary>
+    public class ForcePullGrip : MonoBehaviour
+    {
+        public object pullCoroutine;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnFarHandHoverUpdate(Hand hand) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CancelPull(Hand hand) { pullCoroutine = null; }
+    }
+
+    public class GravityGun : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AddPullPoint(Rigidbody rigidbody) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ClearPullPoints() { }
     }
 }

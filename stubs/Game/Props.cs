@@ -1,9 +1,11 @@
-// Stand-in for the game's props (StressLevelZero.Props): breakable props and the pieces they break into,
-// triggers that fire once claimed, the bins that take back what is dropped in them, and the garage door
+// Stand-in for the game's props (StressLevelZero.Props): breakable props and the pieces they break into
+// (a prop breaks once its health runs out), triggers that fire once claimed, spawners taken over by a
+// claim, the bins that take back what is dropped in them, and the garage door
 // controls (StressLevelZero.Props.Interactables).
 using System;
 using System.Collections;
 using System.Runtime.CompilerServices;
+using StressLevelZero.Combat;
 using StressLevelZero.Interaction;
 using StressLevelZero.Pool;
 using UnhollowerBaseLib;
@@ -21,12 +23,73 @@ namespace StressLevelZero.Props
         /// </summary>
         public Il2CppReferenceArray<GameObject> prop_Bits;
         public Il2CppReferenceArray<GameObject> prop_Hero;
+        public GameObject prop_Whole;
+        public Component impactSFX;
+        public float cur_Health = 1f;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void TAKEDAMAGE(float damage)
+        {
+            cur_Health -= damage;
+            if (cur_Health <= 0f) DESTROYED();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnReceivedCollision(Collision impact) { TAKEDAMAGE(impact.impulse.magnitude); }
+
+        public void TIMEDKILL() { DESTROYED(); }
+
+        /// <summary>
+        /// The whole prop goes and its pieces take its place.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DESTROYED()
+        {
+            if (prop_Whole) prop_Whole.SetActive(false);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SETPROP()
+        {
+            cur_Health = 1f;
+            if (prop_Whole) prop_Whole.SetActive(true);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnEnable() { }
     }
 
     public class ObjectDestructable : MonoBehaviour
     {
         public ObjectDestructable() { }
         public ObjectDestructable(IntPtr pointer) : base(pointer) { }
+
+        public float _health = 1f;
+        public bool _isDead;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void TakeDamage(Vector3 normal, float damage, bool crit, AttackType attackType)
+        {
+            _health -= damage;
+            if (_health <= 0f) _isDead = true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnSignificantCollision(Collision c) { TakeDamage(Vector3.up, c.impulse.magnitude, false, AttackType.Blunt); }
+
+        public void DestroyNoDebris()
+        {
+            _isDead = true;
+            gameObject.SetActive(false);
+        }
+    }
+
+    public class ClaimedSpawner : MonoBehaviour
+    {
+        public bool spawnOverride;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Start() { }
     }
 
     public class ClaimedTrigger : MonoBehaviour

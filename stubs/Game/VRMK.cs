@@ -1,5 +1,5 @@
 // Stand-in for the game's powered physics props (StressLevelZero.VRMK): the garage door that runs while
-// it has power.
+// it has power, and the physical body of the player.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -11,5 +11,9 @@ namespace StressLevelZero.VRMK
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ToggleVoltage() { hasVoltage = !hasVoltage; }
+    }
+
+    public class PhysBody : MonoBehaviour
+    {
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's weapons (StressLevelZero.Props.Weapons): guns with their slides as a hand works
-// them, magazines, the slots on a body that weapons go into, and the receiver that holds a slotted weapon.
+// them, magazines, the slots on a body that weapons go into, the receiver that holds a slotted weapon,
+// the balloon gun, and the gravity tools with what they hold.
 using System.Runtime.CompilerServices;
 using StressLevelZero.Interaction;
 using UnityEngine;
@@ -21,6 +22,11 @@ namespace StressLevelZero.Props.Weapons
         public GunSFX gunSFX;
         public InteractableHost host;
         public Grip triggerGrip;
+        public Combat.BulletObject chamberedCartridge;
+        public Transform firePointTransform;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnFire() { chamberedCartridge = null; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SlideGrabbed() { slideState = SlideStates.PULLING; }
@@ -47,6 +53,7 @@ namespace StressLevelZero.Props.Weapons
     public class GunSFX : MonoBehaviour
     {
         public void SlidePull() { }
+        public void GunShot() { }
         public void SlideRelease() { }
     }
 
@@ -67,5 +74,57 @@ namespace StressLevelZero.Props.Weapons
         /// The weapon in the slot, or null.
         /// </summary>
         public InteractableHost m_WeaponHost;
+    }
+
+    public class BalloonGun : MonoBehaviour
+    {
+        public Transform firePointTransform;
+        public Balloon.BalloonColor currentColor;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnFire() { }
+    }
+
+    /// <summary>
+    /// What a gravity tool pulls: the body it locked on, and the bodies in its field.
+    /// </summary>
+    public class GravityManipulatorJob
+    {
+        public Rigidbody m_LockedRigidbody;
+        public Il2CppSystem.Collections.Generic.HashSet<Rigidbody> m_RigidbodyHashSet = new Il2CppSystem.Collections.Generic.HashSet<Rigidbody>();
+    }
+
+    public class GravityGun : MonoBehaviour
+    {
+        public Rigidbody m_GrabbedRigidbody;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnTriggerGripAttached() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnTriggerGripDetached() { }
+    }
+
+    public class DevManipulatorGun : MonoBehaviour
+    {
+        public Rigidbody m_GrabbedRigidbody;
+        public GravityManipulatorJob gravityManipulator = new GravityManipulatorJob();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnTriggerGripAttached() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnTriggerGripDetached() { }
+    }
+
+    public class GravityStaff : MonoBehaviour
+    {
+        public GravityManipulatorJob gravityManipulator = new GravityManipulatorJob();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnHandAttached() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnHandDetached() { }
     }
 }

@@ -1,6 +1,10 @@
 // Stand-in for the game's zones (StressLevelZero.Zones): the zones that wake a part of the level, and
-// the triggers and laser tripwires that fire when the player walks into them.
+// the triggers and laser tripwires that fire when the player walks into them, the trackers that send an
+// NPC back to its pool when its zone goes off, the spawners of zones and the volumes that despawn what
+// falls in.
+using System;
 using System.Runtime.CompilerServices;
+using StressLevelZero.Pool;
 using UnityEngine;
 
 namespace StressLevelZero.Zones
@@ -43,5 +47,44 @@ namespace StressLevelZero.Zones
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnTriggerExit(Collider other) { }
+    }
+
+    public class ZoneTracker : MonoBehaviour
+    {
+        public static readonly ComponentCache<ZoneTracker> Cache = new ComponentCache<ZoneTracker>();
+
+        public Action onDisabledDelegate;
+
+        /// <summary>
+        /// The zone went off: its NPC goes back to the pool.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnZoneDisabled()
+        {
+            onDisabledDelegate?.Invoke();
+            Poolee poolee = GetComponentInParent<Poolee>();
+            if (poolee) poolee.gameObject.SetActive(false);
+        }
+    }
+
+    public class ZoneSpawner : MonoBehaviour
+    {
+        public Data.SpawnableObject spawnObject;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Spawn() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartSpawn() { }
+    }
+
+    public class DespawnVolume : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnTriggerEnter(Collider other)
+        {
+            Poolee poolee = other.GetComponentInParent<Poolee>();
+            if (poolee) poolee.gameObject.SetActive(false);
+        }
     }
 }

@@ -111,6 +111,11 @@ namespace MelonLoader
         /// </summary>
         public static string GameDirectory { get; set; } = Directory.GetCurrentDirectory();
         public static string UserDataDirectory => Path.Combine(GameDirectory, "UserData");
+
+        /// <summary>
+        /// The stand-in game has no native code to hook.
+        /// </summary>
+        public static void NativeHookAttach(IntPtr target, IntPtr detour) { throw new NotSupportedException("no native code to hook in the stand-in"); }
     }
 
     public static class MelonCoroutines

@@ -10,6 +10,7 @@ namespace UnityEngine
         public float r, g, b, a;
 
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
     }
@@ -41,6 +42,7 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         /// <summary>
         /// The engine answers from the shader's properties; here, from those set on the material.
@@ -57,8 +59,53 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
+        private Material[] own;
+
         public bool enabled { get; set; } = true;
         public Material[] sharedMaterials { get; set; } = new Material[0];
+
+        /// <summary>
+        /// The renderer's own copies of its shared materials, made on first use.
+        /// </summary>
+        public Material[] materials
+        {
+            get
+            {
+                if (own == null)
+                {
+                    own = new Material[sharedMaterials.Length];
+                    for (int i = 0; i < own.Length; i++) own[i] = sharedMaterials[i] ? new Material(sharedMaterials[i]) : null;
+                    sharedMaterials = own;
+                }
+                return own;
+            }
+        }
+    }
+
+    public struct Keyframe
+    {
+        public float time;
+        public float value;
+
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+    }
+
+    /// <summary>
+    /// Straight lines between its keys.
+    /// </summary>
+    public class AnimationCurve
+    {
+        public Keyframe[] keys = new Keyframe[0];
+
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0) return 0f;
+            if (time <= keys[0].time) return keys[0].value;
+            for (int i = 1; i < keys.Length; i++)
+                if (time <= keys[i].time)
+                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, (time - keys[i - 1].time) / (keys[i].time - keys[i - 1].time));
+            return keys[keys.Length - 1].value;
+        }
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -97,8 +144,17 @@ namespace UnityEngine
     /// <summary>
     /// The stand-in has no avatars, so no animator is humanoid and none has bones to give.
     /// </summary>
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+
+    public class AnimatorControllerParameter
+    {
+        public string name;
+        public AnimatorControllerParameterType type;
+    }
+
     public class Animator : Behaviour
     {
+        public AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0];
         public bool isHuman => false;
 
         public Transform GetBoneTransform(HumanBodyBones bone) { return null; }

@@ -260,8 +260,19 @@ namespace UnityEngine
                 if (type.type.IsInstanceOfType(go)) found.Add(go);
                 found.AddRange(go.components.Where(type.type.IsInstanceOfType));
             }
+            found.AddRange(ScriptableObject.all.Where(o => o && type.type.IsInstanceOfType(o)));
             return new UnhollowerBaseLib.Il2CppReferenceArray<Object>(found.ToArray());
         }
+    }
+
+    /// <summary>
+    /// An asset: loaded, so Resources finds it, until destroyed.
+    /// </summary>
+    public class ScriptableObject : Object
+    {
+        internal static readonly List<ScriptableObject> all = new List<ScriptableObject>();
+
+        public ScriptableObject() { all.Add(this); }
     }
 
     public class Component : Object

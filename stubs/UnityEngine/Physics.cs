@@ -8,6 +8,7 @@ namespace UnityEngine
 {
     public enum ForceMode
     {
+        Impulse = 1,
         Acceleration = 5
     }
 
@@ -28,6 +29,11 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        /// <summary>
+        /// Nothing collides in the stand-in, so there is nothing to leave out.
+        /// </summary>
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore) { }
 
         /// <summary>
         /// The enabled colliders whose bounds reach into the sphere, as many as results holds.
@@ -71,6 +77,8 @@ namespace UnityEngine
         public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public Vector3 worldCenterOfMass => position;
 
         /// <summary>
         /// The body's pose is its transform's.
@@ -82,6 +90,14 @@ namespace UnityEngine
         public void AddTorque(Vector3 torque, ForceMode mode) { angularVelocity += torque * Time.fixedDeltaTime; }
 
         /// <summary>
+        /// An impulse changes the velocity at once by itself over the mass; the turn it would give is left out.
+        /// </summary>
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
+        {
+            velocity += mode == ForceMode.Impulse ? force * (1f / mass) : force * Time.fixedDeltaTime;
+        }
+
+        /// <summary>
         /// With no simulation there is nothing to pause.
         /// </summary>
         public void Sleep() { }
@@ -90,6 +106,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         /// <summary>
@@ -115,7 +132,50 @@ namespace UnityEngine
 
     public class Collision
     {
+        public Collision() { }
+        public Collision(IntPtr pointer) { }
+
         public Rigidbody rigidbody { get; set; }
+        public Collider collider { get; set; }
         public Vector3 impulse { get; set; }
+        public ContactPoint[] contacts { get; set; } = new ContactPoint[0];
+        public int contactCount => contacts.Length;
+        public GameObject gameObject => collider ? collider.gameObject : rigidbody ? rigidbody.gameObject : null;
+        public Transform transform => gameObject ? gameObject.transform : null;
+        public ContactPoint GetContact(int index) { return contacts[index]; }
+    }
+
+    public struct ContactPoint
+    {
+        public Vector3 point;
+        public Vector3 normal;
+    }
+
+    public struct JointDrive
+    {
+        public float positionSpring;
+        public float positionDamper;
+        public float maximumForce;
+    }
+
+    public class Joint : Component
+    {
+        public Rigidbody connectedBody { get; set; }
+    }
+
+    public enum ConfigurableJointMotion { Locked, Limited, Free }
+
+    public class FixedJoint : Joint
+    {
+    }
+
+    public class ConfigurableJoint : Joint
+    {
+        public ConfigurableJointMotion xMotion { get; set; }
+        public ConfigurableJointMotion yMotion { get; set; }
+        public ConfigurableJointMotion zMotion { get; set; }
+        public JointDrive slerpDrive { get; set; }
+        public JointDrive angularXDrive { get; set; }
+        public JointDrive angularYZDrive { get; set; }
     }
 }
