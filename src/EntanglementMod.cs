@@ -48,7 +48,23 @@ namespace Entanglement
             ObjectSync.OnSceneCleanup();
             NpcOwnership.Clear();
             NpcTrace.OnSceneCleanup();
-            BreakPieces.OnSceneCleanup();
+            PooleeSyncable.OnSceneCleanup();
+            NpcPending.OnSceneCleanup();
+            CorpseCleanup.Clear();
+            NpcConfigSync.OnSceneCleanup();
+            SpawnCatchUp.OnSceneCleanup();
+            NpcPoolGuard.OnSceneCleanup();
+            NpcDespawnSync.OnSceneCleanup();
+            NpcOwnerWatch.OnSceneCleanup();
+            SceneNpcSync.OnSceneCleanup();
+            TurretSync.OnSceneCleanup();
+            TurretSight.OnSceneCleanup();
+            LargePropSync.OnSceneCleanup();
+            RepCollisionGuard.OnSceneCleanup();
+            ManipulatorSync.OnSceneCleanup();
+            TransformMirrorPatch.OnSceneCleanup();
+            SceneNpcHost.OnSceneCleanup();
+            BreakSync.OnSceneCleanup();
             BreakPieces.CaptureHomes();
             HolsterSync.Clear();
             TransformCollisionMessageHandler.Clear();
@@ -63,6 +79,9 @@ namespace Entanglement
             SceneLoader.OnSceneWasInitialized();
             GameNotify.OnSceneWasInitialized();
             PlayerScripts.GetPlayerScripts();
+            NpcPoolGuard.OnSceneReady();
+            TurretSync.OnSceneReady();
+            LargePropSync.OnSceneReady();
         }
 
         /// <summary>
@@ -75,6 +94,7 @@ namespace Entanglement
 
         public override void OnUpdate()
         {
+            HitSource.BeginFrame();
             SteamIntegration.Tick();
             Node.activeNode?.Tick();
             PhysicsCatchUp.Tick();
@@ -87,6 +107,17 @@ namespace Entanglement
             Voice.VoiceManager.Tick();
             SceneEventSync.Tick();
             GunSlideSync.Tick();
+            SpawnCatchUp.Tick();
+            SceneNpcSync.Tick();
+            TurretSync.Tick();
+            NpcConfigSync.Tick();
+            NpcOwnerWatch.Tick();
+            NpcPoolGuard.Tick();
+            NpcDespawnSync.Tick();
+            CorpseCleanup.Tick();
+            LargePropSync.Tick();
+            RepCollisionGuard.Tick();
+            ManipulatorSync.Tick();
         }
 
         public override void OnApplicationQuit()

@@ -178,6 +178,7 @@ namespace Entanglement.Network
                 return;
             userBeats.Remove(userId);
             replayedUsers.Remove(userId);
+            SpawnCatchUp.OnUserLeft(userId);
             SteamIntegration.RemoveByteId(userId);
             PlayerRepresentation.RemoveRepresentation(userId);
             TransformCollisionMessageHandler.ReleaseHolder(userId);
@@ -232,6 +233,10 @@ namespace Entanglement.Network
         {
             replayedUsers.Add(userId);
             SceneEventSync.ReplayTo(userId);
+            // The spawns follow from SpawnCatchUp, with their configs and deaths.
+            TurretSync.ReplayTo(userId);
+            NpcStateSync.ReplayTo(userId);
+            NpcConfigSync.ReplayTo(userId);
         }
 
         /// <summary>

@@ -61,6 +61,8 @@ namespace Entanglement.Network
                 }
 
                 transformSync.ApplyTransform(_transform, vel, angVel);
+                if (Server.instance != null && transformSync.staleOwner != sender)
+                    NpcOwnerWatch.NotePose(transformSync, sender);
             }
 
             if (Server.instance != null)

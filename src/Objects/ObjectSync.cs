@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using Entanglement.Extensions;
 using Entanglement.Network;
 using StressLevelZero.Interaction;
+using StressLevelZero.Pool;
 using UnityEngine;
 
 namespace Entanglement.Objects
@@ -95,9 +97,18 @@ namespace Entanglement.Objects
         public static void OnGripAttached(GameObject grabbed)
         {
             HolsterSync.OnLocalGrab(grabbed);
+            // An NPC is carried whole: all its bones join the hand's queue.
+            PooleeSyncable npc = LocalNpc(grabbed);
+            if (npc)
+            {
+                npc.Hold(true);
+                return;
+            }
             TransformSyncable sync = LocalSync(grabbed);
             if (sync)
                 sync.SendEnqueue();
+            else
+                CreateSync(grabbed);
         }
 
         /// <summary>
@@ -105,9 +116,7 @@ namespace Entanglement.Objects
         /// </summary>
         public static void OnGripDetached(Hand hand)
         {
-            TransformSyncable sync = hand ? LocalSync(hand.m_CurrentAttachedObject) : null;
-            if (sync)
-                sync.SendDequeue();
+            OnForcePullCancelled(hand ? hand.m_CurrentAttachedObject : null);
         }
 
         /// <summary>
@@ -115,6 +124,12 @@ namespace Entanglement.Objects
         /// </summary>
         public static void OnForcePullCancelled(GameObject pulled)
         {
+            PooleeSyncable npc = LocalNpc(pulled);
+            if (npc)
+            {
+                npc.Hold(false);
+                return;
+            }
             TransformSyncable sync = LocalSync(pulled);
             if (sync)
                 sync.SendDequeue();
@@ -154,6 +169,45 @@ namespace Entanglement.Objects
                 EntangleLogger.Warn("[ObjectSync] Could not look up a held object: " + e.Message);
                 return null;
             }
+        }
+
+        private static PooleeSyncable LocalNpc(GameObject part)
+        {
+            return SteamIntegration.hasLobby && Live(part) ? PooleeSyncable.SyncedNpcOf(part.transform) : null;
+        }
+
+        /// <summary>
+        /// The local player took hold of a body nobody syncs yet, and it is synced from here on. The
+        /// host gives it its id and tells everyone; a client's waits in queuedSyncs for the id the
+        /// host sends back for its slot.
+        /// </summary>
+        private static void CreateSync(GameObject part)
+        {
+            if (!SteamIntegration.hasLobby || Node.activeNode == null || !Live(part))
+                return;
+            Rigidbody body = part.GetComponentInParent<Rigidbody>();
+            // The bodies the host would refuse: an NPC's and a broken prop's pieces.
+            if (!body || ObjectBlacklist.IsBlacklisted(body.gameObject) || PooleeSyncable.IsNpcBody(body.transform) || BreakPieces.IsPiece(body.transform))
+                return;
+            Poolee poolee = body.GetComponentInParent<Poolee>();
+            long me = SteamIntegration.currentUserId;
+            var data = new TransformCreateMessageData { ownerId = me, objectPath = body.transform.GetFullPath(poolee ? poolee.name : null) };
+            TransformSyncable sync;
+            if (Node.isServer)
+            {
+                data.objectId = GetNextObjectId();
+                sync = TransformSyncable.CreateSync(me, body, data.objectId);
+            }
+            else
+            {
+                sync = TransformSyncable.CreateSync(me, body, 0);
+                data.callbackIndex = (ushort)queuedSyncs.Count;
+                queuedSyncs.Add(sync);
+            }
+            sync.EnqueueOwner(me);
+            NetworkMessage message = NetworkMessage.CreateMessage(BuiltInMessageType.TransformCreate, data);
+            if (message != null)
+                Node.activeNode.BroadcastMessage(NetworkChannel.Object, message.GetBytes());
         }
 
         /// <summary>

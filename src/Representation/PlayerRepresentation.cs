@@ -361,6 +361,7 @@ namespace Entanglement.Representation
         private void Delete()
         {
             fade?.Stop();
+            BossClawSync.UnregisterProxy(EnemyProxy);
             RepFade.FadeAway(FadeSeconds, repRoot.gameObject, ragdoll);
         }
 
@@ -374,6 +375,8 @@ namespace Entanglement.Representation
             EnemyProxy = EnemyTorso.gameObject.AddComponent<TriggerRefProxy>();
             EnemyProxy.triggerType = TriggerRefProxy.TriggerType.PlayerTypeTrigger;
             EnemyProxy.targetHead = repTransforms[0];
+            // What an NPC targets through it is this player's to run.
+            BossClawSync.RegisterProxy(EnemyProxy, playerId);
         }
 
         public bool OwnsCollider(Collider collider)

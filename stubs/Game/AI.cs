@@ -131,12 +131,12 @@ namespace StressLevelZero.AI
         public void TriggerStateChange(TriggerRefProxy trp, bool enter) { if (enter) targetList.Add(trp); else targetList.Remove(trp); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SwitchPounceState(PounceState state) { _pounceState = state; }
+        public void SwitchPounceState(PounceState pState) { _pounceState = pState; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SwitchMentalState(MentalState state) { _mentalState = state; }
+        public void SwitchMentalState(MentalState mState) { _mentalState = mState; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ToggleScoop(bool open) { }
+        public void ToggleScoop(bool toggleOn) { }
     }
 }

@@ -17,6 +17,12 @@ namespace StressLevelZero.Interaction
         /// The grip's object the hand holds, or null.
         /// </summary>
         public GameObject m_CurrentAttachedObject;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AttachObject(GameObject objectToAttach) { m_CurrentAttachedObject = objectToAttach; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DetachObject(GameObject objectToDetach, bool restoreOriginalParent = true) { m_CurrentAttachedObject = null; }
     }
 
     public class Grip : MonoBehaviour

@@ -74,6 +74,18 @@ namespace StressLevelZero.Props.Weapons
         /// The weapon in the slot, or null.
         /// </summary>
         public InteractableHost m_WeaponHost;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void MakeStatic() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void MakeDynamic() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SendToUI() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ReturnFromUI() { }
     }
 
     public class BalloonGun : MonoBehaviour

@@ -1,0 +1,16 @@
+// Stand-in for the game's sound effects (StressLevelZero.SFX): a hand's punch, which deals its attack
+// and plays its sound.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace StressLevelZero.SFX
+{
+    public class HandSFX : MonoBehaviour
+    {
+        /// <summary>
+        /// True when the punch struck with some force.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool PunchAttack(Collision c, float impulse, float relVelSqr) { return impulse > 0f; }
+    }
+}
