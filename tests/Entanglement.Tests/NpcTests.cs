@@ -1,0 +1,315 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Entanglement.Data;
+using Entanglement.Network;
+using Entanglement.Objects;
+using Entanglement.Representation;
+using HarmonyLib;
+using PuppetMasta;
+using StressLevelZero.AI;
+using StressLevelZero.Combat;
+using StressLevelZero.Data;
+using StressLevelZero.Pool;
+using StressLevelZero.Props;
+using StressLevelZero.Zones;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Entanglement.Tests
+{
+    public class NpcTests
+    {
+        // What Alice sends, and to whom.
+        private static readonly List<(long to, byte[] data)> sent = new List<(long, byte[])>();
+
+        static NpcTests()
+        {
+            new Harmony("npc-tests").Patch(typeof(Node).GetMethod(nameof(Node.SendMessage)),
+                new HarmonyMethod(typeof(NpcTests).GetMethod(nameof(Sent), BindingFlags.NonPublic | BindingFlags.Static)));
+        }
+
+        private static void Sent(long userId, byte[] data) { sent.Add((userId, data)); }
+
+        private static List<byte[]> To(long user, byte type)
+        {
+            return sent.Where(m => m.to == user && m.data[0] == type).Select(m => m.data).ToList();
+        }
+
+        private static List<(SceneEventType type, ushort arg, string path)> Events(long user)
+        {
+            return To(user, BuiltInMessageType.SceneEvent).Select(d => ((SceneEventType)d[1], BitConverter.ToUInt16(d, 2), Encoding.UTF8.GetString(d, 7, d.Length - 7))).ToList();
+        }
+
+        private static void From(long user, byte type, NetworkMessageData data)
+        {
+            NetworkMessageRegistry.Dispatch(NetworkMessage.CreateMessage(type, data).GetBytes(), user);
+        }
+
+        private static void Host()
+        {
+            _ = TestGame.Host;
+            if (Server.instance == null) Server.StartServer();
+            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost && !SceneEventSync.Settling));
+        }
+
+        private static Player Bob()
+        {
+            Host();
+            var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
+            Assert.True(TestGame.RunUntil(() => PlayerRepresentation.representations.ContainsKey(1002)));
+            sent.Clear();
+            return bob;
+        }
+
+        // An NPC with its brain, puppet and three bones, waiting in a pool of that title.
+        private static Pool PooledNpc(string title, out AIBrain brain)
+        {
+            var root = new GameObject(title);
+            var poolee = root.AddComponent<Poolee>();
+            brain = new GameObject("Brain").AddComponent<AIBrain>();
+            brain.transform.SetParent(root.transform, false);
+            brain.behaviour = brain.gameObject.AddComponent<BehaviourBaseNav>();
+            brain.behaviour.health.cur_hp = 10f;
+            brain.puppetMaster = brain.gameObject.AddComponent<PuppetMaster>();
+            brain.puppetMaster.behaviours = new BehaviourBase[] { brain.behaviour };
+            brain.puppetMaster.muscles = new Muscle[3];
+            for (int i = 0; i < 3; i++)
+            {
+                var bone = new GameObject("Bone" + i).AddComponent<Rigidbody>();
+                bone.transform.SetParent(root.transform, false);
+                brain.puppetMaster.muscles[i] = new Muscle { rigidbody = bone };
+            }
+            root.SetActive(false);
+            var pool = new GameObject("Pool " + title).AddComponent<Pool>();
+            PoolManager.DynamicPools[title] = pool;
+            poolee.pool = pool;
+            pool._pooledObjects.Add(poolee);
+            return pool;
+        }
+
+        private static PooleeSyncable Spawned(Pool pool)
+        {
+            return PooleeSyncable._Cache.Get(pool.Spawn(new Vector3(3f, 0f, 3f), Quaternion.identity).gameObject);
+        }
+
+        [Fact]
+        public void APropAliceGrabsIsCreatedForBobAndOneBobGrabsGetsItsIdBackForHisSlot()
+        {
+            using var bob = Bob();
+            var crate = new GameObject("GrabCrate").AddComponent<Rigidbody>();
+            PlayerScripts.playerLeftHand.AttachObject(crate.gameObject);
+            var sync = TransformSyncable.cache.Get(crate.gameObject);
+            Assert.True(sync.objectId != 0 && sync.IsOwner() && sync.ownerQueue.Contains(1001));
+            var create = To(1002, BuiltInMessageType.TransformCreate).Single();
+            Assert.Equal(sync.objectId, BitConverter.ToUInt16(create, 2));
+            Assert.Equal("GrabCrate", Encoding.UTF8.GetString(create, 13, create.Length - 13));
+            Assert.True(TestGame.RunUntil(() => To(1002, BuiltInMessageType.TransformSync).Any(), 2));
+
+            var barrel = new GameObject("GrabBarrel").AddComponent<Rigidbody>();
+            From(1002, BuiltInMessageType.TransformCreate, new TransformCreateMessageData { ownerId = 1002, callbackIndex = 4, objectPath = "GrabBarrel" });
+            var theirs = TransformSyncable.cache.Get(barrel.gameObject);
+            var callback = To(1002, BuiltInMessageType.IDCallback).Single();
+            Assert.Equal(4, BitConverter.ToUInt16(callback, 1));
+            Assert.Equal(theirs.objectId, BitConverter.ToUInt16(callback, 4));
+            Assert.Equal(new long[] { 1002 }, theirs.ownerQueue);
+            PlayerScripts.playerLeftHand.DetachObject(crate.gameObject);
+            Assert.Empty(sync.ownerQueue);
+            Object.Destroy(crate.gameObject);
+            Object.Destroy(barrel.gameObject);
+        }
+
+        [Fact]
+        public void AnNpcAlicesPoolSpawnsReachesBobWithConsecutiveBoneIdsSharesItsHealthAndIsHisOnceHeAsks()
+        {
+            using var bob = Bob();
+            var npc = Spawned(PooledNpc("SpawnFord", out var brain));
+            var spawn = To(1002, BuiltInMessageType.SpawnClient).Single();
+            Assert.Equal(((byte)3, npc.id, "SpawnFord"), (spawn[1], BitConverter.ToUInt16(spawn, 2), Encoding.UTF8.GetString(spawn, 23, spawn.Length - 23)));
+            Assert.Equal(new[] { npc.id, npc.id + 1, npc.id + 2 }, npc.transforms.Select(t => (int)t.objectId));
+            Assert.True(TestGame.RunUntil(() => To(1002, BuiltInMessageType.NpcHealth).Any(h => BitConverter.ToSingle(h, 3) == 10f), 2));
+            Assert.True(npc.RunsHere && brain.enabled);
+
+            From(1002, BuiltInMessageType.NpcOwner, new NpcOwnerMessageData { spawnId = npc.id, owner = 1002, proposal = true });
+            var grant = To(1002, BuiltInMessageType.NpcOwner).Single();
+            Assert.Equal((1002L, NpcOwnership.Current(npc.id), (byte)0), (BitConverter.ToInt64(grant, 3), BitConverter.ToUInt16(grant, 12), grant[14]));
+            Assert.True(TestGame.RunUntil(() => !brain.enabled && !brain.behaviour.enabled, 2));
+            From(1002, BuiltInMessageType.NpcHealth, new NpcHealthMessageData { spawnId = npc.id, value = 4f });
+            Assert.Equal(4f, brain.behaviour.health.cur_hp);
+            Object.Destroy(npc.gameObject);
+        }
+
+        [Fact]
+        public void BobsStrikeIsAppliedByWhoeverRunsTheNpcAndItsHealthGoesBack()
+        {
+            using var bob = Bob();
+            var npc = Spawned(PooledNpc("HitFord", out var brain));
+            var strike = new NpcHitMessageData { spawnId = npc.id, attacker = 1002, kind = NpcHitKind.Impact, muscle = 1, damage = 3f, force = new Vector3(0f, 5f, 0f) };
+            From(1002, BuiltInMessageType.NpcHit, strike);
+            Assert.Equal(7f, brain.behaviour.health.cur_hp);
+            Assert.Equal(5f, npc.transforms[1].rb.velocity.y);
+            Assert.Equal(PlayerRepresentation.representations[1002].EnemyProxy, brain.behaviour.sensors.target);
+            Assert.True(TestGame.RunUntil(() => To(1002, BuiltInMessageType.NpcHealth).Any(h => BitConverter.ToSingle(h, 3) == 7f), 2));
+
+            From(1002, BuiltInMessageType.NpcOwner, new NpcOwnerMessageData { spawnId = npc.id, owner = 1002, proposal = true });
+            From(1002, BuiltInMessageType.NpcHit, strike);
+            Assert.Equal(7f, brain.behaviour.health.cur_hp);
+            Object.Destroy(npc.gameObject);
+        }
+
+        [Fact]
+        public void BobsSpawnGunRequestIsSpawnedByAliceAndSentToHim()
+        {
+            using var bob = Bob();
+            var prefab = new GameObject("GunCrate");
+            prefab.AddComponent<Rigidbody>();
+            prefab.SetActive(false);
+            var pool = new GameObject("Pool GunCrate").AddComponent<Pool>();
+            pool.Prefab = prefab;
+            PoolManager.DynamicPools["GunCrate"] = pool;
+            new SpawnableObject { title = "GunCrate", prefab = prefab };
+            From(1002, BuiltInMessageType.SpawnRequest, new SpawnRequestMessageData { title = "GunCrate", transform = new SimplifiedTransform(Vector3.one, Quaternion.identity) });
+            Assert.True(TestGame.RunUntil(() => To(1002, BuiltInMessageType.SpawnClient).Any(), 2));
+            var crate = PooleeSyncable._Cache.Get(pool._spawnedObjects[0].gameObject);
+            Assert.Equal((Vector3.one, crate.id), (crate.transform.position, BitConverter.ToUInt16(To(1002, BuiltInMessageType.SpawnClient).Single(), 2)));
+            Assert.True(crate.transforms[0].IsOwner());
+            Object.Destroy(crate.gameObject);
+        }
+
+        [Fact]
+        public void ADeadNpcIsToldToBobAndItsCorpseFizzlesOutOnBothSides()
+        {
+            using var bob = Bob();
+            var pool = PooledNpc("DeadFord", out var brain);
+            var npc = Spawned(pool);
+            // A body is a corpse to clean once it has lived a while here.
+            TestGame.RunUntil(() => false, 2.2);
+            brain.OnDeath();
+            Assert.True(TestGame.RunUntil(() => Events(1002).Contains((SceneEventType.NpcDeath, npc.id, "DeadFord/Brain")), 3));
+            Assert.True(CorpseCleanup.FizzleOldestOf(pool));
+            Assert.Contains((SceneEventType.NpcFizzle, npc.id, "DeadFord"), Events(1002));
+            Assert.True(TestGame.RunUntil(() => !npc.gameObject.activeSelf, 3));
+            Object.Destroy(npc.gameObject);
+        }
+
+        [Fact]
+        public void TurretAndBreakableChangesGoToBobAndHisComeBack()
+        {
+            using var bob = Bob();
+            var turret = new GameObject("Turret9").AddComponent<EnemyTurret>();
+            new GameObject("Head").AddComponent<Rigidbody>().transform.SetParent(turret.transform, false);
+            turret.SetState(EnemyTurret.TurretStates.Detected);
+            Assert.Single(To(1002, BuiltInMessageType.TransformCreate));
+            Assert.Contains((SceneEventType.TurretState, (ushort)EnemyTurret.TurretStates.Detected, "Turret9"), Events(1002));
+            From(1002, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.TurretKill, objectPath = "Turret9" });
+            Assert.Equal(EnemyTurret.TurretStates.Dead, turret.state);
+
+            var mine = new GameObject("Box9").AddComponent<ObjectDestructable>();
+            mine.transform.position = new Vector3(2f, 0f, 0f);
+            mine.TakeDamage(Vector3.up, 5f, false, AttackType.Blunt);
+            Assert.Contains((SceneEventType.ObjectBreak, (ushort)0, "Box9@2.00,0.00,0.00"), Events(1002));
+            var theirs = new GameObject("Box10").AddComponent<ObjectDestructable>();
+            sent.Clear();
+            From(1002, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.ObjectBreak, objectPath = "Box10" });
+            Assert.True(theirs._isDead);
+            Assert.Empty(Events(1002));
+            Object.Destroy(turret.gameObject);
+        }
+
+        [Fact]
+        public void APlayerWhoComesLaterIsSentTheNpcsThatAreUpWithTheirState()
+        {
+            Host();
+            var npc = Spawned(PooledNpc("LateFord", out _));
+            sent.Clear();
+            From(1003, BuiltInMessageType.ClientReady, new EmptyMessageData());
+            var state = To(1003, BuiltInMessageType.NpcState).Single(s => BitConverter.ToUInt16(s, 1) == npc.id);
+            Assert.Equal(10f, BitConverter.ToSingle(state, 3));
+            Assert.True(TestGame.RunUntil(() => To(1003, BuiltInMessageType.SpawnClient).Any(s => BitConverter.ToUInt16(s, 2) == npc.id), 3));
+            Object.Destroy(npc.gameObject);
+        }
+
+        [Fact]
+        public void GrantNumbersOnlyGoForwardAndTheHostGrantsToTheHolderWithTheLatestOrToWhoAsksForAnUnheldNpc()
+        {
+            Assert.True(NpcOwnership.Accept(60001, 65535));
+            Assert.True(NpcOwnership.Accept(60001, 65535));
+            Assert.False(NpcOwnership.Accept(60001, 65534));
+            Assert.True(NpcOwnership.Accept(60001, 2));
+            Assert.Equal(1, NpcOwnership.Next(60002));
+
+            Host();
+            var npc = Spawned(PooledNpc("GrantFord", out _));
+            void Ask(long owner, ushort seq) => From(1002, BuiltInMessageType.NpcOwner, new NpcOwnerMessageData { spawnId = npc.id, owner = owner, seq = seq, proposal = true });
+            sent.Clear();
+            Ask(1003, 0);
+            Assert.Equal(1001, npc.CurrentOwner());
+            Assert.Equal(1001, BitConverter.ToInt64(To(1002, BuiltInMessageType.NpcOwner).Single(), 3));
+            var bone = npc.transforms[0].gameObject;
+            PlayerScripts.playerLeftHand.AttachObject(bone);
+            Ask(1002, 0);
+            Assert.Equal(1001, npc.CurrentOwner());
+            PlayerScripts.playerLeftHand.DetachObject(bone);
+            Ask(1002, 0);
+            Assert.Equal(1002, npc.CurrentOwner());
+            ushort grant = NpcOwnership.Current(npc.id);
+            Ask(1003, (ushort)(grant - 1));
+            Assert.Equal(1002, npc.CurrentOwner());
+            Ask(1003, grant);
+            Assert.Equal(1003, npc.CurrentOwner());
+            Object.Destroy(npc.gameObject);
+        }
+
+        [Fact]
+        public void WhatComesForAnNpcStillBeingBuiltIsHeldNewestGrantFirstAndAppliedWhenItIsBuilt()
+        {
+            Host();
+            var npc = Spawned(PooledNpc("HeldFord", out var brain));
+            npc.SetOwner(1003);
+            Node.isServer = false;
+            try
+            {
+                NpcPending.BeginBuild(npc.id);
+                Assert.True(NpcPending.HoldHealth(npc.id, 6f));
+                Assert.True(NpcPending.HoldOwner(npc.id, 1002, 1001, false, 9, false));
+                Assert.True(NpcPending.HoldOwner(npc.id, 1003, 1001, false, 8, false));
+                Assert.Equal(10f, brain.behaviour.health.cur_hp);
+                NpcPending.EndBuild(npc.id);
+                Assert.Equal((6f, 1002L), (brain.behaviour.health.cur_hp, npc.CurrentOwner()));
+
+                NpcPending.BeginBuild(npc.id);
+                Assert.True(NpcPending.HoldDeath(npc.id));
+                Assert.False(brain.isDead);
+                NpcPending.EndBuild(npc.id);
+                Assert.True(brain.isDead);
+                Assert.False(NpcPending.HoldHealth(npc.id, 1f));
+            }
+            finally
+            {
+                Node.isServer = true;
+            }
+            Object.Destroy(npc.gameObject);
+        }
+
+        [Fact]
+        public void APoolThatKeepsRespawningGrowsInsteadAndKeepsItsYoungNpcsFromItsZones()
+        {
+            Host();
+            var pool = PooledNpc("StormFord", out var brain);
+            var tracker = brain.gameObject.AddComponent<ZoneTracker>();
+            // Enough that eight fall in one of the guard's two-second windows.
+            for (int i = 0; i < 15; i++)
+                pool.Spawn(Vector3.zero, Quaternion.identity).gameObject.SetActive(i == 14);
+            Assert.Equal(PoolMode.NoRespawn, pool.mode);
+            Assert.True(NpcPoolGuard.Storming(pool));
+            bool disabled = false;
+            tracker.onDisabledDelegate = () => disabled = true;
+            tracker.OnZoneDisabled();
+            Assert.True(disabled && brain.gameObject.activeInHierarchy);
+            Object.Destroy(pool._pooledObjects[0].gameObject);
+        }
+    }
+}
