@@ -56,19 +56,18 @@ namespace StressLevelZero.AI
         public AITrigger trigger;
         public float visionRadius = 10f;
         public float visionAngle = 90f;
-        public int shotsFired;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetState(TurretStates nextState) { state = nextState; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnAITriggerEnter(AITarget target) { if (state != TurretStates.Dead) SetState(TurretStates.Detected); }
+        public void OnAITriggerEnter(AITarget target) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnAITriggerExit(AITarget target) { if (state != TurretStates.Dead) SetState(TurretStates.Idle); }
+        public void OnAITriggerExit(AITarget target) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void TriggerFire() { shotsFired++; }
+        public void TriggerFire() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Kill() { state = TurretStates.Dead; }
@@ -94,10 +93,9 @@ namespace StressLevelZero.AI
         public bool isDead;
         public BehaviourBaseNav behaviour;
         public PuppetMaster puppetMaster;
-        public BaseEnemyConfig config;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SetBaseConfig(BaseEnemyConfig config) { this.config = config; }
+        public void SetBaseConfig(BaseEnemyConfig config) { }
 
         /// <summary>
         /// The NPC dies: its brain and its puppet.

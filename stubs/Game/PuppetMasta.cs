@@ -148,9 +148,7 @@ namespace PuppetMasta
 
     public class NavSFX
     {
-        public int pains;
-
-        public void Pain(float amount) { pains++; }
+        public void Pain(float amount) { }
     }
 
     public class FaceAnimator
