@@ -156,6 +156,8 @@ namespace Entanglement.Tests
             Assert.InRange(copy.animationPercent, 0.5f, 0.51f);
             From(1002, BuiltInMessageType.GunSlide, new GunSlideMessageData { gunId = id, step = GunSlideSync.Step.LetGo });
             Assert.True(TestGame.RunUntil(() => copy.animationPercent == 0f && copy.animationState == Gun.AnimationStates.IDLE, 2));
+            // A resting body of ours would count in the other tests' quiet skips.
+            Object.Destroy(mine.gameObject);
         }
 
         [Fact]
