@@ -51,7 +51,23 @@ namespace Entanglement
             ObjectSync.OnSceneCleanup();
             NpcOwnership.Clear();
             NpcTrace.OnSceneCleanup();
-            BreakPieces.OnSceneCleanup();
+            PooleeSyncable.OnSceneCleanup();
+            NpcPending.OnSceneCleanup();
+            CorpseCleanup.Clear();
+            NpcConfigSync.OnSceneCleanup();
+            SpawnCatchUp.OnSceneCleanup();
+            NpcPoolGuard.OnSceneCleanup();
+            NpcDespawnSync.OnSceneCleanup();
+            NpcOwnerWatch.OnSceneCleanup();
+            SceneNpcSync.OnSceneCleanup();
+            TurretSync.OnSceneCleanup();
+            TurretSight.OnSceneCleanup();
+            LargePropSync.OnSceneCleanup();
+            RepCollisionGuard.OnSceneCleanup();
+            ManipulatorSync.OnSceneCleanup();
+            TransformMirrorPatch.OnSceneCleanup();
+            SceneNpcHost.OnSceneCleanup();
+            BreakSync.OnSceneCleanup();
             BreakPieces.CaptureHomes();
             HolsterSync.Clear();
             TransformCollisionMessageHandler.Clear();
@@ -68,6 +84,9 @@ namespace Entanglement
             GameNotify.OnSceneWasInitialized();
             PlayerScripts.GetPlayerScripts();
             SteamIntegration.UpdateActivity();
+            NpcPoolGuard.OnSceneReady();
+            TurretSync.OnSceneReady();
+            LargePropSync.OnSceneReady();
         }
 
         /// <summary>
@@ -80,6 +99,7 @@ namespace Entanglement
 
         public override void OnUpdate()
         {
+            HitSource.BeginFrame();
             SteamIntegration.Tick();
             Node.activeNode?.Tick();
             PhysicsCatchUp.Tick();
@@ -97,6 +117,17 @@ namespace Entanglement
             Sync.FileTransferManager.Tick();
             Sync.CustomMapSync.Tick();
             DiscordInvite.DrainJoins();
+            SpawnCatchUp.Tick();
+            SceneNpcSync.Tick();
+            TurretSync.Tick();
+            NpcConfigSync.Tick();
+            NpcOwnerWatch.Tick();
+            NpcPoolGuard.Tick();
+            NpcDespawnSync.Tick();
+            CorpseCleanup.Tick();
+            LargePropSync.Tick();
+            RepCollisionGuard.Tick();
+            ManipulatorSync.Tick();
         }
 
         public override void OnApplicationQuit()

@@ -1,5 +1,6 @@
 // Stand-in for the game's arena (StressLevelZero.Arena): its manager with the challenge list, the arena
-// menu with its pages, difficulty and enemy count, and the hover on a challenge's entry.
+// menu with its pages, difficulty and enemy count, the hover on a challenge's entry, and the spawners of its
+// enemy waves.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -99,5 +100,35 @@ namespace StressLevelZero.Arena
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPointerEnter(PointerEventData eventData) { }
+    }
+
+    public class Arena_EnemySpawner : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnEnemy() { }
+    }
+
+    public class Arena_SpawnEnemies : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnEnemies() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnEnemyProfile() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnZombieThrower() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnOrEvolveClone() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnProtectKing() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnFriendlyFords() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnThreeFriendlyFords() { }
     }
 }

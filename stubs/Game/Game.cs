@@ -21,7 +21,15 @@ public class Player_Health : MonoBehaviour
 {
     public bool alive = true;
     public bool deathIsImminent;
-    public float curr_Health = 100f;
+    public float max_Health = 10f;
+    public float curr_Health = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TAKEDAMAGE(float damage, bool crit)
+    {
+        curr_Health -= damage;
+        if (curr_Health <= 0f && alive) Death();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Death()

@@ -1,5 +1,6 @@
 // Stand-in for the game's interaction types (StressLevelZero.Interaction): the hands and the grips
-// they take hold of, the bodies grips belong to, buttons and key receivers.
+// they take hold of, the bodies grips belong to, buttons and key receivers, grips pulled from afar, and
+// the gravity gun's pull points.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -16,6 +17,12 @@ namespace StressLevelZero.Interaction
         /// The grip's object the hand holds, or null.
         /// </summary>
         public GameObject m_CurrentAttachedObject;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AttachObject(GameObject objectToAttach) { m_CurrentAttachedObject = objectToAttach; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DetachObject(GameObject objectToDetach, bool restoreOriginalParent = true) { m_CurrentAttachedObject = null; }
     }
 
     public class Grip : MonoBehaviour
@@ -74,5 +81,28 @@ namespace StressLevelZero.Interaction
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnMagazineUnlocked() { locked = false; }
+    }
+
+    /// <summary>
+    /// A grip a hand pulls to itself from afar; the pull runs while pullCoroutine is set.
+    /// </summary>
+    public class ForcePullGrip : MonoBehaviour
+    {
+        public object pullCoroutine;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnFarHandHoverUpdate(Hand hand) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CancelPull(Hand hand) { pullCoroutine = null; }
+    }
+
+    public class GravityGun : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AddPullPoint(Rigidbody rigidbody) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ClearPullPoints() { }
     }
 }
