@@ -32,7 +32,7 @@ namespace Entanglement.Sync
         /// </summary>
         public static void RequestItemForPoolSpawn(string title, Vector3 position, Quaternion rotation, ushort id, byte rbCount)
         {
-            Request(SteamIntegration.lobbyOwnerId, title, () => EntangleLogger.Log("[Sync] " + title + " can be spawned as #" + id));
+            Request(SteamIntegration.lobbyOwnerId, title, () => MelonCoroutines.Start(SpawnClientMessageHandler.RegisterAndSpawn(title, position, rotation, id, rbCount)));
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace Entanglement.Sync
         /// </summary>
         public static void RequestItemForHostSpawn(long requester, string title, SimplifiedTransform transform)
         {
-            Request(requester, title, () => EntangleLogger.Log("[Sync] " + title + " can be spawned for " + SteamIntegration.GetUserName(requester)));
+            Request(requester, title, () => MelonCoroutines.Start(SpawnRequestMessageHandler.RegisterAndSpawn(title, transform)));
         }
 
         /// <summary>

@@ -3,6 +3,9 @@
 using System;
 using System.IO;
 using MelonLoader;
+using StressLevelZero.Data;
+using StressLevelZero.Pool;
+using UnityEngine;
 
 namespace ModThatIsNotMod
 {
@@ -18,11 +21,22 @@ namespace ModThatIsNotMod
         }
 
         /// <summary>
-        /// Adds the items of a custom item file to the game.
+        /// Adds the item of a custom item file to the game: a spawnable of that title with a pool of
+        /// plain bodies.
         /// </summary>
         public static void LoadItemsFromFile(string path)
         {
-            Console.WriteLine("[CustomItems] Loaded " + Path.GetFileNameWithoutExtension(path) + " from " + Path.GetFileName(path));
+            string title = Path.GetFileNameWithoutExtension(path);
+            var prefab = new GameObject(title);
+            prefab.AddComponent<Rigidbody>();
+            prefab.SetActive(false);
+            var pool = new GameObject("Pool - " + title).AddComponent<Pool>();
+            pool.Prefab = prefab;
+            prefab.transform.SetParent(pool.transform, false);
+            UnityEngine.Object.DontDestroyOnLoad(pool.gameObject);
+            PoolManager.DynamicPools[title] = pool;
+            new SpawnableObject { title = title, prefab = prefab };
+            Console.WriteLine("[CustomItems] Loaded " + title + " from " + Path.GetFileName(path));
         }
     }
 }
