@@ -41,6 +41,38 @@ namespace Entanglement.Tests
             }
         }
 
+        [Fact]
+        public void AnItemBobSpawnsThatAliceLacksIsFetchedFromHimLoadedAndSpawned()
+        {
+            _ = TestGame.Host;
+            if (Server.instance == null) Server.StartServer();
+            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
+            var item = new byte[30000];
+            new Random(2).NextBytes(item);
+            string bobDir = TestGame.NewDir();
+            Directory.CreateDirectory(Path.Combine(bobDir, "UserData", "CustomItems"));
+            File.WriteAllBytes(Path.Combine(bobDir, "UserData", "CustomItems", "Crate9.melon"), item);
+            SyncPrefs.requireDownloadConsent.Value = false;
+            try
+            {
+                using (var bob = TestGame.StartPlayer("1002", "Bob", "--dir", bobDir, "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString()))
+                {
+                    Assert.True(TestGame.RunUntil(() => Server.instance.connectedUsers.Contains(1002)));
+                    Dispatch(BuiltInMessageType.SpawnRequest, new SpawnRequestMessageData
+                    {
+                        title = "Crate9",
+                        transform = new Data.SimplifiedTransform(new UnityEngine.Vector3(1f, 1f, 1f), UnityEngine.Quaternion.identity)
+                    });
+                    Assert.True(TestGame.RunUntil(() => UnityEngine.GameObject.Find("Crate9(Clone)") != null));
+                    Assert.Equal(item, File.ReadAllBytes(Path.Combine(MelonLoader.MelonUtils.UserDataDirectory, "CustomItems", "Crate9.melon")));
+                }
+            }
+            finally
+            {
+                SyncPrefs.requireDownloadConsent.Value = true;
+            }
+        }
+
         private static void FromBob(ushort id, string name, byte[] bytes, ulong hash)
         {
             Dispatch(BuiltInMessageType.FileTransferBegin, new FileTransferBeginData { transferId = id, category = FileTransferCategory.CustomMap, totalBytes = bytes.Length, fileName = name });
