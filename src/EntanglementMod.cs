@@ -37,8 +37,7 @@ namespace Entanglement
             EntangleLogger.Log("Entanglement " + VersionString + " (" + EntanglementVersion.BuildTag + ")", ConsoleColor.Cyan);
             ChecksumTool.CalculateMod();
             NetworkMessageRegistry.RegisterHandlers(typeof(EntanglementMod).Assembly);
-            // Patcher.Initialize's first step, until the native hooks it attaches come in.
-            Compat.OptionalAssemblyPatch.AttemptPatches();
+            Patcher.Initialize();
             SteamIntegration.Init();
             Client.StartClient();
             DiscordInvite.Start();
@@ -78,6 +77,8 @@ namespace Entanglement
             ButtonTogglePatch.ClearTurretButtons();
             TriggerRelay.OnSceneCleanup();
             ZoneTrackingUtilities.OnSceneCleanup();
+            RepTargetEmulator.OnSceneCleanup();
+            RemoteZonePresence.OnSceneCleanup();
             GunSlideSync.Clear();
             SlowMoSync.OnSceneLoaded();
             SceneLoader.OnSceneWasInitialized();
@@ -128,6 +129,8 @@ namespace Entanglement
             LargePropSync.Tick();
             RepCollisionGuard.Tick();
             ManipulatorSync.Tick();
+            RepTargetEmulator.Tick();
+            RemoteZonePresence.Tick();
         }
 
         public override void OnApplicationQuit()

@@ -110,10 +110,10 @@ public static class BluntAttackSourcePatch
     public static void Postfix()                                        { HitSource.End(); }
 }
 
-[HarmonyLib.HarmonyPatch(typeof(StressLevelZero.Combat.StabSlash), "ProcessCollision")]
+[HarmonyLib.HarmonyPatch(typeof(StressLevelZero.Combat.StabSlash.StabSlash), "ProcessCollision")]
 public static class StabSlashSourcePatch
 {
-    public static void Prefix(StressLevelZero.Combat.StabSlash __instance) { HitSource.Begin(__instance); }
+    public static void Prefix(StressLevelZero.Combat.StabSlash.StabSlash __instance) { HitSource.Begin(__instance); }
     public static void Postfix()                                           { HitSource.End(); }
 }
 

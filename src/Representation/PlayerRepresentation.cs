@@ -362,6 +362,7 @@ namespace Entanglement.Representation
         {
             fade?.Stop();
             BossClawSync.UnregisterProxy(EnemyProxy);
+            RepTargetEmulator.ForgetProxy(EnemyProxy);
             RepFade.FadeAway(FadeSeconds, repRoot.gameObject, ragdoll);
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's combat types (StressLevelZero.Combat): attacks and their kinds, the parts of
-// the player's body that take them, projectiles, bullets, the surfaces struck, and blades that stab.
+// the player's body that take them, projectiles, bullets, explosions, the surfaces struck, and blades that
+// stab.
 using System;
 using System.Runtime.CompilerServices;
 using StressLevelZero.AI;
@@ -51,6 +52,12 @@ namespace StressLevelZero.Combat
     {
     }
 
+    public class AttackExplosion : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Explosion() { }
+    }
+
     /// <summary>
     /// What a surface is made of, for what strikes it.
     /// </summary>
@@ -62,6 +69,12 @@ namespace StressLevelZero.Combat
 
 namespace StressLevelZero.Combat.StabSlash
 {
+    public class StabSlash : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ProcessCollision(Collision c) { }
+    }
+
     public class StabPoint : MonoBehaviour
     {
         public Rigidbody rb;

@@ -101,7 +101,8 @@ namespace StressLevelZero.Utilities
 
         /// <summary>
         /// The local player's rig: the rig manager with its health and UI, and the physics rig
-        /// with the proxy NPCs target, the head, and the hands with the colliders they touch things by.
+        /// with the proxy NPCs target, the head, the parts that take blows, and the hands with the colliders
+        /// they touch things by.
         /// </summary>
         private static void BuildRig()
         {
@@ -109,7 +110,9 @@ namespace StressLevelZero.Utilities
             rig.gameObject.AddComponent<Player_Health>();
             rig.physicsRig = Part("[PhysicsRig]", rig.transform, Vector3.zero).AddComponent<Rig.PhysicsRig>();
             rig.physicsRig.gameObject.AddComponent<AI.TriggerRefProxy>().triggerType = AI.TriggerRefProxy.TriggerType.PlayerTypeTrigger;
-            Part("Head", rig.physicsRig.transform, new Vector3(0f, 1.7f, 0f));
+            // The head and the body take blows as their own parts.
+            Part("Head", rig.physicsRig.transform, new Vector3(0f, 1.7f, 0f)).AddComponent<Combat.PlayerDamageReceiver>().bodyPart = Combat.PlayerDamageReceiver.BodyPart.Head;
+            rig.physicsRig.gameObject.AddComponent<Combat.PlayerDamageReceiver>();
             rig.physicsRig.leftHand = Part("Hand (left)", rig.physicsRig.transform, new Vector3(-0.25f, 1.1f, 0.3f)).AddComponent<Interaction.Hand>();
             rig.physicsRig.rightHand = Part("Hand (right)", rig.physicsRig.transform, new Vector3(0.25f, 1.1f, 0.3f)).AddComponent<Interaction.Hand>();
             // The head and hands are bodies, as on the game's physics rig.

@@ -1,6 +1,6 @@
 // Stand-in for the game's interaction types (StressLevelZero.Interaction): the hands and the grips
-// they take hold of, the bodies grips belong to, buttons and key receivers, grips pulled from afar, and
-// the gravity gun's pull points.
+// they take hold of, the bodies grips belong to, buttons and key receivers, grips pulled from afar, the
+// gravity gun's pull points, and the power puncher.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -104,5 +104,11 @@ namespace StressLevelZero.Interaction
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ClearPullPoints() { }
+    }
+
+    public class PowerPuncher : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnCollisionEnter(Collision collision) { }
     }
 }

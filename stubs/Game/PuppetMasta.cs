@@ -2,8 +2,11 @@
 // behaviours that move it, their health, sensors and sounds, and the hit and collision structs the
 // native hooks read. Health and state are kept; nothing is simulated.
 using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using StressLevelZero.AI;
 using StressLevelZero.Combat;
+using UnhollowerBaseLib;
 using UnityEngine;
 
 namespace PuppetMasta
@@ -37,16 +40,61 @@ namespace PuppetMasta
         public Rigidbody rigidbody;
     }
 
-    public class BehaviourBase : MonoBehaviour
+    /// <summary>
+    /// The hit and collision reactions are native methods: the game calls them through their method
+    /// infos (see stubs/Il2Cpp/Interop.cs), so a native hook on them runs first.
+    /// </summary>
+    public unsafe class BehaviourBase : MonoBehaviour
     {
+        private static readonly IntPtr NativeMethodInfoPtr_OnMuscleHit_Public_Virtual_New_Void_MuscleHit_0 =
+            Il2CppRuntime.Method((IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, void>)&MuscleHitCode, &Il2CppRuntime.InvokeValue);
+        private static readonly IntPtr NativeMethodInfoPtr_OnMuscleCollision_Public_Virtual_New_Void_MuscleCollision_0 =
+            Il2CppRuntime.Method((IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, void>)&MuscleCollisionCode, &Il2CppRuntime.InvokeValue);
+
         public BehaviourBase() { }
         public BehaviourBase(IntPtr pointer) : base(pointer) { }
+
+        public void OnMuscleHit(MuscleHit hit) { Il2CppRuntime.Call(NativeMethodInfoPtr_OnMuscleHit_Public_Virtual_New_Void_MuscleHit_0, this, hit); }
+
+        public void OnMuscleCollision(MuscleCollision m) { Il2CppRuntime.Call(NativeMethodInfoPtr_OnMuscleCollision_Public_Virtual_New_Void_MuscleCollision_0, this, m); }
+
+        /// <summary>
+        /// A hit on a muscle: an NPC takes its damage and targets whoever dealt it.
+        /// </summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static void MuscleHitCode(IntPtr self, IntPtr hit, IntPtr method)
+        {
+            Il2CppRuntime.Run(() =>
+            {
+                var h = (MuscleHit)Il2CppRuntime.Read(typeof(MuscleHit), (byte*)hit);
+                if (!(FromPointer(self) is BehaviourBaseNav nav)) return;
+                nav.health.Stun(h.muscleIndex, h.attack.damage);
+                if (h.attack.proxy) nav.sensors.AddThreat(h.attack.proxy, h.attack.damage);
+            });
+        }
+
+        /// <summary>
+        /// A muscle struck something: an NPC takes the impact's damage.
+        /// </summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static void MuscleCollisionCode(IntPtr self, IntPtr m, IntPtr method)
+        {
+            Il2CppRuntime.Run(() =>
+            {
+                var collision = (MuscleCollision)Il2CppRuntime.Read(typeof(MuscleCollision), (byte*)m);
+                if (FromPointer(self) is BehaviourBaseNav nav && collision.collision != null)
+                    nav.health.Stun(collision.muscleIndex, nav.ProcessImpulse(collision.collision, collision.collision.rigidbody));
+            });
+        }
     }
 
-    public class BehaviourBaseNav : BehaviourBase
+    public unsafe class BehaviourBaseNav : BehaviourBase
     {
         public enum MentalState { Agroed, Engaged, Investigate, Agro, Attacking, Rest }
         public enum LocoState { Walking, Falling, Ragdoll, ANIMATED_UNCONTROLLED, DISCONNECTED }
+
+        private static readonly IntPtr NativeMethodInfoPtr_DealMeleeDamage_Public_Void_MuscleCollision_Single_0 =
+            Il2CppRuntime.Method((IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, float, IntPtr, void>)&MeleeCode, &Il2CppRuntime.InvokeValueFloat);
 
         public BehaviourBaseNav() { }
         public BehaviourBaseNav(IntPtr pointer) : base(pointer) { }
@@ -66,11 +114,40 @@ namespace PuppetMasta
         public NavSFX sfx = new NavSFX();
 
         /// <summary>
-        /// The NPC notices a body in its sight; the stand-in has no sensing to feed.
+        /// A body came into the NPC's sight: one that carries a proxy is looked into.
         /// </summary>
-        public void OnTriggerEnter(Collider other) { }
+        public void OnTriggerEnter(Collider other)
+        {
+            triggerCount++;
+            var proxy = other.GetComponentInParent<TriggerRefProxy>();
+            if (!proxy) return;
+            sensors.target = proxy;
+            mentalState = MentalState.Investigate;
+        }
 
-        public void OnTriggerExit(Collider other) { }
+        public void OnTriggerExit(Collider other) { triggerCount--; }
+
+        /// <summary>
+        /// A swing landed: the game calls it through its method info, as OnMuscleHit.
+        /// </summary>
+        public void DealMeleeDamage(MuscleCollision m, float impulse)
+        {
+            Il2CppRuntime.Call(NativeMethodInfoPtr_DealMeleeDamage_Public_Void_MuscleCollision_Single_0, this, m, impulse);
+        }
+
+        /// <summary>
+        /// The player's part it struck takes the blow.
+        /// </summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        private static void MeleeCode(IntPtr self, IntPtr m, float impulse, IntPtr method)
+        {
+            Il2CppRuntime.Run(() =>
+            {
+                var collider = ((MuscleCollision)Il2CppRuntime.Read(typeof(MuscleCollision), (byte*)m)).collision?.collider;
+                var part = collider ? collider.GetComponentInParent<PlayerDamageReceiver>() : null;
+                if (part) part.ReceiveAttack(new Attack { damage = impulse, attackType = AttackType.Blunt, collider = collider });
+            });
+        }
 
         public void SwitchMentalState(MentalState state) { mentalState = state; }
 
@@ -105,6 +182,10 @@ namespace PuppetMasta
         public FaceAnimator faceAnim = new FaceAnimator();
     }
 
+    public class BehaviourVoidWatcher : BehaviourBaseNav
+    {
+    }
+
     public class BehaviourOmniwheel : BehaviourBase
     {
         public GameObject gun;
@@ -135,7 +216,7 @@ namespace PuppetMasta
         public TriggerRefProxy target;
         public SphereCollider _visionSphere;
         public float visionFovCos;
-        public bool blockVisionRaycast;
+        public LayerMask blockVisionRaycast;
         public Vector3 hipsUp = Vector3.up;
 
         public Vector3 HipsUpWorld() { return hipsUp; }
@@ -164,6 +245,7 @@ namespace PuppetMasta
 
     public struct MuscleCollision
     {
-        public IntPtr collision;
+        public int muscleIndex;
+        public Collision collision;
     }
 }

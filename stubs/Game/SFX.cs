@@ -1,5 +1,5 @@
 // Stand-in for the game's sound effects (StressLevelZero.SFX): a hand's punch, which deals its attack
-// and plays its sound.
+// and plays its sound, and the impact and head sounds whose calls deal blunt blows.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -12,5 +12,17 @@ namespace StressLevelZero.SFX
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool PunchAttack(Collision c, float impulse, float relVelSqr) { return impulse > 0f; }
+    }
+
+    public class ImpactSFX : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void BluntAttack() { }
+    }
+
+    public class HeadSFX : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnCollisionEnter(Collision c) { }
     }
 }

@@ -9,18 +9,38 @@ using UnityEngine;
 
 namespace StressLevelZero.Zones
 {
+    /// <summary>
+    /// A zone goes on when the player walks in and off when he leaves. The list of zones the player is in
+    /// is the game's zone manager's, which is not stood in.
+    /// </summary>
     public class SceneZone : MonoBehaviour
     {
         /// <summary>
-        /// The player's own zone probe, once the level has one.
+        /// The player's own zone probe, once the level has one: the last player collider to enter a zone.
         /// </summary>
         public static GameObject PlayerObject;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnTriggerEnter(Collider other) { }
+        public static Il2CppSystem.Collections.Generic.List<SceneZone> _triggeredZones = new Il2CppSystem.Collections.Generic.List<SceneZone>();
+        public static bool _hasZonesChanged;
+
+        public BoxCollider boxCollider;
+        public bool _isZoneEnabled;
+
+        public bool IsEnabled => _isZoneEnabled;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnTriggerExit(Collider other) { }
+        public void OnTriggerEnter(Collider other)
+        {
+            if (!other.CompareTag("Player")) return;
+            PlayerObject = other.gameObject;
+            _isZoneEnabled = true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnTriggerExit(Collider other)
+        {
+            if (other.CompareTag("Player")) _isZoneEnabled = false;
+        }
     }
 
     /// <summary>

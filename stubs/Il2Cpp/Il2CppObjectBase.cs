@@ -1,7 +1,9 @@
 // Stand-in for the IL2CPP interop (UnhollowerBaseLib, UnhollowerRuntimeLib, Il2CppSystem): managed objects
-// with a native-looking pointer, the casts the mod makes between wrapper types, game arrays and game types.
+// with a native-looking pointer that maps back to them, the casts the mod makes between wrapper types, game
+// arrays and game types.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 
 namespace UnhollowerBaseLib
@@ -16,16 +18,26 @@ namespace UnhollowerBaseLib
 
         public IntPtr Pointer { get; private set; }
 
-        public Il2CppObjectBase()
-        {
-            Pointer = new IntPtr(Interlocked.Add(ref nextPointer, 0x10));
-            lock (live) live[Pointer] = new WeakReference<Il2CppObjectBase>(this);
-        }
+        public Il2CppObjectBase() : this(IntPtr.Zero) { }
 
         /// <summary>
-        /// A wrapper made for a pointer; the stand-in hands out a fresh object of its own.
+        /// A wrapper made for a pointer reads the object the pointer is, as the game's do: it takes its
+        /// pointer and a copy of its fields. For no live object it is a fresh object of its own.
         /// </summary>
-        public Il2CppObjectBase(IntPtr pointer) : this() { }
+        public Il2CppObjectBase(IntPtr pointer)
+        {
+            var obj = FromPointer(pointer);
+            if (obj == null)
+            {
+                Pointer = new IntPtr(Interlocked.Add(ref nextPointer, 0x10));
+                lock (live) live[Pointer] = new WeakReference<Il2CppObjectBase>(this);
+                return;
+            }
+            for (var type = GetType(); type != null; type = type.BaseType)
+                if (type.IsInstanceOfType(obj))
+                    foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        field.SetValue(this, field.GetValue(obj));
+        }
 
         /// <summary>
         /// The live object behind a pointer, or null.

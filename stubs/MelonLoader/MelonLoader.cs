@@ -1,5 +1,5 @@
 // Stand-in for the mod loader (MelonLoader): the mod base class with its lifecycle, logging to
-// standard output, preferences saved to UserData/MelonPreferences.cfg, folders and coroutines.
+// standard output, preferences saved to UserData/MelonPreferences.cfg, folders, coroutines and native hooks.
 // What the loader itself does (finding, creating and ticking mods) is the host example's part.
 using System;
 using System.Collections;
@@ -113,9 +113,18 @@ namespace MelonLoader
         public static string UserDataDirectory => Path.Combine(GameDirectory, "UserData");
 
         /// <summary>
-        /// The stand-in game has no native code to hook.
+        /// Hooks the function *target holds: its calls reach the detour from now on, and *target is
+        /// given a trampoline that runs the original. A stand-in function is a cell holding its code
+        /// (see stubs/Il2Cpp/Interop.cs), so the cell is rewritten where a detour rewrites code.
         /// </summary>
-        public static void NativeHookAttach(IntPtr target, IntPtr detour) { throw new NotSupportedException("no native code to hook in the stand-in"); }
+        public static unsafe void NativeHookAttach(IntPtr target, IntPtr detour)
+        {
+            IntPtr* function = *(IntPtr**)target;
+            var trampoline = (IntPtr*)System.Runtime.InteropServices.Marshal.AllocHGlobal(IntPtr.Size);
+            *trampoline = *function;
+            *function = detour;
+            *(IntPtr**)target = trampoline;
+        }
     }
 
     public static class MelonCoroutines

@@ -28,7 +28,8 @@ namespace UnityEngine
         {
             bool aNull = ReferenceEquals(a, null) || a.destroyed, bNull = ReferenceEquals(b, null) || b.destroyed;
             if (aNull || bNull) return aNull && bNull;
-            return ReferenceEquals(a, b);
+            // Two wrappers of one object are the same object.
+            return a.Pointer == b.Pointer;
         }
 
         public static bool operator !=(Object a, Object b) { return !(a == b); }

@@ -1,7 +1,7 @@
 // Stand-in for the engine's physics (UnityEngine): bodies and colliders as plain state, and the
 // collision a contact message carries. Nothing is simulated: a force changes the velocity by what it
-// asks for in one fixed step, and only the setters move a body. Overlap queries test the colliders'
-// bounds.
+// asks for in one fixed step, and only the setters move a body. Overlap and ray queries test the
+// colliders' bounds.
 using System;
 
 namespace UnityEngine
@@ -52,6 +52,32 @@ namespace UnityEngine
             }
             return count;
         }
+
+        /// <summary>
+        /// The enabled colliders of the layers whose bounds the ray crosses within the distance.
+        /// </summary>
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
+        {
+            var hits = new System.Collections.Generic.List<RaycastHit>();
+            foreach (var collider in Object.FindObjectsOfType<Collider>())
+            {
+                if (!collider.enabled || (layerMask & (1 << collider.gameObject.layer)) == 0) continue;
+                Bounds b = collider.bounds;
+                Vector3 lo = b.center - b.extents, hi = b.center + b.extents;
+                float[] o = { origin.x, origin.y, origin.z }, d = { direction.x, direction.y, direction.z };
+                float[] min = { lo.x, lo.y, lo.z }, max = { hi.x, hi.y, hi.z };
+                float near = 0f, far = maxDistance;
+                for (int axis = 0; axis < 3 && near <= far; axis++)
+                {
+                    if (Mathf.Abs(d[axis]) < 1e-6f) { if (o[axis] < min[axis] || o[axis] > max[axis]) far = -1f; continue; }
+                    float t1 = (min[axis] - o[axis]) / d[axis], t2 = (max[axis] - o[axis]) / d[axis];
+                    near = Mathf.Max(near, Mathf.Min(t1, t2));
+                    far = Mathf.Min(far, Mathf.Max(t1, t2));
+                }
+                if (near <= far) hits.Add(new RaycastHit { collider = collider });
+            }
+            return hits.ToArray();
+        }
     }
 
     public struct Bounds
@@ -63,6 +89,8 @@ namespace UnityEngine
     public struct LayerMask
     {
         public int value;
+
+        public static implicit operator int(LayerMask mask) { return mask.value; }
     }
 
     public class Rigidbody : Component
@@ -113,11 +141,22 @@ namespace UnityEngine
         /// A collider of no particular shape is taken as a point.
         /// </summary>
         public virtual Bounds bounds => new Bounds { center = transform.position };
+
+        /// <summary>
+        /// The point of the bounds nearest the position.
+        /// </summary>
+        public Vector3 ClosestPoint(Vector3 position)
+        {
+            Bounds b = bounds;
+            Vector3 min = b.center - b.extents, max = b.center + b.extents;
+            return new Vector3(Mathf.Clamp(position.x, min.x, max.x), Mathf.Clamp(position.y, min.y, max.y), Mathf.Clamp(position.z, min.z, max.z));
+        }
     }
 
     public class SphereCollider : Collider
     {
         public float radius { get; set; } = 0.5f;
+        public Vector3 center { get; set; }
 
         public override Bounds bounds
         {
@@ -125,15 +164,26 @@ namespace UnityEngine
             {
                 var s = transform.lossyScale;
                 float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
-                return new Bounds { center = transform.position, extents = new Vector3(r, r, r) };
+                return new Bounds { center = transform.TransformPoint(center), extents = new Vector3(r, r, r) };
             }
         }
     }
 
-    public class Collision
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+    }
+
+    public struct RaycastHit
+    {
+        public Collider collider;
+    }
+
+    public class Collision : Il2CppSystem.Object
     {
         public Collision() { }
-        public Collision(IntPtr pointer) { }
+        public Collision(IntPtr pointer) : base(pointer) { }
 
         public Rigidbody rigidbody { get; set; }
         public Collider collider { get; set; }

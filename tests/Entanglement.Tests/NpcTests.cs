@@ -21,7 +21,7 @@ using Object = UnityEngine.Object;
 
 namespace Entanglement.Tests
 {
-    public class NpcTests
+    public partial class NpcTests
     {
         // What Alice sends, and to whom.
         private static readonly List<(long to, byte[] data)> sent = new List<(long, byte[])>();
