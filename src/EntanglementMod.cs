@@ -61,6 +61,10 @@ namespace Entanglement
             NpcOwnerWatch.OnSceneCleanup();
             SceneNpcSync.OnSceneCleanup();
             TurretSync.OnSceneCleanup();
+            BossClawSync.OnSceneCleanup();
+            // The reps outlive the level: their proxies go back into the claw's map.
+            foreach (var remote in PlayerRepresentation.Remotes())
+                remote.Value.EnsureEnemyTarget();
             TurretSight.OnSceneCleanup();
             LargePropSync.OnSceneCleanup();
             RepCollisionGuard.OnSceneCleanup();
@@ -120,6 +124,7 @@ namespace Entanglement
             SpawnCatchUp.Tick();
             SceneNpcSync.Tick();
             TurretSync.Tick();
+            BossClawSync.Tick();
             NpcConfigSync.Tick();
             NpcOwnerWatch.Tick();
             NpcPoolGuard.Tick();

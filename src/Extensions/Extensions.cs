@@ -72,6 +72,14 @@ namespace Entanglement.Extensions
         }
 
         /// <summary>
+        /// A world position in the transform's own space, as InverseTransformPoint.
+        /// </summary>
+        public static Vector3 InverseTransformPosition(this Transform transform, Vector3 position)
+        {
+            return transform.InverseTransformPoint(position);
+        }
+
+        /// <summary>
         /// The active object a path names, or null. A spawn index and time of -1 mean the sender
         /// gave no spawn of a pool to tell copies apart by, and no sender gives one yet.
         /// </summary>

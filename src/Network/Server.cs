@@ -181,6 +181,7 @@ namespace Entanglement.Network
             userBeats.Remove(userId);
             replayedUsers.Remove(userId);
             SpawnCatchUp.OnUserLeft(userId);
+            BossClawSync.OnUserLeft(userId);
             SteamIntegration.RemoveByteId(userId);
             PlayerRepresentation.RemoveRepresentation(userId);
             TransformCollisionMessageHandler.ReleaseHolder(userId);
@@ -239,6 +240,8 @@ namespace Entanglement.Network
             TurretSync.ReplayTo(userId);
             NpcStateSync.ReplayTo(userId);
             NpcConfigSync.ReplayTo(userId);
+            BossClawSync.ReplayTo(userId);
+            Patching.MonoMatSync.ReplayTo(userId);
         }
 
         /// <summary>

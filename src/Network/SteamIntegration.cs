@@ -246,6 +246,7 @@ namespace Entanglement.Network
                 {
                     PlayerRepresentation.RemoveRepresentation(user);
                     TransformCollisionMessageHandler.ReleaseHolder(user);
+                    Objects.BossClawSync.OnUserLeft(user);
                 }
             }
             // The host makes its reps as it admits each client.

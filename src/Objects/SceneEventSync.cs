@@ -6,6 +6,7 @@ using Entanglement.Network;
 using Entanglement.Patching;
 using StressLevelZero.AI;
 using StressLevelZero.Interaction;
+using StressLevelZero.Props.Weapons;
 using UnityEngine;
 
 namespace Entanglement.Objects
@@ -236,6 +237,13 @@ namespace Entanglement.Objects
                         return NpcPending.HoldDespawn(data.arg) || ApplyNpcEvent(data.eventType, data.arg, data.objectPath);
                     case SceneEventType.NpcFizzle:
                         return ApplyNpcEvent(data.eventType, data.arg, data.objectPath);
+                    case SceneEventType.ClawBind:
+                    case SceneEventType.ClawPounce:
+                    case SceneEventType.ClawScoop:
+                    case SceneEventType.ClawMental:
+                    case SceneEventType.ClawExtend:
+                        // A bind's path carries the body count after a bar, an extension's the values.
+                        return BossClawSync.ApplyEvent(data.eventType, data.arg, ResolvePath(data.objectPath.Split('|')[0]), data.objectPath);
                 }
                 Transform target = ResolvePath(data.objectPath);
                 if (traceEnabled)
@@ -256,6 +264,9 @@ namespace Entanglement.Objects
                     case SceneEventType.ButtonPress:
                     case SceneEventType.ButtonDepress:
                         return ApplyButton(target.GetComponent<ButtonToggle>(), data.eventType == SceneEventType.ButtonPress);
+                    case SceneEventType.MonoMatInsert:
+                    case SceneEventType.MonoMatBullets:
+                        return ApplyMonoMat(data.eventType, data.arg, target.GetComponent<Control_MonoMat>());
                     case SceneEventType.KeyLock:
                     case SceneEventType.KeyUnlock:
                         var receiver = target.GetComponent<KeyReciever>();
@@ -326,6 +337,26 @@ namespace Entanglement.Objects
             {
                 applyingRemote = wasApplying;
             }
+        }
+
+        /// <summary>
+        /// Another player's magazine went into the machine: ours goes in as a copy, as its rounds are
+        /// counted by the host. A client's deposit is counted by the host, whose recount goes to all.
+        /// </summary>
+        private static bool ApplyMonoMat(SceneEventType type, ushort arg, Control_MonoMat machine)
+        {
+            if (!machine)
+                return false;
+            if (type == SceneEventType.MonoMatBullets)
+            {
+                if (Node.isServer)
+                    machine.AddBullets(arg >> 1, (arg & 1) != 0);
+                return true;
+            }
+            Magazine magazine = arg != 0 && ObjectSync.TryGetSyncable(arg, out Syncable sync) && sync ? sync.GetComponentInChildren<Magazine>(true) : null;
+            if (!MonoMatSync.ConsumeCopy(machine, magazine))
+                MonoMatSync.ConsumeNear(machine);
+            return true;
         }
 
         /// <summary>

@@ -48,6 +48,11 @@ namespace Entanglement.Objects
         public Gun _CachedGun;
 
         /// <summary>
+        /// The magazine's plug on the body, or null.
+        /// </summary>
+        public MagazinePlug _CachedPlug;
+
+        /// <summary>
         /// Made by CreateSync and not yet cleaned up.
         /// </summary>
         public bool isValid;
@@ -127,6 +132,7 @@ namespace Entanglement.Objects
             sync.rb = rb;
             sync.isValid = true;
             sync._CachedGun = rb.GetComponentInChildren<Gun>(true);
+            sync._CachedPlug = rb.GetComponentInChildren<MagazinePlug>(true);
             cache.Add(rb.gameObject, sync);
             sync.TrySetStale(ownerId);
             ObjectSync.MoveSyncable(sync, objectId);

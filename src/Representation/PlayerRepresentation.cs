@@ -366,15 +366,16 @@ namespace Entanglement.Representation
         }
 
         /// <summary>
-        /// Gives the torso the proxy NPCs target, unless it has one.
+        /// Gives the torso the proxy NPCs target, unless it has one, and maps it to the player.
         /// </summary>
         public void EnsureEnemyTarget()
         {
-            if (EnemyProxy)
-                return;
-            EnemyProxy = EnemyTorso.gameObject.AddComponent<TriggerRefProxy>();
-            EnemyProxy.triggerType = TriggerRefProxy.TriggerType.PlayerTypeTrigger;
-            EnemyProxy.targetHead = repTransforms[0];
+            if (!EnemyProxy)
+            {
+                EnemyProxy = EnemyTorso.gameObject.AddComponent<TriggerRefProxy>();
+                EnemyProxy.triggerType = TriggerRefProxy.TriggerType.PlayerTypeTrigger;
+                EnemyProxy.targetHead = repTransforms[0];
+            }
             // What an NPC targets through it is this player's to run.
             BossClawSync.RegisterProxy(EnemyProxy, playerId);
         }

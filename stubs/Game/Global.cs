@@ -1,6 +1,6 @@
 // Stand-in for the game's level objects in the global namespace: power, levers, doors, lifts, trains,
-// fuses, sockets, gates, switches, the story levels' controllers, the zombie mode's menu and the time
-// scale's clock. Their methods are the ones the mod patches or calls; where one changes something a level
+// fuses, sockets, gates, switches, the story levels' controllers, the zombie mode's menu, the time
+// scale's clock, the ammo vending machine and the flashlight. Their methods are the ones the mod patches or calls; where one changes something a level
 // reads back, it keeps it.
 using System.Collections;
 using System.Runtime.CompilerServices;
@@ -242,4 +242,39 @@ public class Control_GlobalTime : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void STEP_TIMESCALE(int step) { cur_timeScaleStep = step; }
+}
+
+/// <summary>
+/// The ammo vending machine: a magazine put in adds its rounds to the balance.
+/// </summary>
+public class Control_MonoMat : MonoBehaviour
+{
+    public int _smallBullets;
+    public int _mediumBullets;
+    public bool _opened;
+    public bool _unlocked;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void InsertMagazine(StressLevelZero.Props.Weapons.Magazine magazine)
+    {
+        AddBullets(magazine.rounds, true);
+        magazine.gameObject.SetActive(false);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddBullets(int count, bool small)
+    {
+        if (small) _smallBullets += count; else _mediumBullets += count;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GiveChange() { }
+}
+
+public class PropFlashlight : MonoBehaviour
+{
+    public bool lightOn;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SwitchLight() { lightOn = !lightOn; }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's interaction types (StressLevelZero.Interaction): the hands and the grips
-// they take hold of, the bodies grips belong to, buttons and key receivers, grips pulled from afar, and
-// the gravity gun's pull points.
+// they take hold of, the bodies grips belong to, buttons and key receivers, grips pulled from afar, the
+// gravity gun's pull points, handles pulled, the power puncher, and a magazine's plug and a gun's socket.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -104,5 +104,55 @@ namespace StressLevelZero.Interaction
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ClearPullPoints() { }
+    }
+
+    public class PullDevice : MonoBehaviour
+    {
+        public bool _isPulled;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnGripAttachedUpdate(Hand hand) { }
+    }
+
+    /// <summary>
+    /// A glove that throws what it punches along its forward.
+    /// </summary>
+    public class PowerPuncher : MonoBehaviour
+    {
+        public Vector3 forward = Vector3.forward;
+        public float _triggerStartTime;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnCollisionEnter(Collision collision) { }
+    }
+
+    public class MagazineSocket : MonoBehaviour
+    {
+    }
+
+    /// <summary>
+    /// Sits in a socket from its insert until its exit completes; nothing moves it out, so an exit
+    /// begun stays under way until completed.
+    /// </summary>
+    public class MagazinePlug : MonoBehaviour
+    {
+        public MagazineSocket _socket;
+        public bool _isExitTransition;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void InsertPlug(MagazineSocket socket)
+        {
+            _socket = socket;
+            _isExitTransition = false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void EjectPlug() { _isExitTransition = _socket; }
+
+        public void OnPlugExitComplete()
+        {
+            _socket = null;
+            _isExitTransition = false;
+        }
     }
 }

@@ -30,6 +30,7 @@ namespace StressLevelZero.Pool
         public PoolMode mode;
         public Il2CppSystem.Collections.Generic.List<Poolee> _pooledObjects = new Il2CppSystem.Collections.Generic.List<Poolee>();
         public Il2CppSystem.Collections.Generic.List<Poolee> _spawnedObjects = new Il2CppSystem.Collections.Generic.List<Poolee>();
+        public Poolee _lastSpawn;
 
         /// <summary>
         /// An idle object of the pool comes back out, else a new one is made.
@@ -57,6 +58,7 @@ namespace StressLevelZero.Pool
 
         private Poolee Place(Poolee poolee, Vector3 position, Quaternion rotation)
         {
+            _lastSpawn = poolee;
             poolee.transform.SetPositionAndRotation(position, rotation);
             poolee.timeSpawned = Time.time;
             if (!_spawnedObjects.Contains(poolee))
@@ -69,6 +71,11 @@ namespace StressLevelZero.Pool
     public static class PoolManager
     {
         public static readonly Dictionary<string, Pool> DynamicPools = new Dictionary<string, Pool>();
+
+        public static Pool GetPool(string title)
+        {
+            return DynamicPools.TryGetValue(title, out Pool pool) ? pool : null;
+        }
     }
 
     public static class PoolSpawner
@@ -80,6 +87,16 @@ namespace StressLevelZero.Pool
             var balloon = new GameObject("Balloon " + color);
             balloon.transform.SetPositionAndRotation(position, rotation);
             return balloon;
+        }
+
+        /// <summary>
+        /// A bullet of that cartridge, fired by whom the proxy stands for.
+        /// </summary>
+        public static void SpawnProjectile(Vector3 position, Quaternion rotation, Combat.BulletObject bulletObject, AI.TriggerRefProxy proxy)
+        {
+            var projectile = new GameObject("Projectile " + bulletObject.name).AddComponent<Combat.Projectile>();
+            projectile.transform.SetPositionAndRotation(position, rotation);
+            projectile._proxy = proxy;
         }
 
         public static void SpawnMuzzleFlare(Vector3 position, Quaternion rotation, MuzzleFlareType type) { }

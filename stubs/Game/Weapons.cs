@@ -1,6 +1,6 @@
 // Stand-in for the game's weapons (StressLevelZero.Props.Weapons): guns with their slides as a hand works
-// them, magazines, the slots on a body that weapons go into, the receiver that holds a slotted weapon,
-// the balloon gun, and the gravity tools with what they hold.
+// them, magazines and the ammo slots they go into, the slots on a body that weapons go into, the receiver
+// that holds a slotted weapon, the balloon gun, the spawn gun, and the gravity tools with what they hold.
 using System.Runtime.CompilerServices;
 using StressLevelZero.Interaction;
 using UnityEngine;
@@ -24,6 +24,7 @@ namespace StressLevelZero.Props.Weapons
         public Grip triggerGrip;
         public Combat.BulletObject chamberedCartridge;
         public Transform firePointTransform;
+        public MagazineSocket magazineSocket;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnFire() { chamberedCartridge = null; }
@@ -59,6 +60,21 @@ namespace StressLevelZero.Props.Weapons
 
     public class Magazine : MonoBehaviour
     {
+        public int rounds;
+    }
+
+    /// <summary>
+    /// An ammo slot: what enters it is handed on to its machine.
+    /// </summary>
+    public class AmmoReciever : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnInteractableHostEnter(InteractableHost host)
+        {
+            var magazine = host.GetComponentInParent<Magazine>();
+            var machine = GetComponentInParent<Control_MonoMat>();
+            if (magazine && machine) machine.InsertMagazine(magazine);
+        }
     }
 
     /// <summary>
@@ -138,5 +154,16 @@ namespace StressLevelZero.Props.Weapons
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnHandDetached() { }
+    }
+
+    public enum UtilityModes { SPAWN }
+
+    public class SpawnGun : MonoBehaviour
+    {
+        public Data.SpawnableObject _selectedSpawnable;
+        public UtilityModes _selectedMode;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnFire() { }
     }
 }

@@ -44,13 +44,23 @@ namespace UnityEngine
             foreach (var collider in Object.FindObjectsOfType<Collider>())
             {
                 if (count == results.Length) break;
-                Bounds b = collider.bounds;
-                var min = b.center - b.extents;
-                var max = b.center + b.extents;
-                var closest = new Vector3(Mathf.Clamp(position.x, min.x, max.x), Mathf.Clamp(position.y, min.y, max.y), Mathf.Clamp(position.z, min.z, max.z));
-                if (collider.enabled && (closest - position).sqrMagnitude <= radius * radius) results[count++] = collider;
+                if (Reaches(collider, position, radius)) results[count++] = collider;
             }
             return count;
+        }
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius)
+        {
+            return System.Array.FindAll(Object.FindObjectsOfType<Collider>(), c => Reaches(c, position, radius));
+        }
+
+        private static bool Reaches(Collider collider, Vector3 position, float radius)
+        {
+            Bounds b = collider.bounds;
+            var min = b.center - b.extents;
+            var max = b.center + b.extents;
+            var closest = new Vector3(Mathf.Clamp(position.x, min.x, max.x), Mathf.Clamp(position.y, min.y, max.y), Mathf.Clamp(position.z, min.z, max.z));
+            return collider.enabled && (closest - position).sqrMagnitude <= radius * radius;
         }
     }
 
@@ -138,6 +148,7 @@ namespace UnityEngine
         public Rigidbody rigidbody { get; set; }
         public Collider collider { get; set; }
         public Vector3 impulse { get; set; }
+        public Vector3 relativeVelocity { get; set; }
         public ContactPoint[] contacts { get; set; } = new ContactPoint[0];
         public int contactCount => contacts.Length;
         public GameObject gameObject => collider ? collider.gameObject : rigidbody ? rigidbody.gameObject : null;
@@ -149,6 +160,7 @@ namespace UnityEngine
     {
         public Vector3 point;
         public Vector3 normal;
+        public Collider thisCollider;
     }
 
     public struct JointDrive
