@@ -10,6 +10,7 @@ using Entanglement.Representation;
 using HarmonyLib;
 using StressLevelZero.Combat;
 using StressLevelZero.Interaction;
+using StressLevelZero.Props.Balloon;
 using StressLevelZero.Props.Weapons;
 using UnityEngine;
 using Xunit;
@@ -73,6 +74,9 @@ namespace Entanglement.Tests
             From(1002, BuiltInMessageType.GunShot, new GunShotMessageData { userId = 1002, bulletObject = bullet, bulletTransform = new SimplifiedTransform(muzzle, Quaternion.identity) });
             var shot = Object.FindObjectsOfType<Projectile>().Single(p => p._proxy == rep.EnemyProxy);
             Assert.True((shot.transform.position - (rep.repRoot.position + new Vector3(0.5f, 1.2f, 0.3f))).magnitude < 0.01f);
+            From(1002, BuiltInMessageType.BalloonShot, new BalloonShotMessageData { userId = 1002, balloonColor = BalloonColor.BLUE, balloonTransform = new SimplifiedTransform(muzzle, Quaternion.identity) });
+            var balloon = Object.FindObjectsOfType<Transform>().Single(t => t.name == "Balloon BLUE");
+            Assert.True((balloon.position - shot.transform.position).magnitude < 0.01f);
 
             // Alice's glove straight into Bob's torso goes to Bob alone; Bob's at her head moves it.
             var glove = new GameObject("Glove").AddComponent<PowerPuncher>();
@@ -86,7 +90,7 @@ namespace Entanglement.Tests
             From(1002, BuiltInMessageType.PowerPunch, new PowerPunchMessageData { force = new Vector3(0f, 0f, 5f), localPosition = rep.repRoot.InverseTransformPoint(head.transform.position) });
             Assert.Equal(5f, head.velocity.z - before.z, 3);
             head.velocity = before;
-            foreach (var made in new Component[] { gun, gun.firePointTransform, shot, glove, knuckles }) Object.Destroy(made.gameObject);
+            foreach (var made in new Component[] { gun, gun.firePointTransform, shot, balloon, glove, knuckles }) Object.Destroy(made.gameObject);
         }
 
         [Fact]
