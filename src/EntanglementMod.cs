@@ -7,6 +7,7 @@ using Entanglement.Network;
 using Entanglement.Representation;
 using Entanglement.Objects;
 using Entanglement.Patching;
+using Entanglement.Sync;
 using Entanglement.UI;
 
 [assembly: MelonInfo(typeof(Entanglement.EntanglementMod), "Entanglement", "2.1.0", "talrolix")]
@@ -36,12 +37,14 @@ namespace Entanglement
         {
             EntangleLogger.Log("Entanglement " + VersionString + " (" + EntanglementVersion.BuildTag + ")", ConsoleColor.Cyan);
             ChecksumTool.CalculateMod();
+            DebugLog.Initialize();
             NetworkMessageRegistry.RegisterHandlers(typeof(EntanglementMod).Assembly);
             // Patcher.Initialize's first step, until the native hooks it attaches come in.
             Compat.OptionalAssemblyPatch.AttemptPatches();
             SteamIntegration.Init();
             Client.StartClient();
             DiscordInvite.Start();
+            UpdateCheck.Start();
         }
 
         public override void OnSceneWasInitialized(int buildIndex, string sceneName)
@@ -82,6 +85,10 @@ namespace Entanglement
             SlowMoSync.OnSceneLoaded();
             SceneLoader.OnSceneWasInitialized();
             GameNotify.OnSceneWasInitialized();
+            EntanglementRadial.OnSceneWasInitialized();
+            GameRadial.OnSceneWasInitialized();
+            DownloadUI.OnSceneWasInitialized();
+            LevelChangeAnnouncer.OnSceneWasInitialized(buildIndex);
             PlayerScripts.GetPlayerScripts();
             SteamIntegration.UpdateActivity();
             NpcPoolGuard.OnSceneReady();
@@ -99,6 +106,7 @@ namespace Entanglement
 
         public override void OnUpdate()
         {
+            NetStats.BeginFrame();
             HitSource.BeginFrame();
             SteamIntegration.Tick();
             Node.activeNode?.Tick();
@@ -128,6 +136,22 @@ namespace Entanglement
             LargePropSync.Tick();
             RepCollisionGuard.Tick();
             ManipulatorSync.Tick();
+            Thunderstore.Tick();
+            UpdateCheck.Tick();
+            EntanglementRadial.Tick();
+            GameRadial.Tick();
+            DownloadUI.Update();
+            NetStats.Tick();
+        }
+
+        public override void OnFixedUpdate()
+        {
+            NetStats.MarkFixed();
+        }
+
+        public override void OnLateUpdate()
+        {
+            NetStats.MarkLateEnd();
         }
 
         public override void OnApplicationQuit()

@@ -14,7 +14,7 @@ namespace Entanglement
     /// </summary>
     public static class UpdateCheck
     {
-        private const string packageUrl = "https://thunderstore.io/api/experimental/package/talrolix/Entanglement_Redux/";
+        private static string packageUrl => Sync.SyncPrefs.ThunderstoreBase + "/api/experimental/package/talrolix/Entanglement_Redux/";
 
         private static string pendingMessage;
         private static int started;

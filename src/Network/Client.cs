@@ -30,6 +30,9 @@ namespace Entanglement.Network
 
         public void JoinLobby(CSteamID lobbyId)
         {
+            // Held while the lobby's packages or map download; the gate joins when they are in.
+            if (DownloadGate.TryDeferJoin(lobbyId))
+                return;
             BeginSteamJoin(lobbyId);
         }
 
@@ -62,6 +65,7 @@ namespace Entanglement.Network
             SendMessage(host, NetworkChannel.Reliable, NetworkMessage.CreateMessage(BuiltInMessageType.Connection, version).GetBytes());
             Compat.Playermodels.PlayermodelsPatch.Announce(true);
             PlayerRepresentation.CreateLobbyRepresentations();
+            DownloadGate.OnJoinedServer();
             string name = SteamIntegration.GetUserName(host);
             EntangleLogger.Log("[Client] Joined " + name + "'s server", ConsoleColor.Cyan);
             GameNotify.Show("Joined " + name + "'s server.", 3f);
@@ -79,6 +83,7 @@ namespace Entanglement.Network
             TransformCollisionMessageHandler.ReleaseHolder(hostId);
             hostId = 0;
             PlayerRepresentation.RemoveAllRepresentations();
+            DownloadGate.Reset();
             EntangleLogger.Log("[Client] Left the server", ConsoleColor.Cyan);
             if (notify)
                 GameNotify.Show("Disconnected.", 3f);
@@ -98,6 +103,7 @@ namespace Entanglement.Network
                     DisconnectFromServer(false);
                 }
             }
+            DownloadGate.Tick();
             base.Tick();
         }
     }

@@ -33,7 +33,10 @@ namespace Entanglement.Network
                 return null;
             NetworkMessage message = handler.CreateFrom(data);
             if (message != null)
+            {
                 message.messageType = type;
+                NetStats.CountBuilt(type, message.messageData.Length + 1);
+            }
             return message;
         }
     }

@@ -53,6 +53,7 @@ namespace Entanglement.Network
                 return;
             }
 
+            NetStats.CountRead(bytes[0]);
             var message = new NetworkMessage { messageType = bytes[0], messageData = new byte[bytes.Length - 1] };
             Buffer.BlockCopy(bytes, 1, message.messageData, 0, message.messageData.Length);
 

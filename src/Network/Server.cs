@@ -121,6 +121,12 @@ namespace Entanglement.Network
             SteamMatchmaking.SetLobbyData(lobby, TeleportKey, clientTeleport ? "1" : "0");
             SteamMatchmaking.SetLobbyData(lobby, SlowMoSync.LobbyKey, SlowMoSync.Mode.ToString());
             SteamMatchmaking.SetLobbyData(lobby, Sync.CustomMapSync.MapKey, Compat.CustomMaps.CustomMapsPatch.currentMap ?? "");
+            // The map's package, so a joiner without the map can fetch it before joining.
+            string map = Compat.CustomMaps.CustomMapsPatch.currentMap;
+            Sync.ThunderstorePackage package = default;
+            bool published = !string.IsNullOrEmpty(map) && Sync.Thunderstore.TryMatchFile(System.IO.Path.Combine(Compat.CustomMaps.CustomMapsPatch.customMapsPath, map), out package);
+            SteamMatchmaking.SetLobbyData(lobby, "map_ts", published ? package.author + "/" + package.name + "/" + package.version : "");
+            SteamMatchmaking.SetLobbyData(lobby, Sync.ModDependency.LobbyKey, Sync.ModDependency.LobbyValue());
             SteamIntegration.UpdateActivity();
         }
 
@@ -167,6 +173,7 @@ namespace Entanglement.Network
             userBeats[userId] = 0f;
             SteamIntegration.AssignByteId(userId);
             PlayerRepresentation.CreateRepresentation(userId);
+            LevelChangeAnnouncer.SendCurrent(userId);
             EntangleLogger.Log("[Server] " + name + " joined", ConsoleColor.Green);
             GameNotify.Show(name + " joined.", 3f);
         }

@@ -392,6 +392,7 @@ namespace Entanglement.Representation
             if (debugRepresentation != null)
                 return;
             debugRepresentation = new PlayerRepresentation(DummyId, "Dummy");
+            DebugLog.Apply();
             EntangleLogger.Log("[Rep] Representation Test on", ConsoleColor.DarkYellow);
         }
 
@@ -402,6 +403,7 @@ namespace Entanglement.Representation
             debugRepresentation.Delete();
             debugRepresentation = null;
             debugFrozen = false;
+            DebugLog.Apply();
             EntangleLogger.Log("[Rep] Representation Test off", ConsoleColor.DarkYellow);
         }
 

@@ -45,6 +45,7 @@ namespace Entanglement.Sync
                 || SyncPrefs.IsUserBlocked(SteamIntegration.lobbyOwnerId) || !requested.Add(map))
                 return;
             EntangleLogger.Log("[Sync] Asking the host for the map " + map);
+            DownloadGate.ExpectMap(map);
             FileTransferManager.Send(SteamIntegration.lobbyOwnerId, BuiltInMessageType.MapSyncRequest, new MapSyncRequestData { mapFileName = map });
         }
 

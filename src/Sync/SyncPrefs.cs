@@ -23,6 +23,12 @@ namespace Entanglement.Sync
         public static readonly MelonPreferences_Entry<int> maxSyncSizeKB = category.CreateEntry("maxSyncSizeKB", 100 * 1024, "Max size (KB)");
         public static readonly MelonPreferences_Entry<string> blockedUsers = category.CreateEntry("blockedUsers", "", "Blocked users",
             "Steam ids, comma separated, whose files and requests are refused.");
+        /// <summary>
+        /// The base address of Thunderstore's catalogue, package, download and update-check URLs.
+        /// </summary>
+        public static readonly MelonPreferences_Entry<string> thunderstoreUrl = category.CreateEntry("thunderstoreUrl", "https://thunderstore.io", "Thunderstore address");
+
+        public static string ThunderstoreBase => thunderstoreUrl.Value.TrimEnd('/');
 
         /// <summary>
         /// Whether the user is on the saved block list.

@@ -25,7 +25,7 @@ namespace Entanglement.Sync
         /// </summary>
         private const long MaxZipBytes = 4L * 1024 * 1024 * 1024;
         private const int DownloadTimeoutMinutes = 180;
-        private const string ApiRoot = "https://thunderstore.io/api/experimental/package/";
+        private static string ApiRoot => SyncPrefs.ThunderstoreBase + "/api/experimental/package/";
 
         /// <summary>
         /// Every field below that is shared with download and lookup threads is read and written
@@ -1287,18 +1287,19 @@ namespace Entanglement.Sync
         }
 
         /// <summary>
-        /// Only https on thunderstore.io or one of its subdomains passes. The EndsWith test needs
-        /// the leading dot, so "evilthunderstore.io" does not count as a subdomain.
+        /// Only the Thunderstore address's scheme and port on its host or one of its subdomains
+        /// pass: by default https on thunderstore.io. The EndsWith test needs the leading dot, so
+        /// "evilthunderstore.io" does not count as a subdomain.
         /// </summary>
         private static bool IsAllowedUrl(string url)
         {
-            Uri uri;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
+            Uri uri, store;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || !Uri.TryCreate(SyncPrefs.ThunderstoreBase, UriKind.Absolute, out store))
                 return false;
-            if (!string.Equals(uri.Scheme, "https", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(uri.Scheme, store.Scheme, StringComparison.OrdinalIgnoreCase) || uri.Port != store.Port)
                 return false;
             var host = uri.Host.ToLowerInvariant();
-            return host == "thunderstore.io" || host.EndsWith(".thunderstore.io");
+            return host == store.Host || host.EndsWith("." + store.Host);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Entanglement.Sync
     public static class ThunderstoreIndex
     {
         /// <summary>Every Thunderstore package, newest version each. Public listing, no auth.</summary>
-        private const string CatalogUrl = "https://thunderstore.io/c/boneworks/api/v1/package/";
+        private static string CatalogUrl => SyncPrefs.ThunderstoreBase + "/c/boneworks/api/v1/package/";
 
         /// <summary>How long a downloaded catalog is trusted before it is fetched again.</summary>
         private const double CatalogMaxAgeHours = 24.0;

@@ -52,7 +52,7 @@ namespace Entanglement.UI
             try
             {
                 GameObject rig = null;
-                if (Player.playerRig) rig = Player.playerRig.gameObject;
+                if (Data.PlayerScripts.playerRig) rig = Data.PlayerScripts.playerRig.gameObject;
                 if (!rig) rig = ModThatIsNotMod.Player.GetRigManager();
                 if (!rig) return;
 
@@ -157,10 +157,10 @@ namespace Entanglement.UI
         /// </summary>
         private static PageItem.Directions DirectionFromRegion(string region)
         {
-            if (region.EndsWith("_NE")) return PageItem.Directions.NORTH_EAST;
-            if (region.EndsWith("_NW")) return PageItem.Directions.NORTH_WEST;
-            if (region.EndsWith("_SE")) return PageItem.Directions.SOUTH_EAST;
-            if (region.EndsWith("_SW")) return PageItem.Directions.SOUTH_WEST;
+            if (region.EndsWith("_NE")) return PageItem.Directions.NORTHEAST;
+            if (region.EndsWith("_NW")) return PageItem.Directions.NORTHWEST;
+            if (region.EndsWith("_SE")) return PageItem.Directions.SOUTHEAST;
+            if (region.EndsWith("_SW")) return PageItem.Directions.SOUTHWEST;
             if (region.EndsWith("_N"))  return PageItem.Directions.NORTH;
             if (region.EndsWith("_S"))  return PageItem.Directions.SOUTH;
             if (region.EndsWith("_E"))  return PageItem.Directions.EAST;

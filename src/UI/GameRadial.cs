@@ -589,7 +589,7 @@ namespace Entanglement.UI
                 return $"Players {Entanglement.Network.Server.maxPlayers}";
 
             int players, open, max;
-            SteamIntegration.LobbyOccupancy(SteamIntegration.lobby, out max, out players, out open);
+            SteamIntegration.LobbyOccupancy(SteamIntegration.lobby, out players, out max, out open);
 
             if (SteamIntegration.isHost && Entanglement.Network.Server.isLocked)
                 return $"Players {players} (Locked)";

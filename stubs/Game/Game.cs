@@ -85,10 +85,10 @@ namespace StressLevelZero.Utilities
         };
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LoadScene(int sceneIndex)
+        public static void LoadScene(int sceneBuildIndex)
         {
-            Console.WriteLine("[Game] Loading level " + sceneIndex + ": " + sceneNames[sceneIndex]);
-            SceneManager.Replace(sceneNames[sceneIndex], sceneIndex, BuildRig);
+            Console.WriteLine("[Game] Loading level " + sceneBuildIndex + ": " + sceneNames[sceneBuildIndex]);
+            SceneManager.Replace(sceneNames[sceneBuildIndex], sceneBuildIndex, BuildRig);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -97,6 +97,15 @@ namespace StressLevelZero.Utilities
             int index = Array.IndexOf(sceneNames, sceneName);
             if (index < 0) throw new ArgumentException("No level named " + sceneName);
             LoadScene(index);
+        }
+
+        /// <summary>
+        /// The level after the current one.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void LoadNext()
+        {
+            LoadScene((SceneManager.GetActiveScene().buildIndex + 1) % sceneNames.Length);
         }
 
         /// <summary>
@@ -117,11 +126,30 @@ namespace StressLevelZero.Utilities
                 rig.physicsRig.transform.GetChild(i).gameObject.AddComponent<Rigidbody>();
             rig.physicsRig.leftHand.gameObject.AddComponent<SphereCollider>().radius = 0.05f;
             rig.physicsRig.rightHand.gameObject.AddComponent<SphereCollider>().radius = 0.05f;
+            rig.physicsRig.leftHand.palmPositionTransform = Part("Palm", rig.physicsRig.leftHand.transform, Vector3.zero).transform;
+            rig.physicsRig.rightHand.palmPositionTransform = Part("Palm", rig.physicsRig.rightHand.transform, Vector3.zero).transform;
             var ui = new GameObject("[UIRig]");
             ui.transform.SetParent(rig.transform, false);
             var playerUi = new GameObject("PLAYERUI");
             playerUi.transform.SetParent(ui.transform, false);
             playerUi.AddComponent<UI_Subtitle_Control>();
+            BuildMenu(playerUi.transform);
+        }
+
+        /// <summary>
+        /// The radial menu: a home page with the game's own items, and a slot view per direction.
+        /// </summary>
+        private static void BuildMenu(Transform playerUi)
+        {
+            var panel = new GameObject("panel_Default");
+            panel.transform.SetParent(playerUi, false);
+            var view = panel.AddComponent<UI.PageView>();
+            view.m_HomePage = new UI.Radial.Page { items = new Il2CppSystem.Collections.Generic.List<UI.Radial.PageItem>() };
+            view.m_HomePage.items.Add(new UI.Radial.PageItem("Preferences", UI.Radial.PageItem.Directions.NORTH, null));
+            view.m_HomePage.items.Add(new UI.Radial.PageItem("Utilities", UI.Radial.PageItem.Directions.NORTHWEST, null));
+            foreach (string region in new[] { "N", "NE", "E", "SE", "S", "SW", "W", "NW" })
+                Part("button_Region_" + region, panel.transform, Vector3.zero).AddComponent<UI.Radial.PageItemView>();
+            playerUi.gameObject.AddComponent<UI.Radial.PopUpMenuView>().pageView = view;
         }
 
         private static GameObject Part(string name, Transform parent, Vector3 localPosition)
@@ -136,6 +164,18 @@ namespace StressLevelZero.Utilities
 
 namespace ModThatIsNotMod
 {
+    public static class Player
+    {
+        /// <summary>
+        /// The local player's rig manager object, or null before a level has one.
+        /// </summary>
+        public static GameObject GetRigManager()
+        {
+            var rig = UnityEngine.Object.FindObjectOfType<StressLevelZero.Rig.RigManager>();
+            return rig ? rig.gameObject : null;
+        }
+    }
+
     public static class Notifications
     {
         public static void SendNotification(string text, float duration)

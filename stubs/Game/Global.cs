@@ -142,6 +142,18 @@ public class TriggerSwitch : MonoBehaviour
     public void NONCIRCUIT() { }
 }
 
+/// <summary>
+/// The level's controller: its reload and next-level calls.
+/// </summary>
+public class GameControl : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RELOADLEVEL() { StressLevelZero.Utilities.BoneworksSceneManager.LoadScene(UnityEngine.SceneManagement.SceneManager.GetActiveScene().buildIndex); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void NEXTLEVEL() { StressLevelZero.Utilities.BoneworksSceneManager.LoadNext(); }
+}
+
 public class GameControl_Museum : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -18,6 +18,11 @@ namespace StressLevelZero.Interaction
         /// </summary>
         public GameObject m_CurrentAttachedObject;
 
+        /// <summary>
+        /// The palm, where held things and the wrist's displays sit.
+        /// </summary>
+        public Transform palmPositionTransform;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void AttachObject(GameObject objectToAttach) { m_CurrentAttachedObject = objectToAttach; }
 

@@ -10,6 +10,10 @@ namespace UnhollowerBaseLib
     {
         private static Exception None(string call) { return new NotSupportedException(call + ": the stand-in has no native runtime"); }
 
+        /// <summary>
+        /// The game's heap in use; here the managed one.
+        /// </summary>
+        public static long il2cpp_gc_get_used_size() { return GC.GetTotalMemory(false); }
         public static IntPtr GetIl2CppField(IntPtr klass, string name) { throw None("GetIl2CppField"); }
         public static uint il2cpp_field_get_offset(IntPtr field) { throw None("il2cpp_field_get_offset"); }
         public static int il2cpp_class_value_size(IntPtr klass, ref uint align) { throw None("il2cpp_class_value_size"); }
@@ -43,6 +47,21 @@ namespace UnhollowerBaseLib
     }
 }
 
+namespace UnhollowerBaseLib
+{
+    /// <summary>
+    /// A game array of structs: a managed copy.
+    /// </summary>
+    public class Il2CppStructArray<T> where T : struct
+    {
+        private readonly T[] items;
+
+        public Il2CppStructArray(T[] items) { this.items = (T[])items.Clone(); }
+        public int Length => items.Length;
+        public T this[int index] { get => items[index]; set => items[index] = value; }
+    }
+}
+
 namespace UnhollowerBaseLib.Runtime
 {
     public static class UnityVersionHandler
@@ -70,6 +89,7 @@ namespace Il2CppSystem.Collections.Generic
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public void Add(T item) { items.Add(item); }
         public bool Remove(T item) { return items.Remove(item); }
+        public void RemoveAt(int index) { items.RemoveAt(index); }
         public bool Contains(T item) { return items.Contains(item); }
     }
 
@@ -88,5 +108,20 @@ namespace Il2CppSystem.Collections.Generic
             public bool MoveNext() { return inner.MoveNext(); }
             public T Current => inner.Current;
         }
+    }
+}
+
+namespace Il2CppSystem
+{
+    /// <summary>
+    /// The game's delegate type, made from a managed one.
+    /// </summary>
+    public class Action : Object
+    {
+        private readonly System.Action action;
+
+        private Action(System.Action action) { this.action = action; }
+        public static implicit operator Action(System.Action action) { return new Action(action); }
+        public void Invoke() { action(); }
     }
 }

@@ -15,6 +15,56 @@ namespace UnityEngine
         public static Color white => new Color(1f, 1f, 1f, 1f);
     }
 
+    public struct Color32
+    {
+        public byte r, g, b, a;
+
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+
+        public static implicit operator Color32(Color c)
+        {
+            return new Color32((byte)Mathf.RoundToInt(Mathf.Clamp01(c.r) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.g) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.b) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.a) * 255f));
+        }
+
+        public static Color32 Lerp(Color32 a, Color32 b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color32((byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t), (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
+        }
+    }
+
+    /// <summary>
+    /// Vertices, triangles and colours as set; nothing is drawn.
+    /// </summary>
+    public class Mesh : Object
+    {
+        public UnhollowerBaseLib.Il2CppStructArray<Vector3> vertices { get; set; }
+        public UnhollowerBaseLib.Il2CppStructArray<int> triangles { get; set; }
+        public UnhollowerBaseLib.Il2CppStructArray<Color32> colors32 { get; set; }
+
+        public void RecalculateBounds() { }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+        public Material sharedMaterial { get; set; }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
+        public bool receiveShadows { get; set; } = true;
+    }
+
+    public class Camera : Behaviour
+    {
+        /// <summary>
+        /// The camera tagged MainCamera; the stand-in has none.
+        /// </summary>
+        public static Camera main => null;
+    }
+
     public class Shader : Object
     {
         /// <summary>
@@ -43,6 +93,7 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get; set; }
 
         /// <summary>
         /// The engine answers from the shader's properties; here, from those set on the material.
@@ -131,6 +182,7 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public void Apply() { }
     }
 
     public enum HumanBodyBones
@@ -159,4 +211,10 @@ namespace UnityEngine
 
         public Transform GetBoneTransform(HumanBodyBones bone) { return null; }
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum CullMode { Off, Front, Back }
 }

@@ -38,6 +38,14 @@ namespace UnityEngine
         /// <summary>
         /// The enabled colliders whose bounds reach into the sphere, as many as results holds.
         /// </summary>
+        public static Collider[] OverlapSphere(Vector3 position, float radius)
+        {
+            var results = new UnhollowerBaseLib.Il2CppReferenceArray<Collider>(Object.FindObjectsOfType<Collider>().Length);
+            var found = new Collider[OverlapSphereNonAlloc(position, radius, results)];
+            for (int i = 0; i < found.Length; i++) found[i] = results[i];
+            return found;
+        }
+
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, UnhollowerBaseLib.Il2CppReferenceArray<Collider> results)
         {
             int count = 0;
@@ -101,6 +109,7 @@ namespace UnityEngine
         /// With no simulation there is nothing to pause.
         /// </summary>
         public void Sleep() { }
+        public bool IsSleeping() { return false; }
     }
 
     public class Collider : Component

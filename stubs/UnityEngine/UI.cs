@@ -7,6 +7,7 @@ namespace UnityEngine
     public class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
+        public int sortingOrder { get; set; }
     }
 
     /// <summary>
@@ -50,8 +51,20 @@ namespace UnityEngine.EventSystems
 
 namespace TMPro
 {
+    public enum TextAlignmentOptions { Center = 514 }
+    public enum TextOverflowModes { Overflow }
+
+    public class TMP_FontAsset : UnityEngine.Object
+    {
+    }
+
     public class TextMeshProUGUI : UnityEngine.UI.Graphic
     {
         public string text { get; set; } = "";
+        public TMP_FontAsset font { get; set; }
+        public TextAlignmentOptions alignment { get; set; }
+        public bool enableWordWrapping { get; set; } = true;
+        public TextOverflowModes overflowMode { get; set; }
+        public float fontSize { get; set; } = 36f;
     }
 }
