@@ -66,7 +66,8 @@ namespace Entanglement.Tests
         {
             Host();
             using var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
-            Assert.True(TestGame.RunUntil(() => Server.instance.connectedUsers.Contains(1002)));
+            // Bob's world replay, once he reports ready, comes before the events below.
+            Assert.True(TestGame.RunUntil(() => Server.instance.replayedUsers.Contains(1002)));
             var door = Make<SimpleDoorControl>("Door");
             var lever = Make<Control_PowerLever>("Lever");
             var garage = Make<GarageDoor_Phys_Powerable>("Garage");

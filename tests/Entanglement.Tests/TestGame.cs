@@ -14,15 +14,58 @@ namespace Entanglement.Tests
     public static class TestGame
     {
         public static readonly string Port = new Random().Next(30000, 40000).ToString();
+        /// <summary>
+        /// The Thunderstore stand-in every player is pointed at: it serves a custom map's package and
+        /// a newer version of the mod.
+        /// </summary>
+        public static readonly string Store = "http://127.0.0.1:" + new Random().Next(40000, 50000);
         public static readonly GameHost Host;
+        private static readonly Process store;
 
         static TestGame()
         {
+            string dir = NewDir();
+            Directory.CreateDirectory(dir);
+            Package(dir, "MapAuthor", "Test_Map", "1.0.0", "Test_Map.bcm");
+            Package(dir, "talrolix", "Entanglement_Redux", "9.0.0", "Entanglement.dll");
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "ThunderstoreServer.dll"), "--port", Store.Substring(17), "--dir", dir })
+                info.ArgumentList.Add(arg);
+            store = Process.Start(info);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => store.Kill();
             Environment.SetEnvironmentVariable("STEAM_STANDIN_PORT", Port);
             Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "1001");
             Environment.SetEnvironmentVariable("STEAM_STANDIN_NAME", "Alice");
+            // Alice's mod manager installed the map's package, which her lobby then lists.
+            string alice = PointAtStore(NewDir());
+            Directory.CreateDirectory(Path.Combine(alice, "Mods", "MapAuthor-Test_Map"));
+            File.WriteAllText(Path.Combine(alice, "Mods", "MapAuthor-Test_Map", "manifest.json"), "{\"name\":\"Test_Map\",\"version_number\":\"1.0.0\"}");
             Host = new GameHost();
-            Host.Start(NewDir());
+            Host.Start(alice);
+        }
+
+        private static void Package(string dir, string author, string name, string version, string file)
+        {
+            using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(dir, author + "-" + name + "-" + version + ".zip"), System.IO.Compression.ZipArchiveMode.Create))
+            {
+                using (var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
+                    writer.Write("{\"name\":\"" + name + "\",\"version_number\":\"" + version + "\"}");
+                using (var writer = new StreamWriter(zip.CreateEntry(file).Open()))
+                    writer.Write(name);
+            }
+        }
+
+        /// <summary>
+        /// Points the game folder's Thunderstore address at the stand-in.
+        /// </summary>
+        public static string PointAtStore(string dir)
+        {
+            string cfg = Path.Combine(dir, "UserData", "MelonPreferences.cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(cfg));
+            string text = File.Exists(cfg) ? File.ReadAllText(cfg) : "";
+            if (!text.Contains("[EntanglementSync]\n")) text += "[EntanglementSync]\n";
+            File.WriteAllText(cfg, text.Replace("[EntanglementSync]\n", "[EntanglementSync]\nthunderstoreUrl = \"" + Store + "\"\n"));
+            return dir;
         }
 
         public static string NewDir()
@@ -57,11 +100,14 @@ namespace Entanglement.Tests
             foreach (string arg in new[] { "--user", user, "--name", name })
                 info.ArgumentList.Add(arg);
             // A game folder of its own unless the test names one.
-            if (Array.IndexOf(extra, "--dir") < 0)
+            int dir = Array.IndexOf(extra, "--dir");
+            if (dir < 0)
             {
                 info.ArgumentList.Add("--dir");
-                info.ArgumentList.Add(NewDir());
+                info.ArgumentList.Add(PointAtStore(NewDir()));
             }
+            else
+                PointAtStore(extra[dir + 1]);
             foreach (string arg in extra)
                 info.ArgumentList.Add(arg);
             info.Environment["STEAM_STANDIN_PORT"] = Port;
@@ -92,6 +138,16 @@ namespace Entanglement.Tests
         }
 
         public bool HasExited => process.HasExited;
+
+        public override string ToString() { return string.Join("\n", lines); }
+
+        /// <summary>
+        /// A line typed on the player's standard input: a press on the menu.
+        /// </summary>
+        public void Type(string line)
+        {
+            process.StandardInput.WriteLine(line);
+        }
 
         public void Dispose()
         {
