@@ -146,7 +146,8 @@ namespace StressLevelZero.Utilities
             var view = panel.AddComponent<UI.PageView>();
             view.m_HomePage = new UI.Radial.Page { items = new Il2CppSystem.Collections.Generic.List<UI.Radial.PageItem>() };
             view.m_HomePage.items.Add(new UI.Radial.PageItem("Preferences", UI.Radial.PageItem.Directions.NORTH, null));
-            view.m_HomePage.items.Add(new UI.Radial.PageItem("Utilities", UI.Radial.PageItem.Directions.NORTHWEST, null));
+            // The game's level select, as one item that loads the next level.
+            view.m_HomePage.items.Add(new UI.Radial.PageItem("Next Level", UI.Radial.PageItem.Directions.NORTHWEST, (System.Action)LoadNext));
             foreach (string region in new[] { "N", "NE", "E", "SE", "S", "SW", "W", "NW" })
                 Part("button_Region_" + region, panel.transform, Vector3.zero).AddComponent<UI.Radial.PageItemView>();
             playerUi.gameObject.AddComponent<UI.Radial.PopUpMenuView>().pageView = view;
