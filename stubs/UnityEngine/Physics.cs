@@ -139,6 +139,7 @@ namespace UnityEngine
         /// With no simulation there is nothing to pause.
         /// </summary>
         public void Sleep() { }
+        public bool IsSleeping() { return false; }
     }
 
     public class Collider : Component

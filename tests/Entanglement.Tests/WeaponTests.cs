@@ -44,7 +44,8 @@ namespace Entanglement.Tests
             if (Server.instance == null) Server.StartServer();
             Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost && !SceneEventSync.Settling));
             var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
-            Assert.True(TestGame.RunUntil(() => PlayerRepresentation.representations.ContainsKey(1002) && SteamIntegration.GetByteId(1002) != 0));
+            Assert.True(TestGame.RunUntil(() => PlayerRepresentation.representations.ContainsKey(1002) && SteamIntegration.GetByteId(1002) != 0
+                && Server.instance.replayedUsers.Contains(1002)));
             sent.Clear();
             return bob;
         }
