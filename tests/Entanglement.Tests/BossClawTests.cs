@@ -70,9 +70,7 @@ namespace Entanglement.Tests
         [Fact]
         public void OnlyTheHostOrTheClawsRunnerSaysWhoItHasAndAHandOverWaitsItsTime()
         {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
+            TestGame.Hosting();
             var claw = Claw();
             var carol = new GameObject("Carol").AddComponent<TriggerRefProxy>();
             carol.triggerType = TriggerRefProxy.TriggerType.PlayerTypeTrigger;

@@ -11,9 +11,7 @@ namespace Entanglement.Tests
         [Fact]
         public void BobsPresenceReachesTheDiscordClientAndItsJoinTakesHimIntoAlicesLobby()
         {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
+            TestGame.Hosting();
 
             // The pipe lives in the temp folder: Bob and the Discord client share a private one.
             string temp = TestGame.NewDir(), bobDir = TestGame.NewDir();

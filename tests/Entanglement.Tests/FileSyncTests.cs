@@ -14,9 +14,7 @@ namespace Entanglement.Tests
         [Fact]
         public void BobGetsAlicesPlayerModelByteForByteAndPutsItOnHerRep()
         {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
+            TestGame.Hosting();
             var model = new byte[100000];
             new Random(1).NextBytes(model);
             Directory.CreateDirectory(PlayermodelsPatch.playerModelsPath);
@@ -44,9 +42,7 @@ namespace Entanglement.Tests
         [Fact]
         public void AnItemBobSpawnsThatAliceLacksIsFetchedFromHimLoadedAndSpawned()
         {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
+            TestGame.Hosting();
             var item = new byte[30000];
             new Random(2).NextBytes(item);
             string bobDir = TestGame.NewDir();

@@ -11,13 +11,6 @@ namespace Entanglement.Tests
 {
     public class GameModeTests
     {
-        private static void Host()
-        {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
-        }
-
         private static void From(long user, byte type, NetworkMessageData data)
         {
             NetworkMessageRegistry.Dispatch(NetworkMessage.CreateMessage(type, data).GetBytes(), user);
@@ -33,7 +26,7 @@ namespace Entanglement.Tests
         [Fact]
         public void AnotherPlayersZombieModeLoadoutDifficultyAndStartAreAppliedHereAndHoldBackNoLaterChange()
         {
-            Host();
+            TestGame.Hosting();
             var game = new GameObject("Zombie Menu").AddComponent<Zombie_GameControl>();
             game.gamePageDiffText = game.diffText = game.diffDescriptionText = game.gameObject.AddComponent<Text>();
             game.hardDesc = "Hard";
@@ -50,7 +43,7 @@ namespace Entanglement.Tests
         [Fact]
         public void EveryonesHighestRecentStepSetsTheClockUnderHostOnlyTheHostsAloneAndOffNobodys()
         {
-            Host();
+            TestGame.Hosting();
             using var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
             Assert.True(TestGame.RunUntil(() => Server.instance.connectedUsers.Contains(1002)));
             new HarmonyLib.Harmony("tests").Patch(typeof(Node).GetMethod(nameof(Node.SendMessage)),

@@ -11,9 +11,7 @@ namespace Entanglement.Tests
         [Fact]
         public void BobFollowsTheLevelAliceLoadsAndReportsReady()
         {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
+            TestGame.Hosting();
             // Nothing to download first: this is about the level.
             SteamMatchmaking.SetLobbyData(SteamIntegration.lobby, ModDependency.LobbyKey, "");
             using (var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString()))

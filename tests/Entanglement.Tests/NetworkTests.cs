@@ -7,13 +7,6 @@ namespace Entanglement.Tests
 {
     public class NetworkTests
     {
-        private static void Host()
-        {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
-        }
-
         private static Player JoinByInvite(string user, string name)
         {
             return TestGame.StartPlayer(user, name, "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
@@ -22,7 +15,7 @@ namespace Entanglement.Tests
         [Fact]
         public void AliceHostsBobFindsAndJoinsThemHeartbeatsFlowAndBobsLeavingIsSeen()
         {
-            Host();
+            TestGame.Hosting();
             using (var bob = JoinByInvite("1002", "Bob"))
             {
                 Assert.True(TestGame.RunUntil(() => Server.instance.connectedUsers.Contains(1002) && bob.Printed("[Client] Joined Alice's server")));
@@ -52,7 +45,7 @@ namespace Entanglement.Tests
         [Fact]
         public void KickedBobLeavesBannedBobIsRefusedUntilUnbannedAndStoppingDisconnectsHim()
         {
-            Host();
+            TestGame.Hosting();
             using (var bob = JoinByInvite("1002", "Bob"))
             {
                 Assert.True(TestGame.RunUntil(() => Server.instance.connectedUsers.Contains(1002)));
@@ -82,7 +75,7 @@ namespace Entanglement.Tests
         [Fact]
         public void LobbyOptionsReachTheLobbyData()
         {
-            Host();
+            TestGame.Hosting();
             Server.maxPlayers = 4;
             Server.isLocked = true;
             Server.clientTeleport = true;
@@ -109,7 +102,7 @@ namespace Entanglement.Tests
         [InlineData(2, 1, 19, true)]
         public void OnlySupportedVersionsAreAdmitted(int major, int minor, int revision, bool admitted)
         {
-            Host();
+            TestGame.Hosting();
             Server.instance.OnConnectionRequest(1999, new ConnectionMessageData
             {
                 packedVersion = (ushort)(major << 8 | minor),

@@ -10,13 +10,6 @@ namespace Entanglement.Tests
 {
     public class ObjectSyncTests
     {
-        private static void Host()
-        {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
-        }
-
         private static TransformSyncable Prop(long owner)
         {
             var rb = new GameObject("Crate").AddComponent<Rigidbody>();
@@ -38,7 +31,7 @@ namespace Entanglement.Tests
         [Fact]
         public void AlicesPropSendsItsPoseUntilItRestsAndHerCopyOfBobsIsDrivenToHisPose()
         {
-            Host();
+            TestGame.Hosting();
             using var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
             Assert.True(TestGame.RunUntil(() => Server.instance.connectedUsers.Contains(1002)));
 
@@ -63,7 +56,7 @@ namespace Entanglement.Tests
         [Fact]
         public void TheFirstHolderOwnsTheNextTakesOverTheLastKeepsItAPushTakesItOnlyWhenFreeAndADestroyEndsIt()
         {
-            Host();
+            TestGame.Hosting();
             var prop = Prop(1001);
             var queue = new TransformQueueMessageData { objectId = prop.objectId, isAdd = true };
             FromBob(BuiltInMessageType.TransformQueue, queue);
@@ -97,7 +90,7 @@ namespace Entanglement.Tests
         [Fact]
         public void AliceRunningIntoBobsLooseCrateTakesItButNotAKinematicOne()
         {
-            Host();
+            TestGame.Hosting();
             var body = PlayerScripts.playerLeftHand.GetComponent<LocalBodyContact>();
             var crate = Prop(1002);
             var still = Prop(1002);

@@ -9,13 +9,6 @@ namespace Entanglement.Tests
 {
     public class RepresentationTests
     {
-        private static void Host()
-        {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
-        }
-
         private static byte[] Pose(long user, Vector3 at)
         {
             var data = new PlayerPoseMessageData
@@ -35,7 +28,7 @@ namespace Entanglement.Tests
         [Fact]
         public void BobsRepFollowsHisPoseOnlyHisOwnAndGoesWhenHeLeaves()
         {
-            Host();
+            TestGame.Hosting();
             PlayerRepresentation rep = null;
             using (TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString()))
             {
@@ -55,7 +48,7 @@ namespace Entanglement.Tests
         [Fact]
         public void HandsDeathsAndLoadsShowOnTheRepARepeatedDeathIsIgnoredAndTeleportGoesToIt()
         {
-            Host();
+            TestGame.Hosting();
             Server.instance.OnConnectionRequest(1999, new ConnectionMessageData
             {
                 packedVersion = (ushort)(EntanglementVersion.versionMajor << 8 | EntanglementVersion.versionMinor),

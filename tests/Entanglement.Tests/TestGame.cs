@@ -68,6 +68,16 @@ namespace Entanglement.Tests
             return dir;
         }
 
+        /// <summary>
+        /// Alice hosting a lobby, started if she isn't.
+        /// </summary>
+        public static void Hosting()
+        {
+            _ = Host;
+            if (Entanglement.Network.Server.instance == null) Entanglement.Network.Server.StartServer();
+            Xunit.Assert.True(RunUntil(() => Entanglement.Network.SteamIntegration.hasLobby && Entanglement.Network.SteamIntegration.isHost));
+        }
+
         public static string NewDir()
         {
             return Path.Combine(Path.GetTempPath(), "entanglement-test-" + Guid.NewGuid().ToString("N"));

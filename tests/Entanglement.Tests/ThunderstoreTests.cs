@@ -31,9 +31,7 @@ namespace Entanglement.Tests
         [Fact]
         public void AliceAcceptsAPackageOnTheMenuThenBobsJoinWaitsUntilHeHasDownloadedIt()
         {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
+            TestGame.Hosting();
             string map = Path.Combine(CustomMapsPatch.customMapsPath, "Test_Map.bcm");
             Thunderstore.OfferPackage(0L, new ThunderstorePackage { author = "MapAuthor", name = "Test_Map", version = "1.0.0", displayName = "Test_Map" }, FileTransferCategory.CustomMap, "", "", false);
             Assert.True(TestGame.RunUntil(() => Ring().StartsWith("Download Test_Map")));
@@ -79,9 +77,7 @@ namespace Entanglement.Tests
         [Fact]
         public void TheGateHoldsJoinsAndLevelsWhileADownloadWaitsAndReleasesThemAfter()
         {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
+            TestGame.Hosting();
             CSteamID lobby = SteamIntegration.lobby;
             Assert.False(DownloadGate.TryHoldScene(2, false));
 

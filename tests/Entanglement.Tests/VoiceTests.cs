@@ -14,13 +14,6 @@ namespace Entanglement.Tests
 {
     public class VoiceTests
     {
-        private static void Host()
-        {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost));
-        }
-
         private static AudioSource Heard(PlayerRepresentation rep)
         {
             return rep.repRoot.GetComponentInChildren<AudioSource>();
@@ -29,7 +22,7 @@ namespace Entanglement.Tests
         [Fact]
         public void BobsVoiceIsPlayedFromHisRepAsHeSpokeIt()
         {
-            Host();
+            TestGame.Hosting();
             // 20 s of a ramp: each sample one more than the one before.
             string file = TestGame.NewDir() + ".pcm";
             File.WriteAllBytes(file, Enumerable.Range(0, 20 * 11025).SelectMany(i => BitConverter.GetBytes((short)i)).ToArray());
@@ -58,7 +51,7 @@ namespace Entanglement.Tests
         [Fact]
         public void MutedOrOutOfRangeIsNotPlayedGlobalIgnoresRangeVolumeScalesAndMicOffStopsCapture()
         {
-            Host();
+            TestGame.Hosting();
             Server.instance.OnConnectionRequest(1999, new ConnectionMessageData
             {
                 packedVersion = (ushort)(EntanglementVersion.versionMajor << 8 | EntanglementVersion.versionMinor),
