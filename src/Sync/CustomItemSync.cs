@@ -44,7 +44,8 @@ namespace Entanglement.Sync
         }
 
         /// <summary>
-        /// Sends the file that adds the item of that title, or says there is none to send.
+        /// Sends the file that adds the item of that title, or offers its Thunderstore package
+        /// instead, or says there is none to send.
         /// </summary>
         public static void OnItemRequested(long sender, string title)
         {
@@ -55,7 +56,8 @@ namespace Entanglement.Sync
                 return;
             }
             FileTransferManager.Send(sender, BuiltInMessageType.ItemSyncFileIncoming, new ItemSyncFileIncomingData { title = title, fileName = Path.GetFileName(path) });
-            FileTransferManager.SendFile(sender, path, FileTransferCategory.CustomItem);
+            if (!Thunderstore.TryOfferFile(sender, path, FileTransferCategory.CustomItem, title))
+                FileTransferManager.SendFile(sender, path, FileTransferCategory.CustomItem);
         }
 
         public static void OnItemUnavailable(long sender, string title)

@@ -50,12 +50,13 @@ namespace Entanglement.Sync
         }
 
         /// <summary>
-        /// Sends the map file when we have it.
+        /// Sends the map file when we have it, or offers its Thunderstore package instead.
         /// </summary>
         public static void OnMapRequested(long sender, string mapFileName)
         {
             string path = Path.Combine(CustomMapsPatch.customMapsPath, Path.GetFileName(mapFileName));
-            if (SyncPrefs.mapSyncEnabled.Value && !SyncPrefs.IsUserBlocked(sender) && File.Exists(path))
+            if (SyncPrefs.mapSyncEnabled.Value && !SyncPrefs.IsUserBlocked(sender) && File.Exists(path)
+                && !Thunderstore.TryOfferFile(sender, path, FileTransferCategory.CustomMap, ""))
                 FileTransferManager.SendFile(sender, path, FileTransferCategory.CustomMap);
         }
 

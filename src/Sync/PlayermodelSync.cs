@@ -37,12 +37,13 @@ namespace Entanglement.Sync
         }
 
         /// <summary>
-        /// Sends the model file when we have it.
+        /// Sends the model file when we have it, or offers its Thunderstore package instead.
         /// </summary>
         public static void OnModelRequested(long sender, string modelPath)
         {
             string path = Path.Combine(PlayermodelsPatch.playerModelsPath, Path.GetFileName(modelPath));
-            if (SyncPrefs.playermodelSyncEnabled.Value && !SyncPrefs.IsUserBlocked(sender) && File.Exists(path))
+            if (SyncPrefs.playermodelSyncEnabled.Value && !SyncPrefs.IsUserBlocked(sender) && File.Exists(path)
+                && !Thunderstore.TryOfferFile(sender, path, FileTransferCategory.Playermodel, ""))
                 FileTransferManager.SendFile(sender, path, FileTransferCategory.Playermodel);
         }
 

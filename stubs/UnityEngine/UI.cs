@@ -60,7 +60,21 @@ namespace TMPro
 
     public class TextMeshProUGUI : UnityEngine.UI.Graphic
     {
-        public string text { get; set; } = "";
+        private string shown = "";
+
+        /// <summary>
+        /// Printed when it changes (one line, under its parent's name), as a player would see it.
+        /// </summary>
+        public string text
+        {
+            get => shown;
+            set
+            {
+                if (value != shown)
+                    System.Console.WriteLine("[Text " + (transform.parent ? transform.parent.name : name) + "] " + value?.Replace("\n", " | "));
+                shown = value;
+            }
+        }
         public TMP_FontAsset font { get; set; }
         public TextAlignmentOptions alignment { get; set; }
         public bool enableWordWrapping { get; set; } = true;
