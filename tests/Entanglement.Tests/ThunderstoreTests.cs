@@ -52,8 +52,30 @@ namespace Entanglement.Tests
                 bob.Type("Test_Map");
                 bob.Type("Accept Thundersto...");
                 Assert.True(TestGame.RunUntil(() => bob.Printed("[Thunderstore] Finished MapAuthor/Test_Map/1.0.0") && Server.instance.connectedUsers.Contains(1002), 30));
+                // The wrist ring's label as it changed: the offer, then the download.
+                Assert.True(bob.Printed("[Text EntanglementDownloadPie] Download Test_Map") && bob.Printed("[Text EntanglementDownloadPie] Test_Map 1.0.0 | "));
                 Assert.True(bob.Printed("Entanglement Redux is out of date. Yours: 2.1.0. Latest: 9.0.0."));
             }
+        }
+
+        [Fact]
+        public void AMapAskedForThatIsAPackageIsOfferedAsThePackageInsteadOfSent()
+        {
+            TestGame.Hosting();
+            Directory.CreateDirectory(CustomMapsPatch.customMapsPath);
+            string map = Path.Combine(CustomMapsPatch.customMapsPath, "Test_Map.bcm");
+            bool made = !File.Exists(map);
+            if (made)
+                File.WriteAllText(map, "map");
+            using (var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString()))
+            {
+                Assert.True(TestGame.RunUntil(() => bob.Printed("Please accept the host's packages") || Server.instance.connectedUsers.Contains(1002), 30));
+                CustomMapSync.OnMapRequested(1002, "Test_Map.bcm");
+                Assert.True(TestGame.RunUntil(() => bob.Printed("Waiting on you to accept Test_Map.bcm.")), bob.ToString());
+                Assert.False(bob.Printed("[Sync] Receiving Test_Map.bcm"));
+            }
+            if (made)
+                File.Delete(map);
         }
 
         [Fact]
