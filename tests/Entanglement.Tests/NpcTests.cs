@@ -23,16 +23,7 @@ namespace Entanglement.Tests
 {
     public partial class NpcTests
     {
-        // What Alice sends, and to whom.
-        private static readonly List<(long to, byte[] data)> sent = new List<(long, byte[])>();
-
-        static NpcTests()
-        {
-            new Harmony("npc-tests").Patch(typeof(Node).GetMethod(nameof(Node.SendMessage)),
-                new HarmonyMethod(typeof(NpcTests).GetMethod(nameof(Sent), BindingFlags.NonPublic | BindingFlags.Static)));
-        }
-
-        private static void Sent(long userId, byte[] data) { sent.Add((userId, data)); }
+        private static List<(long to, byte[] data)> sent => TestGame.sent;
 
         private static List<byte[]> To(long user, byte type)
         {

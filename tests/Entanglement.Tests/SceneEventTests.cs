@@ -19,16 +19,7 @@ namespace Entanglement.Tests
 {
     public class SceneEventTests
     {
-        // What Alice sends, and to whom.
-        private static readonly List<(long to, byte[] data)> sent = new List<(long, byte[])>();
-
-        static SceneEventTests()
-        {
-            new Harmony("scene-event-tests").Patch(typeof(Node).GetMethod(nameof(Node.SendMessage)),
-                new HarmonyMethod(typeof(SceneEventTests).GetMethod(nameof(Sent), BindingFlags.NonPublic | BindingFlags.Static)));
-        }
-
-        private static void Sent(long userId, byte[] data) { sent.Add((userId, data)); }
+        private static List<(long to, byte[] data)> sent => TestGame.sent;
 
         private static List<(SceneEventType type, ushort arg, bool replay, string path)> Events(long to)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -22,8 +23,17 @@ namespace Entanglement.Tests
         public static readonly GameHost Host;
         private static readonly Process store;
 
+        /// <summary>
+        /// What Alice sends, and to whom.
+        /// </summary>
+        public static readonly List<(long to, byte[] data)> sent = new List<(long, byte[])>();
+
+        private static void Sent(long userId, byte[] data) { sent.Add((userId, data)); }
+
         static TestGame()
         {
+            new HarmonyLib.Harmony("tests-sent").Patch(typeof(Entanglement.Network.Node).GetMethod(nameof(Entanglement.Network.Node.SendMessage)),
+                new HarmonyLib.HarmonyMethod(typeof(TestGame).GetMethod(nameof(Sent), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)));
             string dir = NewDir();
             Directory.CreateDirectory(dir);
             Package(dir, "MapAuthor", "Test_Map", "1.0.0", "Test_Map.bcm");

@@ -20,16 +20,7 @@ namespace Entanglement.Tests
 {
     public class WeaponTests
     {
-        // What Alice sends, and to whom.
-        private static readonly List<(long to, byte[] data)> sent = new List<(long, byte[])>();
-
-        static WeaponTests()
-        {
-            new Harmony("weapon-tests").Patch(typeof(Node).GetMethod(nameof(Node.SendMessage)),
-                new HarmonyMethod(typeof(WeaponTests).GetMethod(nameof(Sent), BindingFlags.NonPublic | BindingFlags.Static)));
-        }
-
-        private static void Sent(long userId, byte[] data) { sent.Add((userId, data)); }
+        private static List<(long to, byte[] data)> sent => TestGame.sent;
 
         internal static List<byte[]> To(long user, byte type) => sent.Where(m => m.to == user && m.data[0] == type).Select(m => m.data).ToList();
 
