@@ -25,7 +25,6 @@ namespace Steamworks
             public string Name;
             public bool Registered;
             public readonly HashSet<ulong> Listed = new HashSet<ulong>();
-            public readonly HashSet<ulong> Requested = new HashSet<ulong>();
 
             // Written by a thread of its own, so a stalled process cannot block the backend.
             public readonly BlockingCollection<byte[]> Outbox = new BlockingCollection<byte[]>();
@@ -175,13 +174,6 @@ namespace Steamworks
                     });
                     break;
                 }
-                case Msg.DeleteLobbyData:
-                {
-                    ulong id = r.ReadUInt64();
-                    string key = r.ReadString();
-                    Mutate(peer, id, l => l.Data.Remove(key));
-                    break;
-                }
                 case Msg.SetLobbyJoinable:
                 {
                     ulong id = r.ReadUInt64();
@@ -221,9 +213,6 @@ namespace Steamworks
                     });
                     break;
                 }
-                case Msg.RequestLobbyData:
-                    RequestLobbyData(peer, r.ReadUInt64());
-                    break;
                 case Msg.RequestLobbyList:
                     RequestLobbyList(peer, r);
                     break;
@@ -396,21 +385,6 @@ namespace Steamworks
             peer.Send(Wire.Frame(Msg.MutationAck, w => w.Write(id)));
         }
 
-        private void RequestLobbyData(Peer peer, ulong id)
-        {
-            peer.Requested.Add(id);
-            if (lobbies.TryGetValue(id, out LobbyInfo l))
-            {
-                peer.Send(State(l));
-                peer.Send(DataUpdate(id, true));
-            }
-            else
-            {
-                peer.Send(Wire.Frame(Msg.LobbyGone, w => w.Write(id)));
-                peer.Send(DataUpdate(id, false));
-            }
-        }
-
         private void RequestLobbyList(Peer peer, BinaryReader r)
         {
             ulong call = r.ReadUInt64();
@@ -471,7 +445,7 @@ namespace Steamworks
 
         private static bool IsInterested(Peer p, LobbyInfo l)
         {
-            return l.Members.Contains(p.UserId) || p.Listed.Contains(l.Id) || p.Requested.Contains(l.Id);
+            return l.Members.Contains(p.UserId) || p.Listed.Contains(l.Id);
         }
 
         private IEnumerable<Peer> Interested(LobbyInfo l)

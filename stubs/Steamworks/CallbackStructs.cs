@@ -33,7 +33,7 @@ namespace Steamworks
     }
 
     /// <summary>
-    /// Lobby data changed, or data asked for with RequestLobbyData arrived.
+    /// Lobby data changed.
     /// </summary>
     public struct LobbyDataUpdate_t
     {
@@ -57,13 +57,5 @@ namespace Steamworks
     {
         public CSteamID m_steamIDLobby;
         public CSteamID m_steamIDFriend;
-    }
-
-    /// <summary>
-    /// A user wants a P2P session; never raised here because sessions are always open.
-    /// </summary>
-    public struct P2PSessionRequest_t
-    {
-        public CSteamID m_steamIDRemote;
     }
 }

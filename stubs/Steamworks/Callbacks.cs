@@ -92,11 +92,6 @@ namespace Steamworks
             }
         }
 
-        public bool IsActive()
-        {
-            return handle != SteamAPICall_t.Invalid;
-        }
-
         public void Cancel()
         {
             if (handle != SteamAPICall_t.Invalid)

@@ -60,15 +60,6 @@ namespace Steamworks
             return SteamClient.ReadLobby(steamIDLobby.m_SteamID, l => l.Data.TryGetValue(pchKey, out string value) ? value : "", "");
         }
 
-        public static bool DeleteLobbyData(CSteamID steamIDLobby, string pchKey)
-        {
-            if (pchKey == null)
-            {
-                return false;
-            }
-            return SteamClient.MutateLobby(steamIDLobby.m_SteamID, Msg.DeleteLobbyData, w => w.Write(pchKey), l => l.Data.Remove(pchKey));
-        }
-
         public static bool SetLobbyJoinable(CSteamID steamIDLobby, bool bLobbyJoinable)
         {
             return SteamClient.MutateLobby(steamIDLobby.m_SteamID, Msg.SetLobbyJoinable, w => w.Write(bLobbyJoinable), l => l.Joinable = bLobbyJoinable);
@@ -111,18 +102,6 @@ namespace Steamworks
         public static CSteamID GetLobbyOwner(CSteamID steamIDLobby)
         {
             return new CSteamID(SteamClient.ReadLobby(steamIDLobby.m_SteamID, l => l.Owner, 0UL));
-        }
-
-        /// <summary>
-        /// Raises LobbyDataUpdate_t once the cache holds the lobby (m_bSuccess 0 if it does not exist).
-        /// </summary>
-        public static bool RequestLobbyData(CSteamID steamIDLobby)
-        {
-            if (!steamIDLobby.IsValid())
-            {
-                return false;
-            }
-            return SteamClient.SendToBackend(Wire.Frame(Msg.RequestLobbyData, w => w.Write(steamIDLobby.m_SteamID)));
         }
 
         public static void AddRequestLobbyListStringFilter(string pchKeyToMatch, string pchValueToMatch, ELobbyComparison eComparisonType)

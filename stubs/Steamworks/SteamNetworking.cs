@@ -57,16 +57,5 @@ namespace Steamworks
             psteamIDRemote = new CSteamID(packet.From);
             return true;
         }
-
-        // Sessions are always open here.
-        public static bool AcceptP2PSessionWithUser(CSteamID steamIDRemote)
-        {
-            return true;
-        }
-
-        public static bool CloseP2PSessionWithUser(CSteamID steamIDRemote)
-        {
-            return true;
-        }
     }
 }

@@ -17,11 +17,9 @@ namespace Steamworks
         JoinLobby,
         LeaveLobby,
         SetLobbyData,
-        DeleteLobbyData,
         SetLobbyJoinable,
         SetLobbyType,
         SetLobbyMemberLimit,
-        RequestLobbyData,
         RequestLobbyList,
         SendP2P,
 

@@ -49,11 +49,7 @@ namespace Entanglement.Tests
         public void HandsDeathsAndLoadsShowOnTheRepARepeatedDeathIsIgnoredAndTeleportGoesToIt()
         {
             TestGame.Hosting();
-            Server.instance.OnConnectionRequest(1999, new ConnectionMessageData
-            {
-                packedVersion = (ushort)(EntanglementVersion.versionMajor << 8 | EntanglementVersion.versionMinor),
-                revision = EntanglementVersion.protocolRevision
-            });
+            TestGame.AdmitStandIn(1999);
             PlayerRepresentation rep = PlayerRepresentation.representations[1999];
             Assert.Equal("That player can't be reached right now.", Server.TeleportTo(1999));
             NetworkMessageRegistry.Dispatch(Pose(1999, new Vector3(3f, 0f, 4f)), 1999);

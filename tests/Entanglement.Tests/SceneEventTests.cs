@@ -1,12 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using Entanglement.Data;
 using Entanglement.Network;
 using Entanglement.Objects;
 using Entanglement.Patching;
-using HarmonyLib;
 using StressLevelZero.Environment;
 using StressLevelZero.Interaction;
 using StressLevelZero.Props.Weapons;

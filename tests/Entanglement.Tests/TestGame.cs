@@ -88,6 +88,18 @@ namespace Entanglement.Tests
             Xunit.Assert.True(RunUntil(() => Entanglement.Network.SteamIntegration.hasLobby && Entanglement.Network.SteamIntegration.isHost));
         }
 
+        /// <summary>
+        /// A player of our version admitted to Alice's lobby with no process behind it.
+        /// </summary>
+        public static void AdmitStandIn(long userId)
+        {
+            Entanglement.Network.Server.instance.OnConnectionRequest(userId, new Entanglement.Network.ConnectionMessageData
+            {
+                packedVersion = (ushort)(EntanglementVersion.versionMajor << 8 | EntanglementVersion.versionMinor),
+                revision = EntanglementVersion.protocolRevision
+            });
+        }
+
         public static string NewDir()
         {
             return Path.Combine(Path.GetTempPath(), "entanglement-test-" + Guid.NewGuid().ToString("N"));

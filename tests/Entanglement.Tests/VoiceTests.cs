@@ -52,11 +52,7 @@ namespace Entanglement.Tests
         public void MutedOrOutOfRangeIsNotPlayedGlobalIgnoresRangeVolumeScalesAndMicOffStopsCapture()
         {
             TestGame.Hosting();
-            Server.instance.OnConnectionRequest(1999, new ConnectionMessageData
-            {
-                packedVersion = (ushort)(EntanglementVersion.versionMajor << 8 | EntanglementVersion.versionMinor),
-                revision = EntanglementVersion.protocolRevision
-            });
+            TestGame.AdmitStandIn(1999);
             PlayerRepresentation rep = PlayerRepresentation.representations[1999];
             Vector3 near = PlayerScripts.playerHead.position + Vector3.forward * 25f, far = near + Vector3.forward * 10f;
             try

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using Entanglement.Data;
 using Entanglement.Network;
 using Entanglement.Objects;
 using Entanglement.Representation;
-using HarmonyLib;
 using StressLevelZero.Combat;
 using StressLevelZero.Interaction;
 using StressLevelZero.Props.Balloon;
