@@ -58,6 +58,7 @@ namespace Host
         public void Quit()
         {
             Mod.OnApplicationQuit();
+            MelonPreferences.Save();
         }
     }
 }
