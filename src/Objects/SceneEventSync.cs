@@ -253,7 +253,7 @@ namespace Entanglement.Objects
                     return true;
                 if (!target)
                     return false;
-                if (GarageDoorSync.Apply(data.eventType, target) || BreakSync.Apply(data.eventType, data.arg, target, data.replay))
+                if (GarageDoorSync.Apply(data.eventType, target, data.arg) || BreakSync.Apply(data.eventType, data.arg, target, data.replay))
                     return true;
                 switch (data.eventType)
                 {

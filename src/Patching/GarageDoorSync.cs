@@ -53,7 +53,7 @@ namespace Entanglement.Patching
             return (GarageDoorControl.Direction)(raw - 1);
         }
 
-        public static bool Apply(SceneEventType type, UnityEngine.Transform target = null)
+        public static bool Apply(SceneEventType type, UnityEngine.Transform target = null, ushort arg = 0)
         {
             switch (type)
             {
@@ -61,8 +61,19 @@ namespace Entanglement.Patching
                 case SceneEventType.GarageDoorDown:
                 case SceneEventType.GarageDoorStop:
                 case SceneEventType.GarageDoorUse:
-                    // These are recognised but not replayed here; true only marks them as garage
-                    // door events.
+                    var buttons = target != null ? target.GetComponent<GarageDoorPowerable>() : null;
+                    var control = target != null ? target.GetComponent<GarageDoorControl>() : null;
+                    // Set around the press so the postfixes do not rebroadcast it.
+                    isRemote = true;
+                    try
+                    {
+                        if (type == SceneEventType.GarageDoorUse && control != null) control.UseGarageDoor(UnpackDirection(arg));
+                        else if (type == SceneEventType.GarageDoorUp && buttons != null) buttons.UpGargeDoorBttn();
+                        else if (type == SceneEventType.GarageDoorDown && buttons != null) buttons.DownGarageDoorBttn();
+                        else if (type == SceneEventType.GarageDoorStop && buttons != null) buttons.StopGarageDoorBttn();
+                    }
+                    catch (System.Exception e) { EntangleLogger.Debug("[GarageDoor] " + type + " failed: " + e.Message); }
+                    finally { isRemote = false; }
                     return true;
 
                 case SceneEventType.GarageDoorToggle:

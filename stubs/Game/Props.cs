@@ -115,21 +115,27 @@ namespace StressLevelZero.Props.Interactables
 {
     public class GarageDoorPowerable : MonoBehaviour
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void UpGargeDoorBttn() { }
+        /// <summary>Where the buttons last sent the door.</summary>
+        public GarageDoorControl.Direction moving = GarageDoorControl.Direction.None;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DownGarageDoorBttn() { }
+        public void UpGargeDoorBttn() { moving = GarageDoorControl.Direction.Up; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void StopGarageDoorBttn() { }
+        public void DownGarageDoorBttn() { moving = GarageDoorControl.Direction.Down; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StopGarageDoorBttn() { moving = GarageDoorControl.Direction.None; }
     }
 
     public class GarageDoorControl : MonoBehaviour
     {
         public enum Direction { None = -1, Up, Down }
 
+        /// <summary>Where the door was last sent.</summary>
+        public Direction moving = Direction.None;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void UseGarageDoor(Direction activateDir) { }
+        public void UseGarageDoor(Direction activateDir) { moving = activateDir; }
     }
 }

@@ -7,6 +7,7 @@ using Entanglement.Objects;
 using Entanglement.Patching;
 using StressLevelZero.Environment;
 using StressLevelZero.Interaction;
+using StressLevelZero.Props.Interactables;
 using StressLevelZero.Props.Weapons;
 using StressLevelZero.VRMK;
 using StressLevelZero.Zones;
@@ -60,6 +61,8 @@ namespace Entanglement.Tests
             var door = Make<SimpleDoorControl>("Door");
             var lever = Make<Control_PowerLever>("Lever");
             var garage = Make<GarageDoor_Phys_Powerable>("Garage");
+            var garageButtons = Make<GarageDoorPowerable>("GarageButtons");
+            var garageControl = Make<GarageDoorControl>("GarageControl");
             var key = Make<KeyReciever>("KeySlot");
             var power = Make<Powerable_Joint>("Power");
             var button = Make<ButtonToggle>("Button");
@@ -76,6 +79,8 @@ namespace Entanglement.Tests
             FromBob(SceneEventType.SimpleDoorOpen, 1, "Door");
             FromBob(SceneEventType.LeverOnOff, 1, "Lever");
             FromBob(SceneEventType.GarageDoorToggle, 0, "Garage");
+            FromBob(SceneEventType.GarageDoorUp, 0, "GarageButtons");
+            FromBob(SceneEventType.GarageDoorUse, GarageDoorSync.PackDirection(GarageDoorControl.Direction.Down), "GarageControl");
             FromBob(SceneEventType.KeyLock, 0, "KeySlot");
             // Bob's press toggled his power as well, and both reach Alice: hers toggles once.
             FromBob(SceneEventType.ButtonPress, 0, "Button");
@@ -84,6 +89,7 @@ namespace Entanglement.Tests
             Assert.True(button._isPressed);
             FromBob(SceneEventType.ButtonDepress, 0, "Button");
             Assert.True(door.isOpen && lever.isOn && garage.hasVoltage && key.locked && power.isOn);
+            Assert.Equal((GarageDoorControl.Direction.Up, GarageDoorControl.Direction.Down), (garageButtons.moving, garageControl.moving));
             Assert.Equal((1, 1), (presses, releases));
             Assert.Empty(Events(1002));
 
