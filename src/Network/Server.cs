@@ -243,7 +243,8 @@ namespace Entanglement.Network
         {
             replayedUsers.Add(userId);
             SceneEventSync.ReplayTo(userId);
-            // The spawns follow from SpawnCatchUp, with their configs and deaths.
+            // The spawns go now, with their configs and deaths, so the NPC states below find them.
+            SpawnCatchUp.Tick(true);
             TurretSync.ReplayTo(userId);
             NpcStateSync.ReplayTo(userId);
             NpcConfigSync.ReplayTo(userId);

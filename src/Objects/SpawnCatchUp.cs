@@ -246,7 +246,7 @@ namespace Entanglement.Objects
 
     // ---------------------------------------------------------------- detection
 
-    public static void Tick()
+    public static void Tick(bool force = false)
     {
       if (!SteamIntegration.hasLobby || Server.instance == null) return;
 
@@ -256,7 +256,7 @@ namespace Entanglement.Objects
       SendHeldRespawns();
 
       float now = Time.realtimeSinceStartup;
-      if (now < nextCheck) return;
+      if (now < nextCheck && !force) return;
       nextCheck = now + CheckInterval;
 
       // Catch-up goes only to users in replayedUsers; other connected users are reached only

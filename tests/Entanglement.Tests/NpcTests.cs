@@ -212,12 +212,15 @@ namespace Entanglement.Tests
         public void APlayerWhoComesLaterIsSentTheNpcsThatAreUpWithTheirState()
         {
             Host();
-            var npc = Spawned(PooledNpc("LateFord", out _));
+            var npc = Spawned(PooledNpc("LateFord", out var brain));
+            brain.behaviour.health.cur_hp = 6f;
             sent.Clear();
             From(1003, BuiltInMessageType.ClientReady, new EmptyMessageData());
-            var state = To(1003, BuiltInMessageType.NpcState).Single(s => BitConverter.ToUInt16(s, 1) == npc.id);
-            Assert.Equal(10f, BitConverter.ToSingle(state, 3));
-            Assert.True(TestGame.RunUntil(() => To(1003, BuiltInMessageType.SpawnClient).Any(s => BitConverter.ToUInt16(s, 2) == npc.id), 3));
+            var toLate = sent.Where(m => m.to == 1003).Select(m => m.data).ToList();
+            int state = toLate.FindIndex(s => s[0] == BuiltInMessageType.NpcState && BitConverter.ToUInt16(s, 1) == npc.id);
+            Assert.Equal(6f, BitConverter.ToSingle(toLate[state], 3));
+            // The spawn goes first, or the client drops the state of an NPC it doesn't have.
+            Assert.InRange(toLate.FindIndex(s => s[0] == BuiltInMessageType.SpawnClient && BitConverter.ToUInt16(s, 2) == npc.id), 0, state - 1);
             Object.Destroy(npc.gameObject);
         }
 
