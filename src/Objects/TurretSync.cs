@@ -405,14 +405,15 @@ namespace Entanglement.Objects {
             }
         }
 
-        /// Makes sure the host has its own sync for the turret.
+        /// Makes sure the turret has a sync: the host its own, a client one on the ids the host gave its bodies.
         public static void EnsureRegistered(EnemyTurret turret) {
-            if (!SteamIntegration.hasLobby || !Node.isServer || !turret) return;
+            if (!SteamIntegration.hasLobby || !turret) return;
             try {
                 var go = ResolveTurretRoot(turret);
                 // The cast to bool means only a poolee that still exists counts as already synced.
                 if (go == null || PooleeSyncable._Cache.Get(go)) return;   // Already synced
-                registered.Add(go.GetInstanceID());
+                // A client leaves it to CoRegister, which switches the AI off.
+                if (Node.isServer) registered.Add(go.GetInstanceID());
                 EnsureHostSync(go);
             } catch {}
         }
@@ -455,8 +456,9 @@ namespace Entanglement.Objects {
                     return;
                 }
             }
+            // Only the host hands out ids.
             var bodies = root.GetComponentsInChildren<Rigidbody>(true);
-            if (bodies == null || bodies.Length == 0) return;
+            if (bodies == null || bodies.Length == 0 || !Node.isServer) return;
             ushort first = ObjectSync.GetNextObjectIdBlock(bodies.Length);
             // When some bodies were skipped, ids in the block go unused but the numbering stays
             // the same.

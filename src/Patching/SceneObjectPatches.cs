@@ -146,12 +146,10 @@ namespace Entanglement.Patching
                 // it.
                 if (owned == null || owned.id == 0)
                 {
-                    // The host registers the turret to give it an id.
-                    if (Node.isServer)
-                    {
-                        TurretSync.EnsureRegistered(turret);
-                        owned = SceneEventSync.FindPooleeSyncable(turret.transform);
-                    }
+                    // The host registers the turret to give it an id; a client's copy takes the ids
+                    // the host gave its bodies.
+                    TurretSync.EnsureRegistered(turret);
+                    owned = SceneEventSync.FindPooleeSyncable(turret.transform);
                 }
                 if (owned == null || owned.id == 0)
                 {

@@ -195,6 +195,21 @@ namespace Entanglement.Tests
             Assert.Contains((SceneEventType.TurretState, (ushort)EnemyTurret.TurretStates.Detected, "Turret9"), Events(1002));
             From(1002, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.TurretKill, objectPath = "Turret9" });
             Assert.Equal(EnemyTurret.TurretStates.Dead, turret.state);
+            // Bob's copy of a level turret, its body given an id by the host's create: his kill of it is sent.
+            var copy = new GameObject("TurretB").AddComponent<EnemyTurret>();
+            new GameObject("Head").AddComponent<Rigidbody>().transform.SetParent(copy.transform, false);
+            var server = Server.instance;
+            (Server.instance, Node.isServer) = (null, false);
+            try
+            {
+                From(1001, BuiltInMessageType.TransformCreate, new TransformCreateMessageData { ownerId = 1001, objectId = (ushort)(ObjectSync.lastId + 1), objectPath = "TurretB/Head", enqueueOwner = false });
+                copy.Kill();
+            }
+            finally
+            {
+                (Server.instance, Node.isServer) = (server, true);
+            }
+            Assert.Contains((SceneEventType.TurretKill, (ushort)0, "TurretB"), Events(1002));
 
             var mine = new GameObject("Box9").AddComponent<ObjectDestructable>();
             mine.transform.position = new Vector3(2f, 0f, 0f);
@@ -206,6 +221,7 @@ namespace Entanglement.Tests
             Assert.True(theirs._isDead);
             Assert.Empty(Events(1002));
             Object.Destroy(turret.gameObject);
+            Object.Destroy(copy.gameObject);
         }
 
         [Fact]
