@@ -195,6 +195,21 @@ namespace Entanglement.Tests
             Assert.Contains((SceneEventType.TurretState, (ushort)EnemyTurret.TurretStates.Detected, "Turret9"), Events(1002));
             From(1002, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.TurretKill, objectPath = "Turret9" });
             Assert.Equal(EnemyTurret.TurretStates.Dead, turret.state);
+            // Bob's copy of a level turret, its body given an id by the host's create: his kill of it is sent.
+            var copy = new GameObject("TurretB").AddComponent<EnemyTurret>();
+            new GameObject("Head").AddComponent<Rigidbody>().transform.SetParent(copy.transform, false);
+            var server = Server.instance;
+            (Server.instance, Node.isServer) = (null, false);
+            try
+            {
+                From(1001, BuiltInMessageType.TransformCreate, new TransformCreateMessageData { ownerId = 1001, objectId = (ushort)(ObjectSync.lastId + 1), objectPath = "TurretB/Head", enqueueOwner = false });
+                copy.Kill();
+            }
+            finally
+            {
+                (Server.instance, Node.isServer) = (server, true);
+            }
+            Assert.Contains((SceneEventType.TurretKill, (ushort)0, "TurretB"), Events(1002));
 
             var mine = new GameObject("Box9").AddComponent<ObjectDestructable>();
             mine.transform.position = new Vector3(2f, 0f, 0f);
@@ -206,18 +221,22 @@ namespace Entanglement.Tests
             Assert.True(theirs._isDead);
             Assert.Empty(Events(1002));
             Object.Destroy(turret.gameObject);
+            Object.Destroy(copy.gameObject);
         }
 
         [Fact]
         public void APlayerWhoComesLaterIsSentTheNpcsThatAreUpWithTheirState()
         {
             Host();
-            var npc = Spawned(PooledNpc("LateFord", out _));
+            var npc = Spawned(PooledNpc("LateFord", out var brain));
+            brain.behaviour.health.cur_hp = 6f;
             sent.Clear();
             From(1003, BuiltInMessageType.ClientReady, new EmptyMessageData());
-            var state = To(1003, BuiltInMessageType.NpcState).Single(s => BitConverter.ToUInt16(s, 1) == npc.id);
-            Assert.Equal(10f, BitConverter.ToSingle(state, 3));
-            Assert.True(TestGame.RunUntil(() => To(1003, BuiltInMessageType.SpawnClient).Any(s => BitConverter.ToUInt16(s, 2) == npc.id), 3));
+            var toLate = sent.Where(m => m.to == 1003).Select(m => m.data).ToList();
+            int state = toLate.FindIndex(s => s[0] == BuiltInMessageType.NpcState && BitConverter.ToUInt16(s, 1) == npc.id);
+            Assert.Equal(6f, BitConverter.ToSingle(toLate[state], 3));
+            // The spawn goes first, or the client drops the state of an NPC it doesn't have.
+            Assert.InRange(toLate.FindIndex(s => s[0] == BuiltInMessageType.SpawnClient && BitConverter.ToUInt16(s, 2) == npc.id), 0, state - 1);
             Object.Destroy(npc.gameObject);
         }
 
