@@ -205,8 +205,10 @@ namespace Entanglement.Patching
                 yield break;
 
             // A client asks for the spawn at the local copy's pose and then hides its copy. The
-            // server keeps its own spawn.
-            if (!Node.isServer)
+            // server keeps its own spawn and sends it to everyone with its ids.
+            if (Node.isServer)
+                InstantiatePatch.RegisterHostSpawn(spawn.gameObject);
+            else
             {
                 var trans = spawn.transform;
                 var pos = trans.position;
