@@ -12,6 +12,7 @@ using StressLevelZero.Combat;
 using StressLevelZero.Data;
 using StressLevelZero.Pool;
 using StressLevelZero.Props;
+using StressLevelZero.Props.Weapons;
 using StressLevelZero.Zones;
 using UnityEngine;
 using Xunit;
@@ -149,23 +150,50 @@ namespace Entanglement.Tests
             Object.Destroy(npc.gameObject);
         }
 
+        // A pool of that title that makes crates, and the spawnable that names it.
+        private static Pool CratePool(string title, out SpawnableObject spawnable)
+        {
+            var prefab = new GameObject(title);
+            prefab.AddComponent<Rigidbody>();
+            prefab.SetActive(false);
+            var pool = new GameObject("Pool " + title).AddComponent<Pool>();
+            pool.Prefab = prefab;
+            PoolManager.DynamicPools[title] = pool;
+            spawnable = new SpawnableObject { title = title, prefab = prefab };
+            return pool;
+        }
+
         [Fact]
         public void BobsSpawnGunRequestIsSpawnedByAliceAndSentToHim()
         {
             using var bob = Bob();
-            var prefab = new GameObject("GunCrate");
-            prefab.AddComponent<Rigidbody>();
-            prefab.SetActive(false);
-            var pool = new GameObject("Pool GunCrate").AddComponent<Pool>();
-            pool.Prefab = prefab;
-            PoolManager.DynamicPools["GunCrate"] = pool;
-            new SpawnableObject { title = "GunCrate", prefab = prefab };
+            var pool = CratePool("GunCrate", out _);
             From(1002, BuiltInMessageType.SpawnRequest, new SpawnRequestMessageData { title = "GunCrate", transform = new SimplifiedTransform(Vector3.one, Quaternion.identity) });
             Assert.True(TestGame.RunUntil(() => To(1002, BuiltInMessageType.SpawnClient).Any(), 2));
             var crate = PooleeSyncable._Cache.Get(pool._spawnedObjects[0].gameObject);
             Assert.Equal((Vector3.one, crate.id), (crate.transform.position, BitConverter.ToUInt16(To(1002, BuiltInMessageType.SpawnClient).Single(), 2)));
             Assert.True(crate.transforms[0].IsOwner());
             Object.Destroy(crate.gameObject);
+        }
+
+        [Fact]
+        public void AlicesSpawnGunSpawnReachesBobWithHerIdsAndStaysWithHer()
+        {
+            using var bob = Bob();
+            var pool = CratePool("HostCrate", out var spawnable);
+            var gun = new GameObject("SpawnGun").AddComponent<SpawnGun>();
+            gun._selectedSpawnable = spawnable;
+            gun._selectedMode = UtilityModes.SPAWN;
+            // The game spawns from the pool as the gun fires.
+            var crate = pool.Spawn(Vector3.one, Quaternion.identity);
+            gun.OnFire();
+            Assert.True(TestGame.RunUntil(() => To(1002, BuiltInMessageType.SpawnClient).Any(), 2));
+            var spawn = To(1002, BuiltInMessageType.SpawnClient).Single();
+            var sync = PooleeSyncable._Cache.Get(crate.gameObject);
+            Assert.Equal((sync.id, "HostCrate"), (BitConverter.ToUInt16(spawn, 2), Encoding.UTF8.GetString(spawn, 23, spawn.Length - 23)));
+            Assert.True(crate.gameObject.activeSelf && sync.transforms[0].IsOwner());
+            Object.Destroy(crate.gameObject);
+            Object.Destroy(gun.gameObject);
         }
 
         [Fact]
