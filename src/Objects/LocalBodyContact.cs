@@ -7,7 +7,7 @@ namespace Entanglement.Objects
 {
     /// <summary>
     /// Put on each body part of the local rig. Collisions with loose non-kinematic bodies are
-    /// passed to ObjectSync while in a lobby.
+    /// passed to ObjectSync while in a lobby, and strikes on NPC bones to the NPC's runner.
     /// </summary>
     [RegisterTypeInIl2Cpp]
     public class LocalBodyContact : MonoBehaviour
@@ -21,7 +21,11 @@ namespace Entanglement.Objects
                 if (!SteamIntegration.hasLobby) return;
                 Rigidbody rb = collision.rigidbody;
                 if (!rb || rb.isKinematic) return;
-                ObjectSync.OnBodyContact(rb);
+                // An NPC's bone is struck, not taken: the strike goes to whoever runs the NPC.
+                if (PooleeSyncable.IsNpcBody(rb.transform))
+                    PooleeSyncable.ReportLocalHit(collision, collision.impulse.magnitude, transform.position);
+                else
+                    ObjectSync.OnBodyContact(rb);
             }
             catch { }
         }
