@@ -150,6 +150,25 @@ namespace Entanglement.Tests
         }
 
         [Fact]
+        public void AlicesBodyStrikingAnNpcBobRunsIsSentToHimAndTakesNoBone()
+        {
+            using var bob = Bob();
+            var npc = Spawned(PooledNpc("StrikeFord", out var brain));
+            From(1002, BuiltInMessageType.NpcOwner, new NpcOwnerMessageData { spawnId = npc.id, owner = 1002, proposal = true });
+            sent.Clear();
+            var body = PlayerScripts.playerLeftHand.GetComponent<LocalBodyContact>();
+            body.OnCollisionEnter(new Collision { rigidbody = npc.transforms[1].rb, impulse = new Vector3(0f, 0f, 6f) });
+            var hit = To(1002, BuiltInMessageType.NpcHit).Single();
+            Assert.Equal((npc.id, 1001L, (short)1, 6f), (BitConverter.ToUInt16(hit, 1), BitConverter.ToInt64(hit, 3), BitConverter.ToInt16(hit, 12), BitConverter.ToSingle(hit, 14)));
+            Assert.All(npc.transforms, t => Assert.Equal(1002, t.staleOwner));
+            Assert.Empty(To(1002, BuiltInMessageType.SyncOwner));
+            // Bob's copy has no NPC of its own, so his health echo of the strike is played as he sends it.
+            From(1002, BuiltInMessageType.NpcHealth, new NpcHealthMessageData { spawnId = npc.id, value = 10f - BitConverter.ToSingle(hit, 14) });
+            Assert.Equal(4f, brain.behaviour.health.cur_hp);
+            Object.Destroy(npc.gameObject);
+        }
+
+        [Fact]
         public void BobsSpawnGunRequestIsSpawnedByAliceAndSentToHim()
         {
             using var bob = Bob();
