@@ -16,7 +16,7 @@ namespace Entanglement.Tests
     {
         private static (SceneEventType type, ushort arg)[] ClawEvents(long user)
         {
-            return WeaponTests.To(user, BuiltInMessageType.SceneEvent).Where(d => Encoding.UTF8.GetString(d, 7, d.Length - 7).StartsWith("BossClaw"))
+            return TestGame.To(user, BuiltInMessageType.SceneEvent).Where(d => Encoding.UTF8.GetString(d, 7, d.Length - 7).StartsWith("BossClaw"))
                 .Select(d => ((SceneEventType)d[1], BitConverter.ToUInt16(d, 2))).ToArray();
         }
 
@@ -55,13 +55,13 @@ namespace Entanglement.Tests
             // Bob is grabbed: he runs the claw now, and Alice's follows what he sends.
             claw._activeTarget = PlayerRepresentation.representations[1002].EnemyProxy;
             Assert.True(TestGame.RunUntil(() => BossClawSync.Owner == 1002 && !claw.enabled, 2));
-            Assert.Equal(1002, BitConverter.ToInt64(Assert.Single(WeaponTests.To(1002, BuiltInMessageType.ClawTarget)), 1));
-            WeaponTests.From(1002, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.ClawMental, arg = 2, objectPath = "BossClaw" });
-            WeaponTests.From(1002, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.ClawExtend, objectPath = "BossClaw|1.5,2" });
+            Assert.Equal(1002, BitConverter.ToInt64(Assert.Single(TestGame.To(1002, BuiltInMessageType.ClawTarget)), 1));
+            TestGame.From(1002, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.ClawMental, arg = 2, objectPath = "BossClaw" });
+            TestGame.From(1002, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.ClawExtend, objectPath = "BossClaw|1.5,2" });
             Assert.Equal((BossClawAi.MentalState.Unloading, 1.5f), (claw._mentalState, claw._curExtension));
 
-            WeaponTests.From(1003, BuiltInMessageType.ClientReady, new EmptyMessageData());
-            Assert.Equal(new byte[] { BuiltInMessageType.ClawTarget, 0xEA, 3, 0, 0, 0, 0, 0, 0, 1 }, Assert.Single(WeaponTests.To(1003, BuiltInMessageType.ClawTarget)));
+            TestGame.From(1003, BuiltInMessageType.ClientReady, new EmptyMessageData());
+            Assert.Equal(new byte[] { BuiltInMessageType.ClawTarget, 0xEA, 3, 0, 0, 0, 0, 0, 0, 1 }, Assert.Single(TestGame.To(1003, BuiltInMessageType.ClawTarget)));
             Assert.Equal(new[] { SceneEventType.ClawBind, SceneEventType.ClawMental, SceneEventType.ClawPounce }, ClawEvents(1003).Select(e => e.type));
             Assert.Equal(2, ClawEvents(1003)[1].arg);
             Done(claw);
@@ -81,9 +81,9 @@ namespace Entanglement.Tests
             Assert.True(TestGame.RunUntil(() => BossClawSync.Owner == 1003, 2));
             Assert.True(clock.Elapsed.TotalSeconds >= 0.35);
 
-            WeaponTests.From(1004, BuiltInMessageType.ClawTarget, new ClawTargetMessageData { prey = 1004, valid = true });
+            TestGame.From(1004, BuiltInMessageType.ClawTarget, new ClawTargetMessageData { prey = 1004, valid = true });
             Assert.Equal(1003, BossClawSync.Owner);
-            WeaponTests.From(1003, BuiltInMessageType.ClawTarget, new ClawTargetMessageData());
+            TestGame.From(1003, BuiltInMessageType.ClawTarget, new ClawTargetMessageData());
             Assert.Equal(1001, BossClawSync.Owner);
             // Still in its grip, Carol gets it back, though not within 3 s of the last hand-over.
             clock.Restart();

@@ -6,16 +6,12 @@ using Steamworks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Entanglement.Tests.TestGame;
 
 namespace Entanglement.Tests
 {
     public class GameModeTests
     {
-        private static void From(long user, byte type, NetworkMessageData data)
-        {
-            NetworkMessageRegistry.Dispatch(NetworkMessage.CreateMessage(type, data).GetBytes(), user);
-        }
-
         private static readonly List<(long to, byte step, long whose)> slowMoSends = new List<(long, byte, long)>();
 
         private static void CountSlowMoSends(long userId, byte[] data)

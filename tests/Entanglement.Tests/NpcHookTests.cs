@@ -9,6 +9,7 @@ using StressLevelZero.AI;
 using StressLevelZero.Combat;
 using UnityEngine;
 using Xunit;
+using static Entanglement.Tests.TestGame;
 using Object = UnityEngine.Object;
 
 namespace Entanglement.Tests

@@ -16,6 +16,7 @@ using StressLevelZero.Props.Weapons;
 using StressLevelZero.Zones;
 using UnityEngine;
 using Xunit;
+using static Entanglement.Tests.TestGame;
 using Object = UnityEngine.Object;
 
 namespace Entanglement.Tests
@@ -24,31 +25,14 @@ namespace Entanglement.Tests
     {
         private static List<(long to, byte[] data)> sent => TestGame.sent;
 
-        private static List<byte[]> To(long user, byte type)
-        {
-            return sent.Where(m => m.to == user && m.data[0] == type).Select(m => m.data).ToList();
-        }
-
         private static List<(SceneEventType type, ushort arg, string path)> Events(long user)
         {
             return To(user, BuiltInMessageType.SceneEvent).Select(d => ((SceneEventType)d[1], BitConverter.ToUInt16(d, 2), Encoding.UTF8.GetString(d, 7, d.Length - 7))).ToList();
         }
 
-        private static void From(long user, byte type, NetworkMessageData data)
-        {
-            NetworkMessageRegistry.Dispatch(NetworkMessage.CreateMessage(type, data).GetBytes(), user);
-        }
-
-        private static void Host()
-        {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost && !SceneEventSync.Settling));
-        }
-
         private static Player Bob()
         {
-            Host();
+            Hosting();
             var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
             Assert.True(TestGame.RunUntil(() => PlayerRepresentation.representations.ContainsKey(1002)));
             sent.Clear();
@@ -274,7 +258,7 @@ namespace Entanglement.Tests
         [Fact]
         public void APlayerWhoComesLaterIsSentTheNpcsThatAreUpWithTheirState()
         {
-            Host();
+            Hosting();
             var npc = Spawned(PooledNpc("LateFord", out var brain));
             brain.behaviour.health.cur_hp = 6f;
             sent.Clear();
@@ -296,7 +280,7 @@ namespace Entanglement.Tests
             Assert.True(NpcOwnership.Accept(60001, 2));
             Assert.Equal(1, NpcOwnership.Next(60002));
 
-            Host();
+            Hosting();
             var npc = Spawned(PooledNpc("GrantFord", out _));
             void Ask(long owner, ushort seq) => From(1002, BuiltInMessageType.NpcOwner, new NpcOwnerMessageData { spawnId = npc.id, owner = owner, seq = seq, proposal = true });
             sent.Clear();
@@ -321,7 +305,7 @@ namespace Entanglement.Tests
         [Fact]
         public void WhatComesForAnNpcStillBeingBuiltIsHeldNewestGrantFirstAndAppliedWhenItIsBuilt()
         {
-            Host();
+            Hosting();
             var npc = Spawned(PooledNpc("HeldFord", out var brain));
             npc.SetOwner(1003);
             Node.isServer = false;
@@ -352,7 +336,7 @@ namespace Entanglement.Tests
         [Fact]
         public void APoolThatKeepsRespawningGrowsInsteadAndKeepsItsYoungNpcsFromItsZones()
         {
-            Host();
+            Hosting();
             var pool = PooledNpc("StormFord", out var brain);
             var tracker = brain.gameObject.AddComponent<ZoneTracker>();
             // Enough that eight fall in one of the guard's two-second windows.

@@ -13,6 +13,7 @@ using StressLevelZero.VRMK;
 using StressLevelZero.Zones;
 using UnityEngine;
 using Xunit;
+using static Entanglement.Tests.TestGame;
 
 namespace Entanglement.Tests
 {
@@ -25,18 +26,6 @@ namespace Entanglement.Tests
             return sent.Where(m => m.to == to && m.data[0] == BuiltInMessageType.SceneEvent)
                 .Select(m => ((SceneEventType)m.data[1], System.BitConverter.ToUInt16(m.data, 2), m.data[6] == 1, Encoding.UTF8.GetString(m.data, 7, m.data.Length - 7)))
                 .ToList();
-        }
-
-        private static void Host()
-        {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost && !SceneEventSync.Settling));
-        }
-
-        private static void From(long user, byte type, NetworkMessageData data)
-        {
-            NetworkMessageRegistry.Dispatch(NetworkMessage.CreateMessage(type, data).GetBytes(), user);
         }
 
         private static void FromBob(SceneEventType type, ushort arg, string path, ushort tag = 0)
@@ -54,7 +43,7 @@ namespace Entanglement.Tests
         [Fact]
         public void BobsDoorButtonLeverGarageAndKeyRunOnceOnAlicesSideAndAlicesGoToBob()
         {
-            Host();
+            Hosting();
             using var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
             // Bob's world replay, once he reports ready, comes before the events below.
             Assert.True(TestGame.RunUntil(() => Server.instance.replayedUsers.Contains(1002)));
@@ -111,7 +100,7 @@ namespace Entanglement.Tests
         [Fact]
         public void AZoneBobEntersIsEnteredOnTheHostByItsOwnPlayerOnceUntilHeLeaves()
         {
-            Host();
+            Hosting();
             var zone = Make<PlayerTrigger>("Zone");
             zone.TriggerLayerMask = new LayerMask { value = 1 };
             FromBob(SceneEventType.PlayerTriggerEnter, 0, "Zone");
@@ -132,7 +121,7 @@ namespace Entanglement.Tests
         [Fact]
         public void AGunSlideWorkedByItsOwnerIsSentAndTheCopyFollowsItAndGoesHome()
         {
-            Host();
+            Hosting();
             using var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
             Assert.True(TestGame.RunUntil(() => Server.instance.connectedUsers.Contains(1002)));
             var mine = MakeGun(1001, out _);
@@ -159,7 +148,7 @@ namespace Entanglement.Tests
         [Fact]
         public void APlayerWhoComesLaterIsSentTheLevelsEventsAsReplaysInOrder()
         {
-            Host();
+            Hosting();
             var hatch = Make<SimpleDoorControl>("Hatch");
             Make<Control_PowerLever>("Switch");
             Make<PlayerTrigger>("Porch");
@@ -190,7 +179,7 @@ namespace Entanglement.Tests
         [Fact]
         public void AnEventFindsItsObjectByPathAndSpotWaitsForItAndIsDroppedFromAnotherLevel()
         {
-            Host();
+            Hosting();
             var hall = new GameObject("Hall").transform;
             var near = Make<SimpleDoorControl>("Vault", hall);
             var far = Make<SimpleDoorControl>("Vault", hall);

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Host;
 
@@ -85,7 +86,23 @@ namespace Entanglement.Tests
         {
             _ = Host;
             if (Entanglement.Network.Server.instance == null) Entanglement.Network.Server.StartServer();
-            Xunit.Assert.True(RunUntil(() => Entanglement.Network.SteamIntegration.hasLobby && Entanglement.Network.SteamIntegration.isHost));
+            Xunit.Assert.True(RunUntil(() => Entanglement.Network.SteamIntegration.hasLobby && Entanglement.Network.SteamIntegration.isHost && !Entanglement.Objects.SceneEventSync.Settling));
+        }
+
+        /// <summary>
+        /// What Alice sent that player of that message type.
+        /// </summary>
+        public static List<byte[]> To(long user, byte type)
+        {
+            return sent.Where(m => m.to == user && m.data[0] == type).Select(m => m.data).ToList();
+        }
+
+        /// <summary>
+        /// A message from that player, handled as it arrives.
+        /// </summary>
+        public static void From(long user, byte type, Entanglement.Network.NetworkMessageData data)
+        {
+            Entanglement.Network.NetworkMessageRegistry.Dispatch(Entanglement.Network.NetworkMessage.CreateMessage(type, data).GetBytes(), user);
         }
 
         /// <summary>

@@ -12,6 +12,7 @@ using StressLevelZero.Props.Balloon;
 using StressLevelZero.Props.Weapons;
 using UnityEngine;
 using Xunit;
+using static Entanglement.Tests.TestGame;
 using Object = UnityEngine.Object;
 
 namespace Entanglement.Tests
@@ -20,18 +21,9 @@ namespace Entanglement.Tests
     {
         private static List<(long to, byte[] data)> sent => TestGame.sent;
 
-        internal static List<byte[]> To(long user, byte type) => sent.Where(m => m.to == user && m.data[0] == type).Select(m => m.data).ToList();
-
-        internal static void From(long user, byte type, NetworkMessageData data)
-        {
-            NetworkMessageRegistry.Dispatch(NetworkMessage.CreateMessage(type, data).GetBytes(), user);
-        }
-
         internal static Player Bob()
         {
-            _ = TestGame.Host;
-            if (Server.instance == null) Server.StartServer();
-            Assert.True(TestGame.RunUntil(() => SteamIntegration.hasLobby && SteamIntegration.isHost && !SceneEventSync.Settling));
+            Hosting();
             var bob = TestGame.StartPlayer("1002", "Bob", "+connect_lobby", SteamIntegration.lobby.m_SteamID.ToString());
             Assert.True(TestGame.RunUntil(() => PlayerRepresentation.representations.ContainsKey(1002) && SteamIntegration.GetByteId(1002) != 0
                 && Server.instance.replayedUsers.Contains(1002)));
