@@ -207,7 +207,14 @@ namespace Entanglement.Patching
             // A client asks for the spawn at the local copy's pose and then hides its copy. The
             // server keeps its own spawn and sends it to everyone with its ids.
             if (Node.isServer)
-                InstantiatePatch.RegisterHostSpawn(spawn.gameObject);
+            {
+                // An object that comes back out of its pool keeps its id; it is sent again at its new place.
+                PooleeSyncable known = PooleeSyncable._Cache.Get(spawn.gameObject);
+                if (known && known.id != 0)
+                    SpawnCatchUp.BroadcastRespawn(known);
+                else
+                    InstantiatePatch.RegisterHostSpawn(spawn.gameObject);
+            }
             else
             {
                 var trans = spawn.transform;

@@ -195,6 +195,13 @@ namespace Entanglement.Tests
             var sync = PooleeSyncable._Cache.Get(crate.gameObject);
             Assert.Equal((sync.id, "HostCrate"), (BitConverter.ToUInt16(spawn, 2), Encoding.UTF8.GetString(spawn, 23, spawn.Length - 23)));
             Assert.True(crate.gameObject.activeSelf && sync.transforms[0].IsOwner());
+            // The fizzler takes it back into the pool; the next shot brings the same crate out at its new place.
+            crate.gameObject.SetActive(false);
+            Assert.Same(crate, pool.Spawn(new Vector3(2, 1, 1), Quaternion.identity));
+            gun.OnFire();
+            Assert.True(TestGame.RunUntil(() => To(1002, BuiltInMessageType.SpawnClient).Count == 2, 2));
+            var again = To(1002, BuiltInMessageType.SpawnClient)[1];
+            Assert.Equal((sync.id, new Vector3(2, 1, 1)), (BitConverter.ToUInt16(again, 2), SimplifiedTransform.FromBytes(again, 4).position));
             Object.Destroy(crate.gameObject);
             Object.Destroy(gun.gameObject);
         }
@@ -261,6 +268,9 @@ namespace Entanglement.Tests
             Hosting();
             var npc = Spawned(PooledNpc("LateFord", out var brain));
             brain.behaviour.health.cur_hp = 6f;
+            var turret = new GameObject("LateTurret").AddComponent<EnemyTurret>();
+            new GameObject("Head").AddComponent<Rigidbody>().transform.SetParent(turret.transform, false);
+            turret.SetState(EnemyTurret.TurretStates.Detected);
             sent.Clear();
             From(1003, BuiltInMessageType.ClientReady, new EmptyMessageData());
             var toLate = sent.Where(m => m.to == 1003).Select(m => m.data).ToList();
@@ -268,6 +278,10 @@ namespace Entanglement.Tests
             Assert.Equal(6f, BitConverter.ToSingle(toLate[state], 3));
             // The spawn goes first, or the client drops the state of an NPC it doesn't have.
             Assert.InRange(toLate.FindIndex(s => s[0] == BuiltInMessageType.SpawnClient && BitConverter.ToUInt16(s, 2) == npc.id), 0, state - 1);
+            // A level turret's body id goes before its state, or the late player's kill of it is not sent.
+            int turretState = toLate.FindIndex(s => s[0] == BuiltInMessageType.SceneEvent && Encoding.UTF8.GetString(s, 7, s.Length - 7) == "LateTurret");
+            Assert.InRange(toLate.FindIndex(s => s[0] == BuiltInMessageType.TransformCreate && Encoding.UTF8.GetString(s, 13, s.Length - 13) == "LateTurret/Head"), 0, turretState - 1);
+            Object.Destroy(turret.gameObject);
             Object.Destroy(npc.gameObject);
         }
 
