@@ -469,15 +469,7 @@ namespace Entanglement.Objects {
                 TransformSyncable.CreateSync(SteamIntegration.lobbyOwnerId, ComponentCacheExtensions.m_RigidbodyCache.GetOrAdd(rb.gameObject), oid);
                 ObjectSync.lastId = oid;
 
-                // Each new body is announced by its full hierarchy path, so clients can find it
-                // without a place key.
-                TransformCreateMessageData data = new TransformCreateMessageData {
-                    ownerId = SteamIntegration.lobbyOwnerId, objectId = oid,
-                    callbackIndex = 0, spawnIndex = -1, spawnTime = -1f,
-                    enqueueOwner = false,
-                    objectPath = rb.transform.GetFullPath(),
-                };
-                var msg = NetworkMessage.CreateMessage(BuiltInMessageType.TransformCreate, data);
+                var msg = BodyCreate(rb.transform, oid);
                 if (msg != null && Node.activeNode != null) Node.activeNode.BroadcastMessage(NetworkChannel.Reliable, msg.GetBytes());
             }
             var bound = TransformSyncable.Real(root.GetComponentsInChildren<TransformSyncable>(true));
@@ -490,6 +482,18 @@ namespace Entanglement.Objects {
             poolee.pathAddressed = true;
             poolee.AssignId(fallback, 0);
             poolee.BindTransforms(bound);
+        }
+
+        // Each new body is announced by its full hierarchy path, so clients can find it
+        // without a place key.
+        static NetworkMessage BodyCreate(Transform body, ushort oid) {
+            TransformCreateMessageData data = new TransformCreateMessageData {
+                ownerId = SteamIntegration.lobbyOwnerId, objectId = oid,
+                callbackIndex = 0, spawnIndex = -1, spawnTime = -1f,
+                enqueueOwner = false,
+                objectPath = body.GetFullPath(),
+            };
+            return NetworkMessage.CreateMessage(BuiltInMessageType.TransformCreate, data);
         }
 
         public static string Describe() {
@@ -744,6 +748,10 @@ namespace Entanglement.Objects {
                     var tr = poolee.transform;
                     // The bind goes first, so the state that follows finds the turret bound.
                     bool placed = !string.IsNullOrEmpty(poolee.placeKey);
+                    // A level turret's bodies are known by the ids the host's creates gave them.
+                    if (!placed && poolee.pathAddressed && poolee.transforms != null)
+                        foreach (var body in poolee.transforms)
+                            if (body && body.objectId != 0) { Node.activeNode.SendMessage(userId, NetworkChannel.Reliable, BodyCreate(body.transform, body.objectId).GetBytes()); sent++; }
                     if (placed && SendTo(userId, SceneEventType.NpcBind, poolee.id, BindPath(poolee))) sent++;
                     // Dead is sent as a kill only for turrets bound by place. A turret synced any
                     // other way gets its raw state.
