@@ -47,18 +47,16 @@ namespace Entanglement
         {
             try
             {
-                var handler = new HttpClientHandler
+                using var handler = new HttpClientHandler
                 {
                     AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
                 };
-                var http = new HttpClient(handler)
+                using var http = new HttpClient(handler)
                 {
                     Timeout = TimeSpan.FromSeconds(8)
                 };
 
                 var json = http.GetStringAsync(packageUrl).GetAwaiter().GetResult();
-                http.Dispose();
-                handler.Dispose();
 
                 var latest = ReadLatestVersion(json);
                 if (string.IsNullOrEmpty(latest))

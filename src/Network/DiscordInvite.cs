@@ -375,6 +375,7 @@ namespace Entanglement.Network
                     // RequestInviteDialog from using a pipe that is closing.
                     sending = false;
                     connected = false;
+                    inviteRequested = false;
                     Drop();
                 }
                 if (running) Sleep(2000);

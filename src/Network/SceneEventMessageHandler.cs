@@ -54,7 +54,7 @@ namespace Entanglement.Network
                 return;
 
             // Applied locally, telling the sync whether this client is the server
-            SceneEventSync.ApplyRemoteEvent(eventType, arg, key, replay, Server.instance != null);
+            SceneEventSync.ApplyRemoteEvent(eventType, arg, key, replay, Server.instance != null, sender);
 
             if (Server.instance != null)
             {
@@ -71,5 +71,6 @@ namespace Entanglement.Network
         public string objectPath;
         public ushort sceneTag; // the scene this beat happened in; 0 = unknown, apply anywhere
         public bool replay;
+        public long sender; // who sent it here; not sent on
     }
 }

@@ -221,7 +221,7 @@ namespace Entanglement.Network
             }
 
             // A spawnable with no rigidbodies never runs the loop above, so ids past the parent would be reissued.
-            if (rbCount == 0)
+            if (bind == 0)
                 ObjectSync.lastId = id;
 
             var go = pooledItem.gameObject;

@@ -710,7 +710,7 @@ namespace Entanglement.Objects
         private static void KeepOnlyFocus(BossClawAi[] found)
         {
             TriggerRefProxy focusProxy = null;
-            if (focus != 0 && zone.TryGetValue(focus, out focusProxy) && focusProxy == null) zone.Remove(focus);
+            if (focus != 0 && zone.TryGetValue(focus, out focusProxy) && focusProxy == null && focus != SteamIntegration.currentUserId) zone.Remove(focus);
             // The local player's own proxy is looked up from the rig when the zone holds the focus
             // without a usable proxy.
             if (focus == SteamIntegration.currentUserId && focusProxy == null && zone.ContainsKey(focus))

@@ -131,6 +131,8 @@ namespace Entanglement.Objects
             // brokenHomes with duplicates. The pieces are recorded every time.
             if (broken.Add(health.GetInstanceID())) NoteBroken(health.transform);
             Record(health);
+            // What was checked before the break may be one of its pieces now.
+            notPieces.Clear();
         }
 
         public static void MarkWhole(StressLevelZero.Props.Prop_Health health)
@@ -160,8 +162,7 @@ namespace Entanglement.Objects
             try
             {
                 int start = t.gameObject.GetInstanceID();
-                // A negative result is cached by the starting object's ID. An object first checked
-                // before its prop broke stays a non-piece until the cache is cleared.
+                // A negative result is cached by the starting object's ID until a prop breaks.
                 if (notPieces.Contains(start)) return false;
                 int hops = 0;
                 // Walks at most 12 levels up. It stops at the first ancestor with Prop_Health

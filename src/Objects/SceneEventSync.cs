@@ -160,13 +160,13 @@ namespace Entanglement.Objects
         /// Does a received event to the object its key names; one whose object isn't there yet is
         /// tried again for a while.
         /// </summary>
-        public static void ApplyRemoteEvent(SceneEventType type, ushort arg, string key, bool replay, bool isServer)
+        public static void ApplyRemoteEvent(SceneEventType type, ushort arg, string key, bool replay, bool isServer, long sender)
         {
             // The message doesn't say whether its sender keeps it, so the host keeps a client's event
             // by its kind.
             if (isServer && !replay && KeptKind(type))
                 Keep(type, arg, key);
-            var data = new SceneEventMessageData { eventType = type, arg = arg, objectPath = key, replay = replay };
+            var data = new SceneEventMessageData { eventType = type, arg = arg, objectPath = key, replay = replay, sender = sender };
             if (!Apply(data))
                 retries.Add(new KeyValuePair<SceneEventMessageData, float>(data, Time.realtimeSinceStartup + RetryFor));
         }
@@ -249,7 +249,7 @@ namespace Entanglement.Objects
                 if (traceEnabled)
                     EntangleLogger.Debug("[SceneEvent] " + (data.replay ? "Replaying " : "Applying ") + data.eventType + " " + data.arg + " " + data.objectPath + (target ? "" : " (not here)"));
                 // The host plays a client's zone entry even without the zone (it may be elsewhere).
-                if (TriggerRelay.Apply(data.eventType, target))
+                if (TriggerRelay.Apply(data.eventType, target, data.sender))
                     return true;
                 if (!target)
                     return false;

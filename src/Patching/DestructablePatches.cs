@@ -127,8 +127,10 @@ public static class PropHealthPatch
     // A prop without impact effects, or one already broken, is not destroyed again.
     public static bool Prefix(Prop_Health __instance) => (bool)__instance.impactSFX && !BreakPieces.IsBroken(__instance);
 
-    public static void Postfix(Prop_Health __instance)
+    public static void Postfix(Prop_Health __instance, bool __runOriginal)
     {
+        // A prop the prefix kept from breaking didn't break here.
+        if (!__runOriginal) return;
         try
         {
             BreakPieces.MarkBroken(__instance);

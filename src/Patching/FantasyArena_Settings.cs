@@ -21,15 +21,15 @@ public static class FantasyArena_Settings
     {
         var data = new FantasyEnemyCountMessageData { isLow = isLow };
         byte[] message = NetworkMessage.CreateMessage(BuiltInMessageType.FantasyCount, data).GetBytes();
-        // Assumes an active node; called without a lobby this throws.
-        Node.activeNode.BroadcastMessage(NetworkChannel.Reliable, message);
+        // Without a lobby there is no node and nothing is sent.
+        Node.activeNode?.BroadcastMessage(NetworkChannel.Reliable, message);
     }
 
     public static void SendDifficulty(byte difficulty)
     {
         var data = new FantasyDifficultyMessageData { difficulty = difficulty };
         byte[] message = NetworkMessage.CreateMessage(BuiltInMessageType.FantasyDiff, data).GetBytes();
-        Node.activeNode.BroadcastMessage(NetworkChannel.Reliable, message);
+        Node.activeNode?.BroadcastMessage(NetworkChannel.Reliable, message);
     }
 }
 

@@ -139,12 +139,13 @@ namespace Entanglement.Patching
     {
         public static bool Prefix(GarageDoor_Phys_Powerable __instance)
         {
-            // The prefix can veto a local toggle; the postfix still sends only when not remote.
+            // The prefix can veto a toggle; the postfix then sends nothing.
             return RemoteToggleGuard.Allow(__instance);
         }
 
-        public static void Postfix(GarageDoor_Phys_Powerable __instance)
+        public static void Postfix(GarageDoor_Phys_Powerable __instance, bool __runOriginal)
         {
+            if (!__runOriginal) return;
             try { GarageDoorSync.Send(SceneEventType.GarageDoorToggle, __instance.transform); }
             catch (System.Exception e) { PatchGuard.Report("GarageDoorPatches.Postfix", e); }
         }

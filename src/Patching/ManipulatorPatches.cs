@@ -56,7 +56,7 @@ public static class ManipulatorSync
 
 		// A second attach for the same tool is ignored, so its objects are not claimed twice.
 		for (var a = 0; a < held.Count; a++)
-			if (ReferenceEquals(held[a].tool, tool)) return;
+			if (held[a].tool.Pointer == tool.Pointer) return;
 
 		held.Add(new Held { tool = tool });
 	}
@@ -69,7 +69,7 @@ public static class ManipulatorSync
 		// goes, or their counts would never fall.
 		for (var a = held.Count - 1; a >= 0; a--)
 		{
-			if (!ReferenceEquals(held[a].tool, tool)) continue;
+			if (held[a].tool.Pointer != tool.Pointer) continue;
 
 			ReleaseAll(held[a]);
 			held.RemoveAt(a);

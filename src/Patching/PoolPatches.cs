@@ -230,17 +230,14 @@ public class StabPatch
                 new PlayerAttackMessageData
                 {
                     attackType = AttackType.Stabbing,
-                    attackDamage = __instance.damage * surfaceProperties.FireResistance,
+                    attackDamage = __instance.damage,
                 });
 
             var messageBytes = message.GetBytes();
 
             Node.activeNode.SendMessage(userId, NetworkChannel.Attack, messageBytes);
         }
-        catch
-        {
-
-        }
+        catch (Exception e) { PatchGuard.Report("PoolPatches.StabPatch", e); }
     }
 }
 

@@ -88,11 +88,12 @@ namespace Entanglement.Patching
             return ZoneTracker.Cache.Get(proxy.root);
         }
         // What the volume despawns is announced to the other machines.
-        public static void Postfix(DespawnVolume __instance, Collider other)
+        public static void Postfix(DespawnVolume __instance, Collider other, bool __runOriginal)
         {
             try
             {
-                if (!other) return;
+                // Nothing was despawned here when the prefix kept the despawn from running.
+                if (!other || !__runOriginal) return;
                 Rigidbody body = other.attachedRigidbody;
                 if (!body) return;
                 // The Poolee may be null for a body that is not pooled, and it is passed through

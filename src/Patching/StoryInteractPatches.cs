@@ -584,16 +584,16 @@ namespace Entanglement.Patching
     public static class PowerJointTogglePatch
     {
         /// <summary>
-        /// Returning false skips the original. The postfix still runs, but Send returns early
-        /// because a replay flag is set whenever Allow refuses.
+        /// Returning false skips the original, and the postfix then sends nothing.
         /// </summary>
         public static bool Prefix(Powerable_Joint __instance)
         {
             return Entanglement.Patching.RemoteToggleGuard.Allow(__instance);
         }
 
-        public static void Postfix(Powerable_Joint __instance)
+        public static void Postfix(Powerable_Joint __instance, bool __runOriginal)
         {
+            if (!__runOriginal) return;
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
@@ -879,8 +879,9 @@ namespace Entanglement.Patching
             return Entanglement.Patching.RemoteToggleGuard.Allow(__instance);
         }
 
-        public static void Postfix(GrabbyElevator __instance)
+        public static void Postfix(GrabbyElevator __instance, bool __runOriginal)
         {
+            if (!__runOriginal) return;
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(

@@ -85,10 +85,10 @@ namespace Entanglement.Patching
         /// </summary>
         private static readonly Dictionary<int, int> localInside = new Dictionary<int, int>();
         /// <summary>
-        /// Volumes the host has entered on a client's behalf; an exit is replayed only for a key
-        /// present here, and an enter only once per key.
+        /// Per volume, the clients the host has entered it for; its enter is replayed for the first
+        /// of them, and its exit only when the last of them has left.
         /// </summary>
-        private static readonly HashSet<int> relayed = new HashSet<int>();
+        private static readonly Dictionary<int, HashSet<long>> relayed = new Dictionary<int, HashSet<long>>();
         /// <summary>
         /// Set while the host replays a client transition, so the resulting trigger callbacks are
         /// not counted or resent as local ones.
@@ -161,7 +161,7 @@ namespace Entanglement.Patching
 
         // Called when a trigger transition arrives from another peer.
         // Returns false when the event is not a trigger transition.
-        public static bool Apply(SceneEventType type, Transform target)
+        public static bool Apply(SceneEventType type, Transform target, long sender)
         {
             bool enter;
             bool laser;
@@ -199,18 +199,20 @@ namespace Entanglement.Patching
 
             int key = volume.GetInstanceID();
             localInside.TryGetValue(key, out int localCount);
+            if (!relayed.TryGetValue(key, out HashSet<long> clients))
+                relayed[key] = clients = new HashSet<long>();
 
             // A second enter for the same volume is dropped while one is already relayed.
             if (enter)
             {
                 // The host already sees the player inside this volume; it will replay that.
-                if (localCount > 0 || !relayed.Add(key))
+                if (localCount > 0 || !clients.Add(sender) || clients.Count > 1)
                     return true;
             }
-            else if (!relayed.Remove(key) || localCount > 0)
+            else if (!clients.Remove(sender) || clients.Count > 0 || localCount > 0)
             {
-                // An exit is replayed only if its enter was replayed, and not while the host is
-                // still physically inside.
+                // An exit is replayed only if its client's enter was counted, once no other client
+                // is inside, and not while the host is still physically inside.
                 return true;
             }
 
@@ -221,7 +223,7 @@ namespace Entanglement.Patching
             {
                 // Undo the mark so a later enter can try again once a collider is available.
                 if (enter)
-                    relayed.Remove(key);
+                    clients.Remove(sender);
                 return true;
             }
 

@@ -199,6 +199,8 @@ namespace Entanglement.Sync
                 {
                     EntangleLogger.Warn("[Thunderstore] Could not look up " + author + "/" + name + ": " + ex.Message);
                     SetNotice("Thunderstore does not have " + author + "/" + name + ".");
+                    // No job was queued for it, so busy clears as when a job ends.
+                    lock (gate) busy = queued.Count > 0;
                 }
             });
             thread.IsBackground = true;
@@ -1744,9 +1746,7 @@ namespace Entanglement.Sync
                 displayName = string.IsNullOrEmpty(display) ? name : display
             };
             lookupCache[cacheKey] = package;
-            // The guessed fallback is added to the catalog. After this, HasInstalledVersion treats
-            // the package as present under that version even though no manifest exists.
-            catalog.Add(package);
+            // The guessed fallback stays out of the catalog, which lists what is installed.
             EntangleLogger.Debug("[Thunderstore] Mapped '" + display + "' to " + author + "/" + name + "/" + fallback);
             return true;
         }

@@ -136,7 +136,7 @@ namespace Entanglement.UI
         /// </summary>
         private static bool Bind()
         {
-            if (pageView)
+            if (pageView && pageView.m_HomePage != null)
                 return true;
 
             GameObject rig = null;

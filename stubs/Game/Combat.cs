@@ -63,7 +63,6 @@ namespace StressLevelZero.Combat
     /// </summary>
     public class ImpactProperties : MonoBehaviour
     {
-        public float FireResistance = 1f;
     }
 }
 

@@ -124,6 +124,9 @@ namespace StressLevelZero.Props.Weapons
 
     public class GravityGun : MonoBehaviour
     {
+        public GravityGun() { }
+        public GravityGun(System.IntPtr pointer) : base(pointer) { }
+
         public Rigidbody m_GrabbedRigidbody;
 
         [MethodImpl(MethodImplOptions.NoInlining)]

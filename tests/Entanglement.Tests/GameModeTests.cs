@@ -37,6 +37,19 @@ namespace Entanglement.Tests
         }
 
         [Fact]
+        public void AnArenaDifficultyChosenWithoutALobbyIsSetAndSentNowhere()
+        {
+            TestGame.Hosting();
+            var arena = new GameObject("Arena Menu").AddComponent<StressLevelZero.Arena.Control_UI_Arena>();
+            var node = Node.activeNode;
+            Node.activeNode = null;
+            try { arena.SetHardDifficulty(); }
+            finally { Node.activeNode = node; }
+            Assert.Equal(2, arena.difficulty);
+            UnityEngine.Object.Destroy(arena.gameObject);
+        }
+
+        [Fact]
         public void EveryonesHighestRecentStepSetsTheClockUnderHostOnlyTheHostsAloneAndOffNobodys()
         {
             TestGame.Hosting();

@@ -204,6 +204,17 @@ namespace Entanglement.Tests
             Assert.Equal((sync.id, new Vector3(2, 1, 1)), (BitConverter.ToUInt16(again, 2), SimplifiedTransform.FromBytes(again, 4).position));
             Object.Destroy(crate.gameObject);
             Object.Destroy(gun.gameObject);
+
+            // A host's spawn sent with no bodies, of an item with two here: both keep their ids from what comes later.
+            new GameObject("Lid").AddComponent<Rigidbody>().transform.SetParent(CratePool("LidCrate", out _).Prefab.transform, false);
+            ushort id = (ushort)(ObjectSync.lastId + 5);
+            var server = Server.instance;
+            (Server.instance, Node.isServer) = (null, false);
+            try { From(1001, BuiltInMessageType.SpawnClient, new SpawnClientMessageData { spawnId = id, title = "LidCrate", transform = new SimplifiedTransform(Vector3.one, Quaternion.identity) }); }
+            finally { (Server.instance, Node.isServer) = (server, true); }
+            Assert.True(TestGame.RunUntil(() => PooleeSyncable._PooleeLookup.ContainsKey(id), 3));
+            Assert.Equal(id + 1, ObjectSync.lastId);
+            Object.Destroy(PooleeSyncable._PooleeLookup[id].gameObject);
         }
 
         [Fact]
@@ -258,6 +269,18 @@ namespace Entanglement.Tests
             From(1002, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.ObjectBreak, objectPath = "Box10" });
             Assert.True(theirs._isDead);
             Assert.Empty(Events(1002));
+
+            // A prop the game doesn't break, for want of its effects, isn't sent; one that breaks makes its pieces pieces.
+            var bit = new GameObject("Bit11");
+            var vase = new GameObject("Vase11").AddComponent<Prop_Health>();
+            vase.prop_Bits = new UnhollowerBaseLib.Il2CppReferenceArray<GameObject>(new[] { bit });
+            Assert.False(BreakPieces.IsPiece(bit.transform));
+            vase.TAKEDAMAGE(5f);
+            Assert.Empty(Events(1002));
+            vase.impactSFX = vase;
+            vase.TAKEDAMAGE(5f);
+            Assert.Contains(Events(1002), e => e.type == SceneEventType.ObjectBreak && e.path.StartsWith("Vase11"));
+            Assert.True(BreakPieces.IsPiece(bit.transform));
             Object.Destroy(turret.gameObject);
             Object.Destroy(copy.gameObject);
         }
@@ -350,7 +373,7 @@ namespace Entanglement.Tests
         [Fact]
         public void APoolThatKeepsRespawningGrowsInsteadAndKeepsItsYoungNpcsFromItsZones()
         {
-            Hosting();
+            using var bob = Bob();
             var pool = PooledNpc("StormFord", out var brain);
             var tracker = brain.gameObject.AddComponent<ZoneTracker>();
             // Enough that eight fall in one of the guard's two-second windows.
@@ -362,6 +385,12 @@ namespace Entanglement.Tests
             tracker.onDisabledDelegate = () => disabled = true;
             tracker.OnZoneDisabled();
             Assert.True(disabled && brain.gameObject.activeInHierarchy);
+            // A despawn volume it falls into keeps it too, and tells nobody it went.
+            brain.gameObject.AddComponent<Rigidbody>();
+            brain.gameObject.AddComponent<TriggerRefProxy>();
+            new GameObject("Despawner").AddComponent<DespawnVolume>().OnTriggerEnter(brain.gameObject.AddComponent<SphereCollider>());
+            Assert.True(brain.gameObject.activeInHierarchy);
+            Assert.Empty(To(1002, BuiltInMessageType.ObjectDestroy));
             Object.Destroy(pool._pooledObjects[0].gameObject);
         }
     }

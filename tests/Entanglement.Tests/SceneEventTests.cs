@@ -98,7 +98,7 @@ namespace Entanglement.Tests
         }
 
         [Fact]
-        public void AZoneBobEntersIsEnteredOnTheHostByItsOwnPlayerOnceUntilHeLeaves()
+        public void AZoneBobEntersIsEnteredOnTheHostByItsOwnPlayerOnceUntilTheLastInItLeaves()
         {
             Hosting();
             var zone = Make<PlayerTrigger>("Zone");
@@ -107,6 +107,13 @@ namespace Entanglement.Tests
             FromBob(SceneEventType.PlayerTriggerEnter, 0, "Zone");
             Assert.Equal(1, zone.inside);
             FromBob(SceneEventType.PlayerTriggerExit, 0, "Zone");
+            Assert.Equal(0, zone.inside);
+            // With Carol in it too, Bob leaving doesn't leave it.
+            FromBob(SceneEventType.PlayerTriggerEnter, 0, "Zone");
+            From(1003, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.PlayerTriggerEnter, objectPath = "Zone" });
+            FromBob(SceneEventType.PlayerTriggerExit, 0, "Zone");
+            Assert.Equal(1, zone.inside);
+            From(1003, BuiltInMessageType.SceneEvent, new SceneEventMessageData { eventType = SceneEventType.PlayerTriggerExit, objectPath = "Zone" });
             Assert.Equal(0, zone.inside);
         }
 

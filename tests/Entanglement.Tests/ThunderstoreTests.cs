@@ -97,6 +97,14 @@ namespace Entanglement.Tests
         }
 
         [Fact]
+        public void DependenciesThunderstoreLacksLeaveNoDownloadShowing()
+        {
+            _ = TestGame.Host;
+            Thunderstore.InstallCustomContentDependencies();
+            Assert.True(TestGame.RunUntil(() => !Thunderstore.TryGetProgress(out _, out _, out _, out _), 5));
+        }
+
+        [Fact]
         public void TheGateHoldsJoinsAndLevelsWhileADownloadWaitsAndReleasesThemAfter()
         {
             TestGame.Hosting();

@@ -76,6 +76,21 @@ namespace Entanglement.Tests
         }
 
         [Fact]
+        public void WhatAGravityGunHoldsIsHeldAsAGripUntilTheGunIsDropped()
+        {
+            Hosting();
+            var gun = new GameObject("Gravity Gun").AddComponent<StressLevelZero.Props.Weapons.GravityGun>();
+            gun.m_GrabbedRigidbody = new GameObject("Pulled").AddComponent<Rigidbody>();
+            gun.OnTriggerGripAttached();
+            Assert.True(TestGame.RunUntil(() => TransformSyncable.cache.Get(gun.m_GrabbedRigidbody.gameObject) is { } held && held.ownerQueue.Contains(1001), 2));
+            // The game hands the drop another wrapper of the same gun.
+            new StressLevelZero.Props.Weapons.GravityGun(gun.Pointer).OnTriggerGripDetached();
+            Assert.Empty(TransformSyncable.cache.Get(gun.m_GrabbedRigidbody.gameObject).ownerQueue);
+            Object.Destroy(gun.m_GrabbedRigidbody.gameObject);
+            Object.Destroy(gun.gameObject);
+        }
+
+        [Fact]
         public void BobsFlashlightMagazineAndMonoMatAreAppliedHereAndAlicesGoToBob()
         {
             using var bob = Bob();
