@@ -18,10 +18,10 @@ namespace Entanglement.Network
 			{
 				messageData = new byte[3]
 			};
-			int num = 0;
-			networkMessage.messageData[num++] = SteamIntegration.GetByteId(data.userId);
-			networkMessage.messageData[num++] = (byte)data.hand;
-			networkMessage.messageData[num++] = (byte)(data.radius * 255f);
+			int index = 0;
+			networkMessage.messageData[index++] = SteamIntegration.GetByteId(data.userId);
+			networkMessage.messageData[index++] = (byte)data.hand;
+			networkMessage.messageData[index++] = (byte)(data.radius * 255f);
 			return networkMessage;
 		}
 
@@ -31,8 +31,8 @@ namespace Entanglement.Network
 			{
 				throw new IndexOutOfRangeException();
 			}
-			int num = 0;
-			long longId = SteamIntegration.GetLongId(message.messageData[num++]);
+			int index = 0;
+			long longId = SteamIntegration.GetLongId(message.messageData[index++]);
 			if (longId != sender && sender != SteamIntegration.lobbyOwnerId)
 			{
 				return;
@@ -42,10 +42,10 @@ namespace Entanglement.Network
 				PlayerRepresentation representation = PlayerRepresentation.representations[longId];
 				if (representation.repFord)
 				{
-					Handedness handedness = (Handedness)message.messageData[num];
-					num++;
-					float num2 = message.messageData[num] / 255f;
-					representation.UpdatePoseRadius(handedness, num2);
+					Handedness handedness = (Handedness)message.messageData[index];
+					index++;
+					float radius = message.messageData[index] / 255f;
+					representation.UpdatePoseRadius(handedness, radius);
 				}
 			}
 			if (Server.instance != null)

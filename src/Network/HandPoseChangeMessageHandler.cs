@@ -16,13 +16,13 @@ namespace Entanglement.Network
 		{
 			NetworkMessage networkMessage = new NetworkMessage();
 			networkMessage.messageData = new byte[4];
-			int num = 0;
-			networkMessage.messageData[num++] = SteamIntegration.GetByteId(data.userId);
-			networkMessage.messageData[num++] = (byte)data.hand;
+			int index = 0;
+			networkMessage.messageData[index++] = SteamIntegration.GetByteId(data.userId);
+			networkMessage.messageData[index++] = (byte)data.hand;
 			byte[] bytes = BitConverter.GetBytes(data.poseIndex);
 			for (int i = 0; i < 2; i++)
 			{
-				networkMessage.messageData[num++] = bytes[i];
+				networkMessage.messageData[index++] = bytes[i];
 			}
 			return networkMessage;
 		}
@@ -33,8 +33,8 @@ namespace Entanglement.Network
 			{
 				throw new IndexOutOfRangeException();
 			}
-			int num = 0;
-			long longId = SteamIntegration.GetLongId(message.messageData[num++]);
+			int index = 0;
+			long longId = SteamIntegration.GetLongId(message.messageData[index++]);
 			if (longId != sender && sender != SteamIntegration.lobbyOwnerId)
 			{
 				return;
@@ -44,11 +44,11 @@ namespace Entanglement.Network
 				PlayerRepresentation representation = PlayerRepresentation.representations[longId];
 				if (representation.repFord)
 				{
-					Handedness handedness = (Handedness)message.messageData[num];
-					num++;
-					int num2 = BitConverter.ToUInt16(message.messageData, num);
-					num += 2;
-					representation.UpdatePose(handedness, (ushort)num2);
+					Handedness handedness = (Handedness)message.messageData[index];
+					index++;
+					ushort poseIndex = BitConverter.ToUInt16(message.messageData, index);
+					index += 2;
+					representation.UpdatePose(handedness, poseIndex);
 				}
 			}
 			if (Server.instance != null)
