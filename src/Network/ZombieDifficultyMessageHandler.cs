@@ -33,8 +33,8 @@ namespace Entanglement.Network
             {
                 // The byte is cast back with no range check. A value not named in Difficulty
                 // reaches SetDifficulty as is.
-                var num = (Zombie_GameControl.Difficulty)message.messageData[0];
-                ZombieMode_Settings.SetDifficulty(game, num);
+                var difficulty = (Zombie_GameControl.Difficulty)message.messageData[0];
+                ZombieMode_Settings.SetDifficulty(game, difficulty);
             }
 
             // The host relays to everyone but the sender.

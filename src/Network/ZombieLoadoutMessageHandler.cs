@@ -31,10 +31,10 @@ namespace Entanglement.Network
             if ((bool)game)
             {
                 // The loadout index is passed through unchecked.
-                byte num = message.messageData[0];
+                byte loadIndex = message.messageData[0];
                 // Raised before ToggleLoadout runs, not after.
                 ZombieMode_Settings.m_invalidSettings = true;
-                game.ToggleLoadout(num);
+                game.ToggleLoadout(loadIndex);
             }
 
             // The host relays even when no zombie game is running here.

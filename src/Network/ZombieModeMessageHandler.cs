@@ -31,10 +31,10 @@ namespace Entanglement.Network
             if ((bool)game)
             {
                 // The mode byte is passed to SetGameMode unchecked.
-                byte num = message.messageData[0];
+                byte mode = message.messageData[0];
                 // Raised before the mode change, not after.
                 ZombieMode_Settings.m_invalidSettings = true;
-                game.SetGameMode(num);
+                game.SetGameMode(mode);
             }
 
             // The host relays to everyone but the sender.
