@@ -235,12 +235,10 @@ namespace Entanglement.Network
         // Drain background joins on the Unity main thread
         public static void DrainJoins()
         {
-            // This local hides the static running flag inside this method; it only holds queued
-            // note text.
-            string running;
-            while (notes.TryDequeue(out running))
+            string note;
+            while (notes.TryDequeue(out note))
             {
-                if (!string.IsNullOrEmpty(running)) EntangleLogger.Debug(running, ConsoleColor.White);
+                if (!string.IsNullOrEmpty(note)) EntangleLogger.Debug(note, ConsoleColor.White);
             }
             string notice;
             while (warnings.TryDequeue(out notice))
@@ -789,9 +787,8 @@ namespace Entanglement.Network
         {
             // Read only what PeekNamedPipe reports as present, then yield briefly
             int got = 0;
-            // This is the start time, not a deadline: the timeout counts from here and covers the
-            // whole frame.
-            int deadline = Environment.TickCount;
+            // The timeout counts from here and covers the whole frame.
+            int started = Environment.TickCount;
             while (got < count && running)
             {
                 int read;
@@ -835,7 +832,7 @@ namespace Entanglement.Network
                 }
                 // With a timeout of 0 or less, an empty pipe returns Timeout right away rather
                 // than waiting.
-                if (timeoutMs <= 0 || unchecked(Environment.TickCount - deadline) > timeoutMs)
+                if (timeoutMs <= 0 || unchecked(Environment.TickCount - started) > timeoutMs)
                 {
                     return PipeRead.Timeout;
                 }
