@@ -24,12 +24,12 @@ namespace Entanglement.Network
                 throw new IndexOutOfRangeException();
 
             Arena_GameManager game = Arena_GameManager.instance;
-            if ((bool)game)
+            if (game)
             {
                 var challenges = game.masterChallengeList.ToArray();
                 // The byte indexes masterChallengeList. An index past its end is ignored here but
                 // still relayed.
-                int challengeIndex = (int)message.messageData[0];
+                int challengeIndex = message.messageData[0];
                 if (challengeIndex < challenges.Length)
                 {
                     Arena_Challenge challenge = challenges[challengeIndex];

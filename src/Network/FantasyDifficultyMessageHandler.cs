@@ -26,7 +26,7 @@ namespace Entanglement.Network
                 throw new IndexOutOfRangeException();
 
             Arena_GameManager arenaGM = Arena_GameManager.instance;
-            if ((bool)arenaGM)
+            if (arenaGM)
             {
                 // Raised before the difficulty calls below rather than after them. It is never
                 // cleared in this handler.

@@ -31,7 +31,7 @@ namespace Entanglement.Network
             var low = Convert.ToBoolean(message.messageData[0]);
 
             Arena_GameManager arenaGM = Arena_GameManager.instance;
-            if ((bool)arenaGM)
+            if (arenaGM)
                 arenaGM.arenaChallengeUI.SetEnemyCount(low);
 
             // The host relays after applying locally, so every player converges on the same count.

@@ -30,7 +30,7 @@ namespace Entanglement.Network
                 return;
 
             var offset = 0;
-            var objectId = (ushort)(message.messageData[offset] | ((ushort)message.messageData[offset + 1] << 8));
+            var objectId = (ushort)(message.messageData[offset] | (message.messageData[offset + 1] << 8));
             offset += 2;
             var on = message.messageData[offset] != 0;
 

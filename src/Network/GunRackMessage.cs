@@ -53,7 +53,7 @@ namespace Entanglement.Network
             if (message.messageData == null || message.messageData.Length < 4)
                 return;
 
-            var gunId = (ushort)(message.messageData[0] | ((ushort)message.messageData[1] << 8));
+            var gunId = (ushort)(message.messageData[0] | (message.messageData[1] << 8));
             // Applied before relaying, so the host acts on it even when it has no peers to send it
             // on to.
             GunSlideSync.Apply(gunId, (GunSlideSync.Step)message.messageData[2], message.messageData[3]);

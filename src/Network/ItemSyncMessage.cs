@@ -13,7 +13,7 @@ namespace Entanglement.Network
         /// <summary>
         /// Payload is the bare UTF-8 title with no prefix. A null title throws in GetBytes.
         /// </summary>
-        public override byte? MessageIndex => (byte?)BuiltInMessageType.ItemSyncRequest;
+        public override byte? MessageIndex => BuiltInMessageType.ItemSyncRequest;
 
         public override NetworkMessage CreateMessage(ItemSyncRequestData data)
         {
@@ -43,7 +43,7 @@ namespace Entanglement.Network
     [Net.HandleOnLoaded]
     public class ItemSyncUnavailableMessageHandler : NetworkMessageHandler<ItemSyncUnavailableData>
     {
-        public override byte? MessageIndex => (byte?)BuiltInMessageType.ItemSyncUnavailable;
+        public override byte? MessageIndex => BuiltInMessageType.ItemSyncUnavailable;
 
         /// <summary>
         /// Same layout as the request: the bare UTF-8 title.
@@ -75,7 +75,7 @@ namespace Entanglement.Network
     [Net.HandleOnLoaded]
     public class ItemSyncFileIncomingMessageHandler : NetworkMessageHandler<ItemSyncFileIncomingData>
     {
-        public override byte? MessageIndex => (byte?)BuiltInMessageType.ItemSyncFileIncoming;
+        public override byte? MessageIndex => BuiltInMessageType.ItemSyncFileIncoming;
 
         public override NetworkMessage CreateMessage(ItemSyncFileIncomingData data)
         {

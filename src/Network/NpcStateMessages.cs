@@ -37,7 +37,7 @@ namespace Entanglement.Network
                 return;
 
             var o = 0;
-            var spawnId = (ushort)(message.messageData[o] | ((ushort)message.messageData[o + 1] << 8));
+            var spawnId = (ushort)(message.messageData[o] | (message.messageData[o + 1] << 8));
             o += 2;
             var health = BitConverter.ToSingle(message.messageData, o);
             o += 4;

@@ -8,7 +8,7 @@ namespace Entanglement.Network
     [Net.HandleOnLoaded]
     public class PlayermodelSyncRequestMessageHandler : NetworkMessageHandler<PlayermodelSyncRequestData>
     {
-        public override byte? MessageIndex => (byte?)BuiltInMessageType.PlayermodelSyncRequest;
+        public override byte? MessageIndex => BuiltInMessageType.PlayermodelSyncRequest;
 
         /// <summary>
         /// Payload is the bare UTF-8 model path. A null path throws in GetBytes.

@@ -228,7 +228,7 @@ namespace Entanglement.Network
 
             var syncable = PooleeSyncable.Attach(go);
 
-            syncable.AssignId(id, (byte)System.Math.Min(rbCount, byte.MaxValue));
+            syncable.AssignId(id, System.Math.Min(rbCount, byte.MaxValue));
             syncable.BindTransforms(go.GetComponentsInChildren<TransformSyncable>(true));
 
             if (InstantiatePatch.IsSceneNpc(go))

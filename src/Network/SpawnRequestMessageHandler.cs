@@ -115,7 +115,7 @@ namespace Entanglement.Network
 
                     var gameObject = rigidbody.gameObject;
 
-                    ushort id = (ushort)((i) + head);
+                    ushort id = (ushort)(i + head);
 
                     var tfs = TransformSyncable.cache.GetOrAdd(gameObject);
                     if (tfs)

@@ -29,7 +29,7 @@ namespace Entanglement.Network
             {
                 holstered.Remove(releasedIds[i]);
                 if (ObjectSync.TryGetSyncable(releasedIds[i], out Syncable sync)
-                    && sync is TransformSyncable tSync && (bool)tSync && (bool)tSync.rb)
+                    && sync is TransformSyncable tSync && tSync && tSync.rb)
                     tSync.rb.detectCollisions = true;
             }
             HolsterSync.ReleaseHolder(holder);
@@ -44,7 +44,7 @@ namespace Entanglement.Network
                     || sync.GetComponentInParent<WeaponSlot>() != null)
                     return true;
                 Transform root = sync.transform.root;
-                return (bool)root && Poolee.Cache.Get(root.gameObject) != null
+                return root && Poolee.Cache.Get(root.gameObject) != null
                     && root.GetComponentInChildren<WeaponSlot>(true) != null;
             }
             catch { return true; }
@@ -87,7 +87,7 @@ namespace Entanglement.Network
             {
                 if (enabled)
                 {
-                    if ((bool)sync.rb)
+                    if (sync.rb)
                         sync.rb.detectCollisions = true;
                     holstered.Remove(id);
                     HolsterSync.Unholstered(id);
@@ -98,7 +98,7 @@ namespace Entanglement.Network
                 }
                 else
                 {
-                    if ((bool)sync.rb)
+                    if (sync.rb)
                         sync.rb.detectCollisions = false;
                     holstered[id] = holder;
                     HolsterSync.Holstered(sync, holder);

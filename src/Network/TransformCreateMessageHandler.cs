@@ -82,7 +82,7 @@ namespace Entanglement.Network
             if (target != null)
             {
                 TransformSyncable transformSync = TransformSyncable.cache.GetOrAdd(target.gameObject);
-                if ((bool)transformSync)
+                if (transformSync)
                 {
                     // Already known: move it to the id the server dictates
                     ObjectSync.MoveSyncable(transformSync, objectId);

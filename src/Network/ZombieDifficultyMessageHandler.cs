@@ -29,7 +29,7 @@ namespace Entanglement.Network
                 throw new IndexOutOfRangeException();
 
             var game = Zombie_GameControl.instance;
-            if ((bool)game)
+            if (game)
             {
                 // The byte is cast back with no range check. A value not named in Difficulty
                 // reaches SetDifficulty as is.

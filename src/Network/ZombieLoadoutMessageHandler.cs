@@ -28,7 +28,7 @@ namespace Entanglement.Network
                 throw new IndexOutOfRangeException();
 
             var game = Zombie_GameControl.instance;
-            if ((bool)game)
+            if (game)
             {
                 // The loadout index is passed through unchecked.
                 byte loadIndex = message.messageData[0];

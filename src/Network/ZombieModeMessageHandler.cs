@@ -28,7 +28,7 @@ namespace Entanglement.Network
                 throw new IndexOutOfRangeException();
 
             var game = Zombie_GameControl.instance;
-            if ((bool)game)
+            if (game)
             {
                 // The mode byte is passed to SetGameMode unchecked.
                 byte mode = message.messageData[0];

@@ -16,7 +16,7 @@ namespace Entanglement.Network
         public override void HandleMessage(NetworkMessage message, Int64 sender)
         {
             var game = Zombie_GameControl.instance;
-            if ((bool)game)
+            if (game)
             {
                 // The flag keeps ZombieStartPatch from sending the start back; that patch leaves it
                 // set, so it is cleared here.
