@@ -32,9 +32,9 @@ namespace Entanglement.Network
             // spawn id
             message.messageData = message.messageData.AddBytes(BitConverter.GetBytes(data.spawnId), ref index);
 
-            var transform_bytes = data.transform.GetBytes();
+            var transformBytes = data.transform.GetBytes();
             for (int i = 0; i < 19; i++)
-                message.messageData[index++] = transform_bytes[i];
+                message.messageData[index++] = transformBytes[i];
 
             for (int i = 0; i < titleBytes.Length; i++)
                 message.messageData[index++] = titleBytes[i];
@@ -56,9 +56,9 @@ namespace Entanglement.Network
                 var id = BitConverter.ToUInt16(message.messageData, index);
                 index += 2; // (for uint16)
 
-                byte[] playerTransformBytes = new byte[19];
-                for (int i = 0; i < playerTransformBytes.Length; i++)
-                    playerTransformBytes[i] = message.messageData[index++];
+                byte[] transformBytes = new byte[19];
+                for (int i = 0; i < transformBytes.Length; i++)
+                    transformBytes[i] = message.messageData[index++];
 
                 int length = message.messageData.Length - index;
                 byte[] titleBytes = new byte[length];
@@ -66,7 +66,7 @@ namespace Entanglement.Network
                     titleBytes[i] = message.messageData[index++];
                 var title = Encoding.UTF8.GetString(titleBytes);
 
-                var transform = SimplifiedTransform.FromBytes(playerTransformBytes);
+                var transform = SimplifiedTransform.FromBytes(transformBytes);
 
                 Objects.NpcPending.BeginBuild(id);
 

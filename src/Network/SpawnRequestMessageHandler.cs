@@ -25,9 +25,9 @@ namespace Entanglement.Network
 
             var index = 0;
 
-            var transform_bytes = data.transform.GetBytes();
+            var transformBytes = data.transform.GetBytes();
             for (int i = 0; i < 19; i++)
-                message.messageData[index++] = transform_bytes[i];
+                message.messageData[index++] = transformBytes[i];
 
             for (int i = 0; i < titleBytes.Length; i++)
                 message.messageData[index++] = titleBytes[i];
@@ -44,9 +44,9 @@ namespace Entanglement.Network
             {
                 int index = 0;
 
-                byte[] playerTransformBytes = new byte[19];
-                for (int i = 0; i < playerTransformBytes.Length; i++)
-                    playerTransformBytes[i] = message.messageData[index++];
+                byte[] transformBytes = new byte[19];
+                for (int i = 0; i < transformBytes.Length; i++)
+                    transformBytes[i] = message.messageData[index++];
 
                 int length = message.messageData.Length - index;
                 byte[] titleBytes = new byte[length];
@@ -54,7 +54,7 @@ namespace Entanglement.Network
                     titleBytes[i] = message.messageData[index++];
                 var title = Encoding.UTF8.GetString(titleBytes);
 
-                var transform = SimplifiedTransform.FromBytes(playerTransformBytes);
+                var transform = SimplifiedTransform.FromBytes(transformBytes);
 
                 MelonCoroutines.Start(RegisterAndSpawn(title, transform, sender));
                 return;

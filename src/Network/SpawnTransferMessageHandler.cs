@@ -22,9 +22,9 @@ namespace Entanglement.Network
             // spawn id
             message.messageData = message.messageData.AddBytes(System.BitConverter.GetBytes(data.spawnId), ref index);
 
-            var transform_bytes = data.transform.GetBytes();
+            var transformBytes = data.transform.GetBytes();
             for (int i = 0; i < 19; i++)
-                message.messageData[index++] = transform_bytes[i];
+                message.messageData[index++] = transformBytes[i];
 
             return message;
         }
@@ -41,11 +41,11 @@ namespace Entanglement.Network
                 var spawnId = System.BitConverter.ToUInt16(message.messageData, index);
                 index += 2;
 
-                byte[] playerTransformBytes = new byte[19];
-                for (int i = 0; i < playerTransformBytes.Length; i++)
-                    playerTransformBytes[i] = message.messageData[index++];
+                byte[] transformBytes = new byte[19];
+                for (int i = 0; i < transformBytes.Length; i++)
+                    transformBytes[i] = message.messageData[index++];
 
-                var transform = SimplifiedTransform.FromBytes(playerTransformBytes);
+                var transform = SimplifiedTransform.FromBytes(transformBytes);
 
                 if (PooleeSyncable._PooleeLookup.TryGetValue(spawnId, out var syncable))
                 {
