@@ -301,12 +301,12 @@ namespace Entanglement.Network
                 int awake = 0, awakeFollowed = 0;
                 foreach (var synced in ObjectSync.syncedObjects.Values)
                 {
-                    var transform = synced as TransformSyncable;
+                    var transformSync = synced as TransformSyncable;
                     // Only non-kinematic, awake rigidbodies count. The Unity bool check also skips
                     // destroyed bodies.
-                    if (transform == null || !transform.rb || transform.rb.isKinematic || transform.rb.IsSleeping()) continue;
+                    if (transformSync == null || !transformSync.rb || transformSync.rb.isKinematic || transformSync.rb.IsSleeping()) continue;
                     awake++;
-                    if (!transform.IsOwner()) awakeFollowed++;
+                    if (!transformSync.IsOwner()) awakeFollowed++;
                 }
                 return "Synced bodies " + ObjectSync.syncedObjects.Count + " (awake " + awake + ", " + awakeFollowed + " of them followed), spawned objects "
                     + PooleeSyncable._PooleeLookup.Count + ", NPCs run here " + hosted + " / followed " + followed

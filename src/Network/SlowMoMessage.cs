@@ -265,17 +265,17 @@ namespace Entanglement.Network
             if (c == null) return;
 
             // A world step of 0 stands for normal speed when sync is off.
-            var ownedStep = mode == SlowMoSyncMode.Off || !SteamIntegration.hasLobby
+            var worldStep = mode == SlowMoSyncMode.Off || !SteamIntegration.hasLobby
                 ? 0 : WorldStep();
 
             int current;
             try { current = c.cur_timeScaleStep; } catch { return; }
-            if (current == ownedStep) return; // Already there.
+            if (current == worldStep) return; // Already there.
 
             // The flag stays set while the clock is stepped, so NoteLocalStep does not take this
             // change as the player's own.
             applying = true;
-            try { c.STEP_TIMESCALE(ownedStep); } catch { }
+            try { c.STEP_TIMESCALE(worldStep); } catch { }
             applying = false;
         }
 
