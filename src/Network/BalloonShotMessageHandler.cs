@@ -31,7 +31,7 @@ namespace Entanglement.Network
             // relative to the shooter's representation root, so both ends must agree on that
             // origin.
             var bodyData = data.balloonTransform.GetSmallBytes(PlayerRepresentation.syncedRoot.position);
-            for (int i = 0; i < 13; i++)
+            for (int i = 0; i < Data.SimplifiedTransform.SmallSize; i++)
                 message.messageData[index++] = bodyData[i];
 
             return message;
@@ -53,7 +53,7 @@ namespace Entanglement.Network
             {
                 PlayerRepresentation representation = PlayerRepresentation.representations[actualId];
 
-                byte[] transform = new byte[13];
+                byte[] transform = new byte[Data.SimplifiedTransform.SmallSize];
                 for (int i = 0; i < transform.Length; i++)
                     transform[i] = message.messageData[index++];
 

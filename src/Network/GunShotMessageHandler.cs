@@ -43,8 +43,8 @@ namespace Entanglement.Network
             BulletObject bullet = Find(Encoding.UTF8.GetString(message.messageData, 14, message.messageData.Length - 14));
             if (bullet && PlayerRepresentation.representations.TryGetValue(shooter, out PlayerRepresentation rep))
             {
-                byte[] muzzle = new byte[13];
-                Array.Copy(message.messageData, 1, muzzle, 0, 13);
+                byte[] muzzle = new byte[Data.SimplifiedTransform.SmallSize];
+                Array.Copy(message.messageData, 1, muzzle, 0, Data.SimplifiedTransform.SmallSize);
                 var shot = muzzle.FromSmallBytes(rep.repRoot.position);
                 Quaternion rotation = shot.rotation.ExpandQuat();
                 PoolSpawner.SpawnProjectile(shot.position, rotation, bullet, rep.EnemyProxy);

@@ -23,7 +23,7 @@ namespace Entanglement.Network
             var message = new NetworkMessage();
 
             var titleBytes = Encoding.UTF8.GetBytes(data.title);
-            message.messageData = new byte[3 + titleBytes.Length + 19];
+            message.messageData = new byte[3 + titleBytes.Length + SimplifiedTransform.Size];
 
             var index = 0;
 
@@ -33,7 +33,7 @@ namespace Entanglement.Network
             message.messageData = message.messageData.AddBytes(BitConverter.GetBytes(data.spawnId), ref index);
 
             var transformBytes = data.transform.GetBytes();
-            for (int i = 0; i < 19; i++)
+            for (int i = 0; i < SimplifiedTransform.Size; i++)
                 message.messageData[index++] = transformBytes[i];
 
             for (int i = 0; i < titleBytes.Length; i++)
@@ -56,7 +56,7 @@ namespace Entanglement.Network
                 var id = BitConverter.ToUInt16(message.messageData, index);
                 index += 2; // (for uint16)
 
-                byte[] transformBytes = new byte[19];
+                byte[] transformBytes = new byte[SimplifiedTransform.Size];
                 for (int i = 0; i < transformBytes.Length; i++)
                     transformBytes[i] = message.messageData[index++];
 

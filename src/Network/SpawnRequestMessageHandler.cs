@@ -21,12 +21,12 @@ namespace Entanglement.Network
             var message = new NetworkMessage();
 
             var titleBytes = Encoding.UTF8.GetBytes(data.title);
-            message.messageData = new byte[titleBytes.Length + 19];
+            message.messageData = new byte[titleBytes.Length + SimplifiedTransform.Size];
 
             var index = 0;
 
             var transformBytes = data.transform.GetBytes();
-            for (int i = 0; i < 19; i++)
+            for (int i = 0; i < SimplifiedTransform.Size; i++)
                 message.messageData[index++] = transformBytes[i];
 
             for (int i = 0; i < titleBytes.Length; i++)
@@ -44,7 +44,7 @@ namespace Entanglement.Network
             {
                 int index = 0;
 
-                byte[] transformBytes = new byte[19];
+                byte[] transformBytes = new byte[SimplifiedTransform.Size];
                 for (int i = 0; i < transformBytes.Length; i++)
                     transformBytes[i] = message.messageData[index++];
 

@@ -15,7 +15,7 @@ namespace Entanglement.Network
         {
             var message = new NetworkMessage();
 
-            message.messageData = new byte[2 + 19];
+            message.messageData = new byte[2 + SimplifiedTransform.Size];
 
             var index = 0;
 
@@ -23,7 +23,7 @@ namespace Entanglement.Network
             message.messageData = message.messageData.AddBytes(System.BitConverter.GetBytes(data.spawnId), ref index);
 
             var transformBytes = data.transform.GetBytes();
-            for (int i = 0; i < 19; i++)
+            for (int i = 0; i < SimplifiedTransform.Size; i++)
                 message.messageData[index++] = transformBytes[i];
 
             return message;
@@ -41,7 +41,7 @@ namespace Entanglement.Network
                 var spawnId = System.BitConverter.ToUInt16(message.messageData, index);
                 index += 2;
 
-                byte[] transformBytes = new byte[19];
+                byte[] transformBytes = new byte[SimplifiedTransform.Size];
                 for (int i = 0; i < transformBytes.Length; i++)
                     transformBytes[i] = message.messageData[index++];
 

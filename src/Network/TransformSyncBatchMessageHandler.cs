@@ -14,7 +14,7 @@ namespace Entanglement.Network
     [Net.SkipHandleOnLoading]
     public class TransformSyncBatchMessageHandler : NetworkMessageHandler<TransformSyncBatchData>
     {
-        public const int entrySize = 2 + 19 + 24 + 1;
+        public const int entrySize = 2 + SimplifiedTransform.Size + 24 + 1;
         public const int maxEntriesPerMessage = 24;
 
         public override byte? MessageIndex => BuiltInMessageType.TransformSyncBatch;
@@ -62,7 +62,7 @@ namespace Entanglement.Network
                 ushort objectId = BitConverter.ToUInt16(message.messageData, offset);
                 offset += 2;
                 SimplifiedTransform _transform = SimplifiedTransform.FromBytes(message.messageData, offset);
-                offset += 19;
+                offset += SimplifiedTransform.Size;
                 Vector3 vel;
                 vel.x = BitConverter.ToSingle(message.messageData, offset); offset += 4;
                 vel.y = BitConverter.ToSingle(message.messageData, offset); offset += 4;

@@ -18,7 +18,7 @@ namespace Entanglement.Network
             NetworkMessage networkMessage = new NetworkMessage
             {
                 // id, quantized transform (19 B), then velocity and angular velocity
-                messageData = new byte[2 + 19 + 24]
+                messageData = new byte[2 + SimplifiedTransform.Size + 24]
             };
 
             int offset = 0;
@@ -45,8 +45,8 @@ namespace Entanglement.Network
             if (ObjectSync.TryGetSyncable(objectId, out Syncable syncable) && syncable is TransformSyncable transformSync)
             {
                 // The pose, then the velocities when the sender included them
-                SimplifiedTransform _transform = SimplifiedTransform.FromBytes(message.messageData.ToList().GetRange(offset, 19).ToArray());
-                offset += 19;
+                SimplifiedTransform _transform = SimplifiedTransform.FromBytes(message.messageData.ToList().GetRange(offset, SimplifiedTransform.Size).ToArray());
+                offset += SimplifiedTransform.Size;
 
                 Vector3 vel = Vector3.zero;
                 Vector3 angVel = Vector3.zero;
