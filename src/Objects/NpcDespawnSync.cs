@@ -65,13 +65,13 @@ public static class NpcDespawnSync
                 }
                 if (!npc) continue;
 
-                var now2 = sync.gameObject.activeInHierarchy;
+                var active = sync.gameObject.activeInHierarchy;
                 wasActive.TryGetValue(sync.id, out var was);
                 // An id seen for the first time counts as having been inactive, so a body that is
                 // already inactive is not announced.
-                wasActive[sync.id] = now2;
+                wasActive[sync.id] = active;
                 // Only the active-to-inactive edge is announced.
-                if (was && !now2)
+                if (was && !active)
                 {
                     SceneEventSync.SendEvent(SceneEventType.NpcDespawn, sync.transform, sync.id);
                     NpcTrace.Log("despawned " + NpcTrace.Name(sync.gameObject) + " #" + sync.id + ", told clients");

@@ -118,9 +118,9 @@ namespace Entanglement.Objects
         // Pathed spawns and spawns whose pool has no title cannot be rebuilt from a SpawnClient
         // message, so null means skip.
         if (poolee == null || poolee.id == 0 || poolee.pathAddressed) return null;
-        var poolee1 = poolee.Poolee;
-        if (!poolee1 || !poolee1.pool) return null;
-        string title = SpawnManager.GetPoolTitle(poolee1.pool);
+        var pooled = poolee.Poolee;
+        if (!pooled || !pooled.pool) return null;
+        string title = SpawnManager.GetPoolTitle(pooled.pool);
         if (string.IsNullOrEmpty(title)) return null;
 
         var message = new SpawnClientMessageData
@@ -233,7 +233,7 @@ namespace Entanglement.Objects
           resting = false,
         });
         // Batches hold at most 24 transforms; larger spawns go out as several messages.
-        if (batch.entries.Count >= 24) { SendBatch(batch, user); batch.entries.Clear(); }
+        if (batch.entries.Count >= TransformSyncBatchMessageHandler.maxEntriesPerMessage) { SendBatch(batch, user); batch.entries.Clear(); }
       }
       if (batch.entries.Count > 0) SendBatch(batch, user);
     }
