@@ -14,7 +14,6 @@ using UnhollowerBaseLib;
 using UnityEngine;
 using Il2CppObject = Il2CppSystem.Object;
 using Poolee = StressLevelZero.Pool.Poolee;
-using simplify = Entanglement.Data.SimplifiedTransform;
 
 namespace Entanglement.Objects
 {
@@ -270,7 +269,7 @@ namespace Entanglement.Objects
                 _PooleeLookup.Remove(id);
         }
 
-        public void OnSpawn(long ownerId, simplify simplifiedTransform, ushort endsBuild = 0)
+        public void OnSpawn(long ownerId, SimplifiedTransform simplifiedTransform, ushort endsBuild = 0)
         {
             NewLife();
             MelonCoroutines.Start(CoOnSpawn(ownerId, simplifiedTransform, endsBuild));
@@ -544,7 +543,7 @@ namespace Entanglement.Objects
         {
             if (!Live(brain) || DeadHere()) return 0;
             TriggerRefProxy target;
-            long local;
+            long player;
             try
             {
                 var b = brain.behaviour;
@@ -569,12 +568,12 @@ namespace Entanglement.Objects
             }
             catch { /* dummy gone */ }
 
-            local = BossClawSync.OwnerOf(target);
+            player = BossClawSync.OwnerOf(target);
             // Targets that are us, or that belong to no player, give no handoff.
-            if (local == 0 || local == SteamIntegration.currentUserId) return 0;
-            if (!PlayerRepresentation.representations.ContainsKey(local)) return 0;
+            if (player == 0 || player == SteamIntegration.currentUserId) return 0;
+            if (!PlayerRepresentation.representations.ContainsKey(player)) return 0;
             if (!WithinEngageRange(target)) return 0;
-            return local;
+            return player;
         }
 
         bool WithinEngageRange(TriggerRefProxy target)
@@ -1272,7 +1271,7 @@ namespace Entanglement.Objects
             catch { }
         }
 
-        public IEnumerator CoOnSpawn(long ownerId, simplify simplifiedTransform, ushort endsBuild = 0)
+        public IEnumerator CoOnSpawn(long ownerId, SimplifiedTransform simplifiedTransform, ushort endsBuild = 0)
         {
             try
             {
@@ -1464,12 +1463,12 @@ namespace Entanglement.Objects
                 // scene cleanup.
                 for (var p = t; p; p = p.parent)
                 {
-                    var pool = Poolee.Cache.Get(p.gameObject);
-                    if (!pool) continue;
-                    int instanceId = pool.GetInstanceID();
+                    var poolee = Poolee.Cache.Get(p.gameObject);
+                    if (!poolee) continue;
+                    int instanceId = poolee.GetInstanceID();
                     if (!npcPoolees.TryGetValue(instanceId, out bool isNpc))
                     {
-                        isNpc = pool.GetComponentInChildren<AIBrain>(true);
+                        isNpc = poolee.GetComponentInChildren<AIBrain>(true);
                         npcPoolees[instanceId] = isNpc;
                     }
                     return isNpc;
@@ -1638,7 +1637,7 @@ namespace Entanglement.Objects
                 }
 
                 Rigidbody bone = null;
-                Collider bone_col = null;
+                Collider boneCollider = null;
                 try
                 {
                     var muscles = Live(puppetMaster) ? puppetMaster.muscles : null;
@@ -1647,7 +1646,7 @@ namespace Entanglement.Objects
                         && muscles[hit.muscle] != null)
                     {
                         bone = muscles[hit.muscle].rigidbody;
-                        bone_col = bone ? bone.GetComponent<Collider>() : null;
+                        boneCollider = bone ? bone.GetComponent<Collider>() : null;
                     }
                 }
                 catch { /* puppet gone */ }
@@ -1664,7 +1663,7 @@ namespace Entanglement.Objects
                 var health = Health();
                 float before = health != null ? health.cur_hp : 0f;
                 if (hit.kind == NpcHitKind.Impact) ApplyImpact(hit, bone, proxy);
-                else ReplayAttack(hit, bone_col, proxy);
+                else ReplayAttack(hit, boneCollider, proxy);
                 float after = health != null ? health.cur_hp : 0f;
                 NpcTrace.Log("#" + id + " took " + (before - after).ToString("F3") + " from " + hit.attacker
                     + "'s " + (hit.kind == NpcHitKind.Impact ? "strike" : ((StressLevelZero.Combat.AttackType)hit.attackType).ToString()));

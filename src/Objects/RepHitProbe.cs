@@ -42,8 +42,8 @@ public class RepHitProbe : MonoBehaviour
     /// </summary>
     static AIBrain FindBrain(Rigidbody rb)
     {
-        var pool = rb.GetComponentInParent<Poolee>();
-        if (pool) return pool.GetComponentInChildren<AIBrain>(true);
+        var poolee = rb.GetComponentInParent<Poolee>();
+        if (poolee) return poolee.GetComponentInChildren<AIBrain>(true);
         var pm = rb.GetComponentInParent<PuppetMasta.PuppetMaster>();
         if (pm && pm.transform.parent) return pm.transform.parent.GetComponentInChildren<AIBrain>(true);
         return null;
