@@ -236,13 +236,13 @@ namespace Entanglement.Objects
 
         private static bool OnClawList(TriggerRefProxy trp)
         {
-            var arr = claws;
-            if (arr == null) return true;
-            for (var i = 0; i < arr.Length; i++)
+            var found = claws;
+            if (found == null) return true;
+            for (var i = 0; i < found.Length; i++)
             {
                 try
                 {
-                    var list = arr[i] ? arr[i].targetList : null;
+                    var list = found[i] ? found[i].targetList : null;
                     if (list == null) continue;
                     for (var j = 0; j < list.Count; j++) if (list[j] == trp) return true;
                 }
@@ -361,15 +361,15 @@ namespace Entanglement.Objects
         {
             clawBodies.Clear();
             AddBody(claw._baseRb);
-            var seen = new ConfigurableJoint[5];
-            try { seen[0] = claw._jointBase; } catch { }
-            try { seen[1] = claw._jointSpineA; } catch { }
-            try { seen[2] = claw._jointSpineB; } catch { }
-            try { seen[3] = claw._jointSpineC; } catch { }
-            try { seen[4] = claw._jointCabin; } catch { }
-            for (var j = 0; j < seen.Length; j++)
+            var joints = new ConfigurableJoint[5];
+            try { joints[0] = claw._jointBase; } catch { }
+            try { joints[1] = claw._jointSpineA; } catch { }
+            try { joints[2] = claw._jointSpineB; } catch { }
+            try { joints[3] = claw._jointSpineC; } catch { }
+            try { joints[4] = claw._jointCabin; } catch { }
+            for (var j = 0; j < joints.Length; j++)
             {
-                var joint = seen[j];
+                var joint = joints[j];
                 if (!joint) continue;
                 try { AddBody(joint.GetComponent<Rigidbody>()); } catch { }
                 try { AddBody(joint.connectedBody); } catch { }
@@ -424,12 +424,12 @@ namespace Entanglement.Objects
 
             if (SteamIntegration.isHost && boundCount > 0)
             {
-                var nowT = Time.realtimeSinceStartup;
+                var now = Time.realtimeSinceStartup;
                 // Resent every 8 seconds while anyone remote is present, covering players whose
                 // scene was not ready for the first one.
-                if (nowT >= nextBindAnnounce && PlayerRepresentation.RemoteCount > 0)
+                if (now >= nextBindAnnounce && PlayerRepresentation.RemoteCount > 0)
                 {
-                    nextBindAnnounce = nowT + 8f;
+                    nextBindAnnounce = now + 8f;
                     AnnounceBind(false);
                 }
             }

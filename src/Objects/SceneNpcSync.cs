@@ -152,7 +152,7 @@ public static class SceneNpcSync
         // Takes a block of consecutive ids. Body i gets id + i, and the client does the same with
         // the count sent after the "|".
         var id = ObjectSync.GetNextObjectIdBlock(bodies.Length);
-        var pooleeId = Bind(go, bodies, id, (byte)bodies.Length);
+        var poolee = Bind(go, bodies, id, (byte)bodies.Length);
 
         SceneEventSync.SendEventPath(
             SceneEventType.NpcBind,
@@ -161,7 +161,7 @@ public static class SceneNpcSync
             true);
 
         // Queued after Bind so the PooleeSyncable the pose is for already exists.
-        SpawnCatchUp.QueuePoseForEveryone(pooleeId);
+        SpawnCatchUp.QueuePoseForEveryone(poolee);
 
         NpcTrace.Log("placed NPC " + go.name + " #" + id + " bodies=" + bodies.Length + " is synced now");
 

@@ -461,14 +461,14 @@ namespace Entanglement.Objects
 
         public static string HitCheck()
         {
-            int checked_ = 0, lost = 0;
+            int tested = 0, lost = 0;
             foreach (PooleeSyncable s in PooleeSyncable._PooleeLookup.Values)
             {
                 try
                 {
                     // Only live synced NPCs with a brain are counted; the rest are skipped.
                     if (!ObjectSync.Live(s) || s.Brain == null) continue;
-                    checked_++;
+                    tested++;
                     string problem = s.HitRoutingProblem();
                     if (problem == null) continue;
                     lost++;
@@ -477,9 +477,9 @@ namespace Entanglement.Objects
                 catch { }
             }
 
-            if (checked_ == 0)
+            if (tested == 0)
                 return SteamIntegration.hasLobby ? "No synced NPCs here yet." : "Start a lobby first: only synced NPCs are checked.";
-            return checked_ + " synced NPC(s): " + (lost == 0 ? "a hit on any of them reaches it." : lost + " would lose hits (details in the log).");
+            return tested + " synced NPC(s): " + (lost == 0 ? "a hit on any of them reaches it." : lost + " would lose hits (details in the log).");
         }
 
         public static string TurretAndClaw()

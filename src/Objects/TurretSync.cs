@@ -502,7 +502,7 @@ namespace Entanglement.Objects {
             catch { return "Could not look for turrets."; }
             if (turrets == null || turrets.Length == 0) return "No turrets in this level.";
             int synced = 0, active = 0, visible = 0;
-            var dummy = Data.PlayerScripts.LocalProxy();
+            var localProxy = Data.PlayerScripts.LocalProxy();
             for (int i = 0; i < turrets.Length; i++) {
                 var turret = turrets[i];
                 try {
@@ -513,7 +513,7 @@ namespace Entanglement.Objects {
                     if (turret.enabled) active++;
                     float range = Reach(turret);
                     var at = turret.transform.position;
-                    bool inRangeOfYou = dummy != null && (dummy.transform.position - at).sqrMagnitude <= range * range;
+                    bool inRangeOfYou = localProxy != null && (localProxy.transform.position - at).sqrMagnitude <= range * range;
                     // debugRepresentation is the dummy. It is counted separately because it is not
                     // a real player.
                     bool inRangeOfADummy = InRange(PlayerRepresentation.debugRepresentation, at, out float sq) && sq <= range * range;
@@ -714,11 +714,11 @@ namespace Entanglement.Objects {
             sqr = float.MaxValue;
             if (rep == null) return false;
             try {
-                var up = rep.EnemyProxy;
-                if (up == null) return false;
+                var proxy = rep.EnemyProxy;
+                if (proxy == null) return false;
                 // Distance is measured from the player's EnemyProxy rather than their root. A
                 // player with no proxy is never in range.
-                sqr = (up.transform.position - at).sqrMagnitude;
+                sqr = (proxy.transform.position - at).sqrMagnitude;
                 return true;
             } catch { return false; }
         }
