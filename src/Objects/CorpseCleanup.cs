@@ -153,7 +153,7 @@ namespace Entanglement.Objects
                 // Unpooled brains seen in the first 8 seconds after the scene became ready are not
                 // recorded, so bodies placed dead with the level are not taken as having lived
                 // here.
-                if (!Pooled(brain, id) && SceneEventSync.SinceReady < 8.0f) return;
+                if (!Pooled(brain, id) && SceneEventSync.SinceReady < PlacedSettleTime) return;
 
                 aliveSince[id] = Time.time;
             }

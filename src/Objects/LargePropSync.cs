@@ -122,7 +122,7 @@ namespace Entanglement.Objects
                 // The snapshot is fixed when the sweep starts; bodies spawned later wait for a
                 // later sweep, and bodies destroyed meanwhile come back as null and are rejected
                 // by IsCandidate.
-                pending = (Rigidbody[])GameObject.FindObjectsOfType<Rigidbody>();
+                pending = GameObject.FindObjectsOfType<Rigidbody>();
             }
             catch
             {

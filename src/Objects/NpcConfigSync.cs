@@ -82,7 +82,7 @@ namespace Entanglement.Objects
             if (now < nextTick) return;
             nextTick = now + TickInterval;
 
-            foreach (PooleeSyncable poolee in System.Linq.Enumerable.ToArray(PooleeSyncable._PooleeLookup.Values))
+            foreach (PooleeSyncable poolee in PooleeSyncable._PooleeLookup.Values.ToArray())
             {
                 try
                 {
@@ -109,7 +109,7 @@ namespace Entanglement.Objects
         {
             // Sent only to the new player over the reliable channel, not broadcast, so the other
             // players do not get it twice.
-            if (!Node.isServer || Node.activeNode == null || (UnityEngine.Object)poolee == (UnityEngine.Object)null || poolee.id == 0) return;
+            if (!Node.isServer || Node.activeNode == null || poolee == null || poolee.id == 0) return;
 
             try
             {
@@ -129,7 +129,7 @@ namespace Entanglement.Objects
         public static int ReplayTo(long userId)
         {
             int sentCount = 0;
-            foreach (PooleeSyncable poolee in System.Linq.Enumerable.ToArray(PooleeSyncable._PooleeLookup.Values))
+            foreach (PooleeSyncable poolee in PooleeSyncable._PooleeLookup.Values.ToArray())
             {
                 try
                 {
@@ -300,7 +300,7 @@ namespace Entanglement.Objects
                 for (int i = 0; found != null && i < found.Length; i++)
                 {
                     var candidate = found[i] ? found[i].TryCast<BaseEnemyConfig>() : null;
-                    if (candidate != null && !string.IsNullOrEmpty(((UnityEngine.Object)candidate).name)) configs[((UnityEngine.Object)candidate).name] = candidate;
+                    if (candidate != null && !string.IsNullOrEmpty(candidate.name)) configs[candidate.name] = candidate;
                 }
             }
             catch { }

@@ -209,7 +209,7 @@ namespace Entanglement.Objects
             {
                 // Collects colliders on child objects too, since a compound prop spreads its
                 // colliders across them.
-                bodyColliders = (Collider[])body.GetComponentsInChildren<Collider>();
+                bodyColliders = body.GetComponentsInChildren<Collider>();
             }
             catch
             {
