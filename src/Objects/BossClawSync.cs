@@ -898,23 +898,23 @@ namespace Entanglement.Objects
                     objectPath = p,
                     replay = true,
                 };
-                var bmsg = NetworkMessage.CreateMessage(BuiltInMessageType.SceneEvent, bind);
-                if (bmsg != null) Node.activeNode.SendMessage(userId, NetworkChannel.Reliable, bmsg.GetBytes());
+                var bindMsg = NetworkMessage.CreateMessage(BuiltInMessageType.SceneEvent, bind);
+                if (bindMsg != null) Node.activeNode.SendMessage(userId, NetworkChannel.Reliable, bindMsg.GetBytes());
 
                 if (claw)
                 {
                     try
                     {
-                        var m = new SceneEventMessageData { eventType = SceneEventType.ClawMental, arg = (ushort)claw._mentalState, objectPath = p, replay = true };
-                        var mm = NetworkMessage.CreateMessage(BuiltInMessageType.SceneEvent, m);
-                        if (mm != null) Node.activeNode.SendMessage(userId, NetworkChannel.Reliable, mm.GetBytes());
+                        var mental = new SceneEventMessageData { eventType = SceneEventType.ClawMental, arg = (ushort)claw._mentalState, objectPath = p, replay = true };
+                        var mentalMsg = NetworkMessage.CreateMessage(BuiltInMessageType.SceneEvent, mental);
+                        if (mentalMsg != null) Node.activeNode.SendMessage(userId, NetworkChannel.Reliable, mentalMsg.GetBytes());
                     }
                     catch { }
                     try
                     {
-                        var pd = new SceneEventMessageData { eventType = SceneEventType.ClawPounce, arg = (ushort)claw._pounceState, objectPath = p, replay = true };
-                        var pm = NetworkMessage.CreateMessage(BuiltInMessageType.SceneEvent, pd);
-                        if (pm != null) Node.activeNode.SendMessage(userId, NetworkChannel.Reliable, pm.GetBytes());
+                        var pounce = new SceneEventMessageData { eventType = SceneEventType.ClawPounce, arg = (ushort)claw._pounceState, objectPath = p, replay = true };
+                        var pounceMsg = NetworkMessage.CreateMessage(BuiltInMessageType.SceneEvent, pounce);
+                        if (pounceMsg != null) Node.activeNode.SendMessage(userId, NetworkChannel.Reliable, pounceMsg.GetBytes());
                     }
                     catch { }
                 }
