@@ -106,7 +106,7 @@ namespace Entanglement.Patching
             {
                 // Reads the proxy pointer straight from the native MuscleHit. This is only safe
                 // after HitLayout.Ok has checked the bounds.
-                IntPtr proxy = *(IntPtr*)((byte*)(void*)hit + HitLayout.attack + HitLayout.proxy);
+                IntPtr proxy = *(IntPtr*)((byte*)hit + HitLayout.attack + HitLayout.proxy);
                 side = HitSource.SideOf(proxy);
             }
             if (!syncable.RunsHere)

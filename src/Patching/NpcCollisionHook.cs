@@ -46,9 +46,9 @@ public static class NpcCollisionHook
         {
             // One slot for the single MuscleCollision argument; the instance pointer goes
             // separately to Invoke.
-            var a = stackalloc System.IntPtr[1];
-            a[0] = collision;
-            _hook.Invoke(behaviour, a);
+            var args = stackalloc System.IntPtr[1];
+            args[0] = collision;
+            _hook.Invoke(behaviour, args);
         }
     }
 

@@ -30,7 +30,7 @@ public static class NpcMeleeHook
     private static readonly NativeHook _hook = new NativeHook("BehaviourBaseNav.DealMeleeDamage");
 
     // Il2Cpp field offset of MuscleCollision.collision, or -1 unresolved / int.MaxValue unavailable.
-    private static int collisionField = (int)-1;
+    private static int collisionField = -1;
 
     // Weaker contacts are not relayed as a blow.
     private const float MinImpulse = 1f;
@@ -64,13 +64,13 @@ public static class NpcMeleeHook
     private static unsafe void DealMeleeDamage(System.IntPtr nav, System.IntPtr m, float impulse, System.IntPtr method)
     {
         // The original reaction always runs.
-        var a = stackalloc System.IntPtr[2];
-        a[0] = m;
+        var args = stackalloc System.IntPtr[2];
+        args[0] = m;
         // The float is passed by address, as Il2Cpp runtime invoke expects for value-type
         // arguments.
-        a[1] = (System.IntPtr)(&impulse);
+        args[1] = (System.IntPtr)(&impulse);
         // Run before relaying so the local game reacts exactly as without sync.
-        _hook.Invoke(nav, a);
+        _hook.Invoke(nav, args);
 
         try
         {
@@ -112,11 +112,11 @@ public static class NpcMeleeHook
         if ((new BehaviourBaseNav(navPtr).meleeAttackMask.value & (1 << col.gameObject.layer)) == 0) return;
 
         relayed++;
-        string swing = NpcTrace.Name(sp.gameObject);
-        EntangleLogger.Debug($"[Attack] {swing} hit {rep.playerName} ({part})", ConsoleColor.White);
+        string npcName = NpcTrace.Name(sp.gameObject);
+        EntangleLogger.Debug($"[Attack] {npcName} hit {rep.playerName} ({part})", ConsoleColor.White);
 
         // The dummy has no client to send the hit to.
-        if (id == -2) { GameNotify.Show(swing + " hit the dummy (" + part + "); a player would take that hit.", 2f); return; }
+        if (id == PlayerRepresentation.DummyId) { GameNotify.Show(npcName + " hit the dummy (" + part + "); a player would take that hit.", 2f); return; }
 
         // Nobody to send it to outside a lobby.
         if (!SteamIntegration.hasLobby || Node.activeNode == null) return;
@@ -140,7 +140,7 @@ public static class NpcMeleeHook
         id = 0;
         part = PlayerDamageReceiver.BodyPart.Torso;
 
-        System.IntPtr ptr = ((Il2CppObjectBase)col).Pointer;
+        System.IntPtr ptr = col.Pointer;
         // Compares native pointers, since two managed wrappers of one collider are distinct
         // objects.
         foreach (var kv in PlayerRepresentation.Remotes())
@@ -151,8 +151,8 @@ public static class NpcMeleeHook
             // The rep's head or torso collider, told apart by part.
             Collider head = rep.EnemyHead, torso = rep.EnemyTorso;
             // The head is checked first; a collider matching neither part skips this rep.
-            if (head != null && ((Il2CppObjectBase)head).Pointer == ptr) part = PlayerDamageReceiver.BodyPart.Head;
-            else if (torso == null || ((Il2CppObjectBase)torso).Pointer != ptr) continue;
+            if (head != null && head.Pointer == ptr) part = PlayerDamageReceiver.BodyPart.Head;
+            else if (torso == null || torso.Pointer != ptr) continue;
 
             id = kv.Key;
             return rep;
