@@ -125,7 +125,7 @@ public static class BreakSync
 public static class PropHealthPatch
 {
     // A prop without impact effects, or one already broken, is not destroyed again.
-    public static bool Prefix(Prop_Health __instance) => (bool)__instance.impactSFX && !BreakPieces.IsBroken(__instance);
+    public static bool Prefix(Prop_Health __instance) => __instance.impactSFX && !BreakPieces.IsBroken(__instance);
 
     public static void Postfix(Prop_Health __instance, bool __runOriginal)
     {

@@ -285,7 +285,7 @@ public static class GunSlideSync
 				case Step.LetGo:
 					// A slide left locked back stays open; anything else goes home.
 
-					if (value == 4)
+					if (value == (byte)Gun.SlideStates.LOCKED)
 					{
 						mirror.perc = 1f;
 						Pose(gun, 1f);

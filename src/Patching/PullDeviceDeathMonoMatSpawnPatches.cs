@@ -56,7 +56,7 @@ namespace Entanglement.Patching
                 if (!SceneEventSync.MarkEvent(SceneEventSync.EventKey(id, SceneEventType.PullDevicePull)))
                     return;
                 // Id 0: a lever is identified by its transform, not by a synced pooled object.
-                SceneEventSync.SendEvent(SceneEventType.PullDevicePull, __instance.transform, (ushort)0, true);
+                SceneEventSync.SendEvent(SceneEventType.PullDevicePull, __instance.transform, 0, true);
             }
             catch (System.Exception ex)
             {

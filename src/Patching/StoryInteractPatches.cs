@@ -614,7 +614,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.LeverOnOff, __instance.transform, (ushort)1);
+                    Entanglement.Network.SceneEventType.LeverOnOff, __instance.transform, 1);
             }
             catch (System.Exception ex)
             {
@@ -631,7 +631,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.LeverOnOff, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.LeverOnOff, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -668,7 +668,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.SimpleDoorClose, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.SimpleDoorClose, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -685,7 +685,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.SimpleDoorLock, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.SimpleDoorLock, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -702,7 +702,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.SimpleDoorUnlock, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.SimpleDoorUnlock, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -719,7 +719,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.DoorShatter, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.DoorShatter, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -736,7 +736,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.DoorBreakLock, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.DoorBreakLock, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -773,7 +773,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.QuarantineOpen, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.QuarantineOpen, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -790,7 +790,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.QuarantineClose, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.QuarantineClose, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -807,7 +807,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.HingeOpen, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.HingeOpen, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -824,7 +824,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.HingeClose, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.HingeClose, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -841,7 +841,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.HingeRelease, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.HingeRelease, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -885,7 +885,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.GrabbyElevator, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.GrabbyElevator, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -902,7 +902,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.TrainDepart, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.TrainDepart, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -919,7 +919,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.TrainDoorsOpen, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.TrainDoorsOpen, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -936,7 +936,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.TrainDoorsClose, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.TrainDoorsClose, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -953,7 +953,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.FuseIn, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.FuseIn, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -970,7 +970,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.FuseOut, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.FuseOut, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -987,7 +987,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.SocketCharge, __instance.transform, (ushort)1);
+                    Entanglement.Network.SceneEventType.SocketCharge, __instance.transform, 1);
             }
             catch (System.Exception ex)
             {
@@ -1007,7 +1007,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.SocketCharge, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.SocketCharge, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -1024,7 +1024,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.ClaimedSuccess, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.ClaimedSuccess, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -1045,7 +1045,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.GateOpen, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.GateOpen, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
@@ -1062,7 +1062,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.TriggerSwitch, __instance.transform, (ushort)1);
+                    Entanglement.Network.SceneEventType.TriggerSwitch, __instance.transform, 1);
             }
             catch (System.Exception ex)
             {
@@ -1079,7 +1079,7 @@ namespace Entanglement.Patching
             try
             {
                 Entanglement.Patching.StoryInteractSync.Send(
-                    Entanglement.Network.SceneEventType.TriggerSwitch, __instance.transform, (ushort)0);
+                    Entanglement.Network.SceneEventType.TriggerSwitch, __instance.transform, 0);
             }
             catch (System.Exception ex)
             {
