@@ -198,9 +198,9 @@ public class StabPatch
             if (__instance.rb)
             {
                 // Objects that are not synced, or are owned locally, go on to report the stab.
-                var rider = TransformSyncable.cache.Get(__instance.rb.gameObject);
+                var stabberSync = TransformSyncable.cache.Get(__instance.rb.gameObject);
 
-                if (rider && !rider.IsOwner())
+                if (stabberSync && !stabberSync.IsOwner())
                     return;
             }
 

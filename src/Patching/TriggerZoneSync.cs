@@ -191,9 +191,9 @@ namespace Entanglement.Patching
             if (!Node.isServer || target == null)
                 return true;
 
-            TriggerLasers laseredge = laser ? target.GetComponent<TriggerLasers>() : null;
+            TriggerLasers lasers = laser ? target.GetComponent<TriggerLasers>() : null;
             PlayerTrigger player = laser ? null : target.GetComponent<PlayerTrigger>();
-            Component volume = laser ? (Component)laseredge : player;
+            Component volume = laser ? lasers : player;
             if (volume == null)
                 return true;
 
@@ -218,8 +218,8 @@ namespace Entanglement.Patching
 
             // A real host rig collider that passes the volume's layer mask is needed, because the
             // trigger filters by layer and by being the player.
-            Collider mask = HostCollider(laser ? laseredge.LayerFilter.value : player.TriggerLayerMask.value);
-            if (mask == null)
+            Collider hostCollider = HostCollider(laser ? lasers.LayerFilter.value : player.TriggerLayerMask.value);
+            if (hostCollider == null)
             {
                 // Undo the mark so a later enter can try again once a collider is available.
                 if (enter)
@@ -237,13 +237,13 @@ namespace Entanglement.Patching
             {
                 if (laser)
                 {
-                    if (enter) laseredge.OnTriggerEnter(mask);
-                    else laseredge.OnTriggerExit(mask);
+                    if (enter) lasers.OnTriggerEnter(hostCollider);
+                    else lasers.OnTriggerExit(hostCollider);
                 }
                 else
                 {
-                    if (enter) player.OnTriggerEnter(mask);
-                    else player.OnTriggerExit(mask);
+                    if (enter) player.OnTriggerEnter(hostCollider);
+                    else player.OnTriggerExit(hostCollider);
                 }
             }
             catch (System.Exception e)
@@ -266,10 +266,10 @@ namespace Entanglement.Patching
                 GameObject probe = SceneZone.PlayerObject;
                 if (probe != null)
                 {
-                    Collider probecol = probe.GetComponent<Collider>();
+                    Collider probeCollider = probe.GetComponent<Collider>();
                     // The probe is used only if it is on the local rig and inside the mask.
-                    if (probecol != null && InMask(probecol, mask) && IsLocal(probecol))
-                        return probecol;
+                    if (probeCollider != null && InMask(probeCollider, mask) && IsLocal(probeCollider))
+                        return probeCollider;
                 }
 
                 if (PlayerScripts.playerRig != null)
