@@ -102,7 +102,7 @@ namespace Entanglement.Sync
                 ThunderstoreIndex.Warmup();
             }
             RetryDeferredOffers();
-            string n;
+            string newNotice;
             Done[] done = null;
             int pending;
             // The shared state is copied out and cleared under the lock. Notifications and
@@ -110,7 +110,7 @@ namespace Entanglement.Sync
             // download thread.
             lock (gate)
             {
-                n = notice;
+                newNotice = notice;
                 notice = null;
                 if (finished.Count > 0)
                 {
@@ -119,9 +119,9 @@ namespace Entanglement.Sync
                 }
                 pending = pendingOffers.Count;
             }
-            if (!string.IsNullOrEmpty(n))
+            if (!string.IsNullOrEmpty(newNotice))
             {
-                GameNotify.Show(n, 8f);
+                GameNotify.Show(newNotice, 8f);
                 // A fresh notice pushes back the pending-download reminder, so the two messages do
                 // not show in the same moment.
                 nextReminder = UnityEngine.Time.unscaledTime + ReminderInterval;
@@ -357,7 +357,6 @@ namespace Entanglement.Sync
                 return;
             }
 
-            var offerSender = sender;
             var offeredPackage = new ThunderstorePackage
             {
                 author = data.author,
@@ -367,7 +366,7 @@ namespace Entanglement.Sync
             };
             // The last argument is hard-coded to false, so a network offer can never be queued as
             // a code mod install directly. Only ExtractNamed finding a .dll can make it one.
-            OfferPackage(offerSender, offeredPackage, data.category, data.fileName ?? "", data.note ?? "", false);
+            OfferPackage(sender, offeredPackage, data.category, data.fileName ?? "", data.note ?? "", false);
         }
 
         public static void OfferPackage(long sender, ThunderstorePackage package, FileTransferCategory category, string fileName, string note, bool installMod)
@@ -2017,8 +2016,8 @@ namespace Entanglement.Sync
         {
             if (string.IsNullOrEmpty(value))
                 return "";
-            var sb = new char[value.Length];
-            int n = 0;
+            var chars = new char[value.Length];
+            int length = 0;
             for (int i = 0; i < value.Length; i++)
             {
                 char c = value[i];
@@ -2026,9 +2025,9 @@ namespace Entanglement.Sync
                 // characters, including non-ASCII, pass through unchanged.
                 if (c >= 'A' && c <= 'Z') c = (char)(c + 32);
                 if (c == '_' || c == '-' || c == ' ' || c == '.') continue;
-                sb[n++] = c;
+                chars[length++] = c;
             }
-            return new string(sb, 0, n);
+            return new string(chars, 0, length);
         }
 
         private static readonly Dictionary<string, ThunderstorePackage> lookupCache = new Dictionary<string, ThunderstorePackage>(StringComparer.OrdinalIgnoreCase);
