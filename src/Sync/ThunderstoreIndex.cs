@@ -441,14 +441,14 @@ namespace Entanglement.Sync
                 for (int i = 0; i < lines.Length; i++)
                 {
                     // One line per package: author/name/version.
-                    string[] f = lines[i].Trim().Split('/');
-                    if (f.Length != 3 || !Thunderstore.IsToken(f[0]) || !Thunderstore.IsToken(f[1]) || !IsVersion(f[2])) { continue; }
+                    string[] parts = lines[i].Trim().Split('/');
+                    if (parts.Length != 3 || !Thunderstore.IsToken(parts[0]) || !Thunderstore.IsToken(parts[1]) || !IsVersion(parts[2])) { continue; }
 
-                    string key = f[0] + "/" + f[1];
+                    string key = parts[0] + "/" + parts[1];
                     if (online.ContainsKey(key)) { continue; }
 
-                    online[key] = f[2];
-                    onlineList.Add(new ThunderstorePackage { author = f[0], name = f[1], version = f[2], displayName = f[1] });
+                    online[key] = parts[2];
+                    onlineList.Add(new ThunderstorePackage { author = parts[0], name = parts[1], version = parts[2], displayName = parts[1] });
                     count++;
                 }
             }
@@ -578,15 +578,15 @@ namespace Entanglement.Sync
         private static string Fold(string value)
         {
             if (string.IsNullOrEmpty(value)) { return ""; }
-            char[] c = new char[value.Length];
-            int n = 0;
+            char[] chars = new char[value.Length];
+            int length = 0;
             for (int i = 0; i < value.Length; i++)
             {
                 char ch = char.ToLowerInvariant(value[i]);
                 if (ch == '_' || ch == '-' || ch == ' ' || ch == '.') { continue; }
-                c[n++] = ch;
+                chars[length++] = ch;
             }
-            return new string(c, 0, n);
+            return new string(chars, 0, length);
         }
 
         /// <summary>Split an installed package's "&lt;author&gt;-&lt;name&gt;" folder into its parts.</summary>
