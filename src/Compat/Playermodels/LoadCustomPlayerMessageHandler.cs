@@ -21,9 +21,9 @@ namespace Entanglement.Compat.Playermodels
             message.messageData = new byte[1 + sizeof(long) + modelPathBytes.Length];
             int index = 0;
 
-            byte[] bytes_0 = BitConverter.GetBytes(data.userId);
+            byte[] userIdBytes = BitConverter.GetBytes(data.userId);
             for (int i = 0; i < sizeof(long); i++)
-                message.messageData[index++] = bytes_0[i];
+                message.messageData[index++] = userIdBytes[i];
 
             message.messageData[index++] = Convert.ToByte(data.requestCallback);
 
