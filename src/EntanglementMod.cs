@@ -45,7 +45,7 @@ namespace Entanglement
             DiscordInvite.Start();
             UpdateCheck.Start();
             // A package downloaded in place of a requested file lands as a received file would.
-            Thunderstore.RegisterInstaller(FileTransferCategory.CustomItem, (file, title) => CustomItemSync.OnFileDone(new FileTransfer { fileName = file }, System.IO.Path.Combine(MelonUtils.UserDataDirectory, "Entanglement", "SyncedItems", file)));
+            Thunderstore.RegisterInstaller(FileTransferCategory.CustomItem, (file, note) => CustomItemSync.OnFileDone(new FileTransfer { fileName = file }, System.IO.Path.Combine(MelonUtils.UserDataDirectory, "Entanglement", "SyncedItems", file)));
             Thunderstore.RegisterInstaller(FileTransferCategory.Playermodel, (file, note) => PlayermodelSync.OnFileDone(new FileTransfer { fileName = file }, System.IO.Path.Combine(Compat.Playermodels.PlayermodelsPatch.playerModelsPath, file)));
             Thunderstore.RegisterInstaller(FileTransferCategory.CustomMap, (file, note) => CustomMapSync.ClearRequested(file));
         }
