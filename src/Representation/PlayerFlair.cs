@@ -45,7 +45,7 @@ namespace Entanglement.Representation
         /// No real Steam ID is negative, so this matches only an ID the rest of the program sets to
         /// -2 itself.
         /// </summary>
-        public static bool IsTester(long steamId) => steamId == -2L;
+        public static bool IsTester(long steamId) => steamId == PlayerRepresentation.DummyId;
 
         public static bool HasFlair(long steamId) => IsOwner(steamId) || IsCube(steamId) || IsTester(steamId);
 
