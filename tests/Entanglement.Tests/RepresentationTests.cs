@@ -84,6 +84,7 @@ namespace Entanglement.Tests
             Assert.Equal(PlayerScripts.playerHead.position + PlayerRepresentation.syncedRoot.forward * 2f,
                 PlayerRepresentation.debugRepresentation.repTransforms[0].position);
             Assert.Contains(PlayerRepresentation.Remotes(), r => r.Key == PlayerRepresentation.DummyId);
+            Assert.NotNull(GameObject.Find("PlayerRep.-2").transform.Find("NameTag/Tester"));
 
             PlayerRepresentation.StopRepresentationTest();
             Assert.False(PlayerRepresentation.RepresentationTestActive);
