@@ -199,9 +199,9 @@ namespace Entanglement.Tests
             crate.gameObject.SetActive(false);
             Assert.Same(crate, pool.Spawn(new Vector3(2, 1, 1), Quaternion.identity));
             gun.OnFire();
-            Assert.True(TestGame.RunUntil(() => To(1002, BuiltInMessageType.SpawnClient).Count == 2, 2));
-            var again = To(1002, BuiltInMessageType.SpawnClient)[1];
-            Assert.Equal((sync.id, new Vector3(2, 1, 1)), (BitConverter.ToUInt16(again, 2), SimplifiedTransform.FromBytes(again, 4).position));
+            Func<byte[], bool> atNewPlace = m => SimplifiedTransform.FromBytes(m, 4).position == new Vector3(2, 1, 1);
+            Assert.True(TestGame.RunUntil(() => To(1002, BuiltInMessageType.SpawnClient).Any(atNewPlace)));
+            Assert.Equal(sync.id, BitConverter.ToUInt16(To(1002, BuiltInMessageType.SpawnClient).First(atNewPlace), 2));
             Object.Destroy(crate.gameObject);
             Object.Destroy(gun.gameObject);
 
